@@ -1,0 +1,8 @@
+#nullable enable
+
+namespace Microsoft.CodeAnalysis
+{
+    sealed class EmbeddedAttribute : System.Attribute
+    {
+    }
+}
