@@ -47,7 +47,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         }
 
         public OtaGetRegisterRequest(uint registerID, int? messageSequenceNumber) :
-            base(3, OtaMessageType.OtaPutRegisterResponse)
+            base(3, OtaMessageType.OtaGetRegisterRequest)
         {
             RegisterId = registerID;
             MessageSequenceNumber = messageSequenceNumber;

@@ -7,7 +7,12 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         public enum MachineEventType : byte
         {
             Stateless = 0x00,
-            State
+            State,
+            BatchState,
+            Message,
+            Event,
+            Status,
+            Time
         }
 
         public string MachineEventName { get; private set; }
@@ -33,7 +38,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             else
                 messageLen = (ushort)(staticLength + OtaMessageFormatter.GetStringSize(new string[] { MachineEventName, EventDescription }) + 1); // Memberpriority
         }
-        public OtaPutMachineEventDefinitionRequest(string machineEventName, MachineEventType eventType, string eventDescription, byte nodeIndex) : base(1 + machineEventName.Length + 1 + 1 + eventDescription.Length + 1 + 1, OtaMessageType.MachineEvent_DefinitionRequest)
+        public OtaPutMachineEventDefinitionRequest(string machineEventName, MachineEventType eventType, string eventDescription, byte nodeIndex = 0) : base(1 + machineEventName.Length + 1 + 1 + eventDescription.Length + 1 + 1, OtaMessageType.MachineEvent_DefinitionRequest)
         {
             MachineEventName = machineEventName;
             EventType = eventType;

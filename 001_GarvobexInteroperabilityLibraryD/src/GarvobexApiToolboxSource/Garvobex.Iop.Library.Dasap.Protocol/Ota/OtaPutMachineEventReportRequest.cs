@@ -10,7 +10,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             Normal,
             Warning,
             Error,
-            Trace
+            Trace,
+            CurrentState,
+            Alarm
         }
         public string MachineEventName { get; private set; }
         public MachineEventLevelType MachineEventLevel { get; private set; }

@@ -66,7 +66,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             messageLen = (ushort)(length + OtaMessageFormatter.GetStringSize(new string[] { MachineRegisterName, MachineRegisterDescription, Unit }));
         }
 
-        public OtaPutMachineRegisterDefinitionRequest(string machineRegisterName, MachineDataType machineRegisterDataType, int NodeIndex, string description, String unit, bool isArray, ushort arraySize) : base(0, OtaMessageType.MachineRegister_DefinitionRequest)
+        public OtaPutMachineRegisterDefinitionRequest(string machineRegisterName, MachineDataType machineRegisterDataType, int NodeIndex, string description, String unit, bool isArray = false, ushort arraySize = 0) : base(0, OtaMessageType.MachineRegister_DefinitionRequest)
         {
             MachineRegisterName = machineRegisterName;
             MachineRegisterDataType = machineRegisterDataType;

@@ -1,0 +1,16 @@
+namespace Garvobex.Interoperability.Library.Dasap.Protocol
+{
+    /// <summary>
+    /// The kind of DASAP unit that provides a service (one byte on the wire).
+    /// </summary>
+    public enum ServiceProviderType : byte
+    {
+        Undefined = 0,
+        Gateway = 1,
+        Machine = 2,
+        MobilePickupPoint = 3,
+        ModemPickupPoint = 4,
+        MobileApplication = 5,
+        RemoteOperation = 6
+    }
+}

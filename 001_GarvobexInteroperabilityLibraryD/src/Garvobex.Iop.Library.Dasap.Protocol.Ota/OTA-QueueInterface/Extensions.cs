@@ -1,0 +1,3 @@
+namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota.Extensions
+{
+}

@@ -1,0 +1,9 @@
+namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
+{
+    /// <summary>
+    /// Raises events when the transmit queues change.
+    /// </summary>
+    public interface IOtaTxQueueChange
+    {
+    }
+}

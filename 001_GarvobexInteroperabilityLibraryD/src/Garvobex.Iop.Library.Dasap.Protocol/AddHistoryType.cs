@@ -1,0 +1,7 @@
+namespace Garvobex.Interoperability.Library.Dasap.Protocol
+{
+    public enum AddHistoryType
+    {
+        AddHistory
+    }
+}

@@ -1,0 +1,8 @@
+namespace Garvobex.Interoperability.Library.Dasap.Protocol
+{
+    public enum MachineRegisterAccessType
+    {
+        ReadOnly,
+        WriteOnly
+    }
+}

@@ -1,0 +1,9 @@
+namespace Garvobex.Interoperability.Library.Dasap.Protocol
+{
+    public enum MachineRegisterGraphType
+    {
+        LineGraph,
+        BarGraphGroupBySum,
+        BarGraphGroupBySumDelta
+    }
+}

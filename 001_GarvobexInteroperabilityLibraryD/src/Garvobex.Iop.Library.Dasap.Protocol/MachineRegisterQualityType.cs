@@ -1,0 +1,6 @@
+namespace Garvobex.Interoperability.Library.Dasap.Protocol
+{
+    public enum MachineRegisterQualityType
+    {
+    }
+}
