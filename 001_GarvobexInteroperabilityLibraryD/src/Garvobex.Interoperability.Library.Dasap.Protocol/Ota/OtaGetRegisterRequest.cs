@@ -61,7 +61,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             // Deserialize registerId
             int startIndex = index;
 
-            RegisterId = ProtocolUtils.StreamToUInt16(otaBytes, ref index);
+            RegisterId = ProtocolUtils.StreamToUInt32(otaBytes, ref index);
 
             // If MessageSequenceNumber is used in message
             if (startIndex + MessageLen - 1 > index)

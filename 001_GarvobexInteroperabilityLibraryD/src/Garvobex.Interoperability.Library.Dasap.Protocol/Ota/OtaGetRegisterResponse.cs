@@ -110,7 +110,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             // Deserialize registerId
             int startIndex = index;
 
-            RegisterId = ProtocolUtils.StreamToUInt16(otaBytes, ref index);
+            RegisterId = ProtocolUtils.StreamToUInt32(otaBytes, ref index);
             ExecutionStatus = (OtaExecutionStatusType)ProtocolUtils.StreamToByte(otaBytes, ref index);
 
             int dataLength = messageLen - 4;

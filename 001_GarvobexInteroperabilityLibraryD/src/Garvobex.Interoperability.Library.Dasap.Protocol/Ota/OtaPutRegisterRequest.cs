@@ -119,7 +119,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             // Deserialize registerId
             int startIndex = index;
 
-            RegisterId = ProtocolUtils.StreamToUInt16(otaBytes, ref index);
+            RegisterId = ProtocolUtils.StreamToUInt32(otaBytes, ref index);
             RequestResponse = ProtocolUtils.StreamToBool(otaBytes, ref index);
 
             int dataLength = messageLen - 4;
