@@ -6,7 +6,7 @@ namespace MPUP2.Droid.Providers
 {
     public class NLogLogProvider : ILoggerProvider
     {
-        public ILogger CreateLogger(string categoryName)
+        public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName)
         {
             return new NLogLogger(LogManager.GetLogger(categoryName));
         }
@@ -30,7 +30,7 @@ namespace MPUP2.Droid.Providers
             _LoggerProvider = provider;
         }
 
-        public ILogger CreateLogger(string categoryName)
+        public Microsoft.Extensions.Logging.ILogger CreateLogger(string categoryName)
         {
             return _LoggerProvider.CreateLogger(categoryName);
         }
@@ -40,7 +40,7 @@ namespace MPUP2.Droid.Providers
         }
     }
 
-    public class NLogLogger : ILogger
+    public class NLogLogger : Microsoft.Extensions.Logging.ILogger
     {
         private NLog.Logger _Logger;
 

@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using Microsoft.Extensions.DependencyInjection;
+using MPUP2.XamarinForms.Helpers;
+using MPUP2.XamarinForms.Providers;
+using MPUP2.XamarinForms.Services.MessagingService;
+using NLog;
+using Xamarin.Forms;
+
+namespace MPUP2.XamarinForms
+{
+    public class App : Application
+    {
+        public static IServiceProvider ServiceProvider { get; private set; }
+
+        public App(Action<IServiceCollection> registerPlatformServices)
+        {
+            LogManager.Setup().LoadConfigurationFromFile(Path.Combine(AppContext.BaseDirectory, "NLog.config"));
+
+            var serviceCollection = new ServiceCollection();
+            serviceCollection.AddLogging();
+            serviceCollection.AddSingleton<IMessageService, MessageService>();
+            registerPlatformServices(serviceCollection);
+            ServiceProvider = serviceCollection.BuildServiceProvider();
+
+            Settings.Instance = Settings.Load(ServiceProvider.GetService<IPathProvider>().SettingsPath);
+
+            MainPage = new Shell();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace MPUP2.XamarinForms.Helpers
+{
+    public interface ISettingsNavigationHelper
+    {
+        void NavigateToHotspotSettings();
+        void NavigateToWifiSetting();
+        void NavigateToBluetoothSettings();
+    }
+}

@@ -1,0 +1,9 @@
+namespace MPUP2.XamarinForms.Model
+{
+    public enum CustomIdType
+    {
+        ListItemBackIcon,
+        ListItemLabelText,
+        ListItemImage
+    }
+}

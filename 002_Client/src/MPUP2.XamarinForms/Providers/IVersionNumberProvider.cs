@@ -1,0 +1,8 @@
+namespace MPUP2.XamarinForms.Providers
+{
+    public interface IVersionNumberProvider
+    {
+        int GetBuild();
+        string GetVersion();
+    }
+}

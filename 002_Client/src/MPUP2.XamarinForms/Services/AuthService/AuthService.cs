@@ -1,0 +1,6 @@
+namespace MPUP2.XamarinForms.Services.AuthService
+{
+    public class AuthService : IAuthService
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace MPUP2.XamarinForms.Services.Database
+{
+    public class Database : IDatabase
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace MPUP2.XamarinForms.Services.MPUPService
+{
+    public interface IMPUPService
+    {
+        MPUPServiceState ServiceState { get; }
+        int ReceivedMessages { get; }
+        int SentMessages { get; }
+
+        /// <summary>
+        /// Returns a new task, not yet started, that runs the pickup point until the token is cancelled.
+        /// </summary>
+        Task RunService(CancellationToken token);
+    }
+}

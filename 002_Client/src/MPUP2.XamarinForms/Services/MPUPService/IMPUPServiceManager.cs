@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace MPUP2.XamarinForms.Services.MPUPService
+{
+    public interface IMPUPServiceManager
+    {
+        Task<bool> Start();
+        Task Stop();
+    }
+}

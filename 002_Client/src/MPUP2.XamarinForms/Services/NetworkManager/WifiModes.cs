@@ -1,0 +1,8 @@
+namespace MPUP2.XamarinForms.Services.NetworkManager
+{
+    public enum WifiModes
+    {
+        Station,
+        Adhoc
+    }
+}

@@ -1,0 +1,9 @@
+#nullable enable
+
+namespace System.Runtime.CompilerServices
+{
+    sealed partial class NullableAttribute
+    {
+        public readonly byte[] NullableFlags;
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for Mono.Android: declared so the namespace the app imports exists.
+namespace Android.Text
+{
+    public static class TextUtils
+    {
+    }
+}

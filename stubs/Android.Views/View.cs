@@ -1,0 +1,29 @@
+// Stand-in for the Android host: a native view.
+using Android.Content;
+
+namespace Android.Views
+{
+    public class View : Java.Lang.Object
+    {
+        public View(Context context)
+        {
+        }
+
+        public int Id { get; set; }
+
+        public Content.Res.Resources Resources { get; } = new Content.Res.Resources();
+
+        // A view without children finds only itself.
+        public View FindViewById(int id)
+        {
+            return id == Id ? this : null;
+        }
+
+        public void SetBackgroundColor(Graphics.Color color)
+        {
+            BackgroundColor = color;
+        }
+
+        internal Graphics.Color BackgroundColor { get; private set; }
+    }
+}

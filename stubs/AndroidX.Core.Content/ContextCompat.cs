@@ -1,0 +1,15 @@
+// Stand-in for AndroidX Core on the Android host: a permission is granted when the app's manifest declares it.
+using Android.App;
+using Android.Content;
+using Android.Content.PM;
+
+namespace AndroidX.Core.Content
+{
+    public static class ContextCompat
+    {
+        public static Permission CheckSelfPermission(Context context, string permission)
+        {
+            return AndroidHost.IsDeclared(permission) ? Permission.Granted : Permission.Denied;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for Xamarin.CommunityToolkit: popups.
+namespace Xamarin.CommunityToolkit.UI.Views
+{
+    public abstract class BasePopup : Xamarin.Forms.Element
+    {
+    }
+
+    public class Popup : BasePopup
+    {
+    }
+}
