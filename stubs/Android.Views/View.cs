@@ -7,23 +7,26 @@ namespace Android.Views
     {
         public View(Context context)
         {
+            Context = context;
         }
+
+        public Context Context { get; }
 
         public int Id { get; set; }
 
         public Content.Res.Resources Resources { get; } = new Content.Res.Resources();
 
         // A view without children finds only itself.
-        public View FindViewById(int id)
+        public virtual View FindViewById(int id)
         {
             return id == Id ? this : null;
         }
 
         public void SetBackgroundColor(Graphics.Color color)
         {
-            BackgroundColor = color;
+            Background = new Graphics.Drawables.ColorDrawable(color);
         }
 
-        internal Graphics.Color BackgroundColor { get; private set; }
+        public Graphics.Drawables.Drawable Background { get; private set; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Android host: a toast is printed; the search view is a plain view.
+// Stand-in for the Android host: a toast is printed; the search view holds its search plate.
 using Android.Content;
 
 namespace Android.Widget
@@ -33,8 +33,17 @@ namespace Android.Widget
 
     public class SearchView : Views.View
     {
+        private readonly Views.View _SearchPlate;
+
         public SearchView(Context context) : base(context)
         {
+            _SearchPlate = new Views.View(context) { Id = Content.Res.Resources.SearchPlateId };
+        }
+
+        // The plate, the strip under the query text, is the search view's one child.
+        public override Views.View FindViewById(int id)
+        {
+            return id == _SearchPlate.Id ? _SearchPlate : base.FindViewById(id);
         }
     }
 }

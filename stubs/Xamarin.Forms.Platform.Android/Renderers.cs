@@ -8,7 +8,12 @@ namespace Xamarin.Forms.Platform.Android
     {
     }
 
-    public class SearchBarRenderer : global::Android.Views.View
+    public interface IVisualElementRenderer
+    {
+        void SetElement(VisualElement element);
+    }
+
+    public class SearchBarRenderer : global::Android.Views.View, IVisualElementRenderer
     {
         public SearchBarRenderer(Context context) : base(context)
         {
@@ -16,8 +21,17 @@ namespace Xamarin.Forms.Platform.Android
 
         public SearchView Control { get; protected set; }
 
+        // Hands the element to the renderer, then attaches the element's effects to the search view.
+        public void SetElement(VisualElement element)
+        {
+            OnElementChanged(new ElementChangedEventArgs<SearchBar>());
+            Platform.AttachEffects(element, Control);
+        }
+
+        // Creates the native search view, as Forms does before a renderer derived from this one goes on.
         protected virtual void OnElementChanged(ElementChangedEventArgs<SearchBar> e)
         {
+            Control ??= new SearchView(Context);
         }
     }
 
@@ -26,6 +40,11 @@ namespace Xamarin.Forms.Platform.Android
         public global::Android.Views.View Control { get; internal set; }
 
         protected abstract void OnAttached();
+
+        internal void SendAttached()
+        {
+            OnAttached();
+        }
 
         protected abstract void OnDetached();
     }

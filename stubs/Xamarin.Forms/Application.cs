@@ -10,7 +10,11 @@ namespace Xamarin.Forms
         public IList<Effect> Effects { get; } = new List<Effect>();
     }
 
-    public class View : Element
+    public class VisualElement : Element
+    {
+    }
+
+    public class View : VisualElement
     {
     }
 

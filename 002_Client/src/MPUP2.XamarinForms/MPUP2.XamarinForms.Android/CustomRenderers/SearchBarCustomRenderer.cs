@@ -11,6 +11,7 @@ using MPUP2.XamarinForms.Droid.CustomRenderers;
 using Android.Graphics.Drawables;
 using Android.Text;
 
+[assembly: ExportRenderer(typeof(SearchBar), typeof(SearchBarCustomRenderer))]
 namespace MPUP2.XamarinForms.Droid.CustomRenderers
 {
     public class SearchBarCustomRenderer : SearchBarRenderer

@@ -4,6 +4,8 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ResolutionGroupName("MPUP2")]
+[assembly: ExportEffect(typeof(MPUP2.XamarinForms.Droid.CustomRenderers.AndroidCustomIdEffect), "CustomIdEffect")]
 namespace MPUP2.XamarinForms.Droid.CustomRenderers
 {
     class AndroidCustomIdEffect : PlatformEffect
