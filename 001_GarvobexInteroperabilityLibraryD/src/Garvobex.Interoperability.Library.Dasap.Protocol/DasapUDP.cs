@@ -130,7 +130,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		{
 			get
 			{
-				return Convert.ToUInt16(14 + MachineSerial.Length + 1 + MachineName.Length + 1 + 2);
+				return Convert.ToUInt16(28 + MachineSerial.Length + 1 + MachineName.Length + 1 + 2);
 			}
 		}
 

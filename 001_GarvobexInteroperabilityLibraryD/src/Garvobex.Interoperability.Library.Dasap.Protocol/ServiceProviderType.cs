@@ -10,7 +10,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         Machine = 2,
         MobilePickupPoint = 3,
         ModemPickupPoint = 4,
-        MobileApplication = 5,
+        MobileApplication = MobilePickupPoint,
         RemoteOperation = 6
     }
 }

@@ -113,7 +113,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		#region Constructors
 
 		public DasapGetReceiveQueueSequenceNumberResponse(RxQueueCmSequenceNumberType[] rxQueueCmSequenceNumbers)
-			: base((ushort)(3 + rxQueueCmSequenceNumbers.Length * 4 * 3), (DasapMessageType)MessageTypeBase.GET_RECEIVE_QUEUE_SEQUENCE_NUMBER_RESPONSE)
+			: base((ushort)(3 + rxQueueCmSequenceNumbers.Length * 20), (DasapMessageType)MessageTypeBase.GET_RECEIVE_QUEUE_SEQUENCE_NUMBER_RESPONSE)
 		{
 			_rxQueueCmSequenceNumbers = rxQueueCmSequenceNumbers;
 		}
@@ -403,7 +403,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		#region Constructors
 
 		public DasapGetCmIdResponse(ulong cmId)
-			: base(5, (DasapMessageType)MessageTypeBase.GET_CM_ID_RESPONSE)
+			: base(9, (DasapMessageType)MessageTypeBase.GET_CM_ID_RESPONSE)
 		{
 			_cmId = cmId;
 		}

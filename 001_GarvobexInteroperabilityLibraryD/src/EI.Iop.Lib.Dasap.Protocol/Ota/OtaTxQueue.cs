@@ -461,6 +461,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 			Sn SnPlusOneSink = _snSink + 1;
 			if (_otaMessageList.Count > 0 && SnPlusOneSink <= LastAcknowledgedSn)
 			{				
+				messagesRemovedFromQueue = _otaMessageList.Count;
 				int removalIndex = _otaMessageList.IndexOfKey(LastAcknowledgedSn.Value);
 
 				if (removalIndex == -1)
@@ -480,6 +481,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 					for (int idx = 0; idx < itemArray.Length; idx++)
 						_otaMessageList.Add(itemArray[idx].SequenceNumber, itemArray[idx]);
 				}
+				messagesRemovedFromQueue -= _otaMessageList.Count;
 			}
 
 			if (_snSink < LastAcknowledgedSn)

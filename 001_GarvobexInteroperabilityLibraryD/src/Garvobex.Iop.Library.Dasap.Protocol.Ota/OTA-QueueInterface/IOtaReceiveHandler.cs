@@ -8,5 +8,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
     public interface IOtaReceiveHandler
     {
         bool ReportReceivingOtaMessage(ulong fromCmId, ulong fromOtaCmId, ulong toOtaCmId, DateTime creationTime, uint otaMessageSn, OtaMessageBase otaMessage);
+        PipeInfo[] GetRxQueuePipes();
+        RxQueueCmSequenceNumberType[] GetOtaRxQueueSequenceNumbers();
     }
 }

@@ -169,7 +169,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             {
                 Stop();
             }
-
+            _doExit = false;
+            _dasapExecutive.Start(false, true);
             _clientThread = new Thread(Run);
             _clientThread.IsBackground = true;
             _clientThread.Name = DasapClientLoggerName;
@@ -189,6 +190,11 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 catch (ThreadAbortException ex)
                 {
                     returnValue += "ThreadAbortException caught\n";                    
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    Stop();
+                    returnValue += "Thread.Abort not supported, thread stopped\n";
                 }
             }
             else

@@ -322,7 +322,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             //Find if there is an already created Queue for communication with given toOtaCmId.
             //If many are found here, alas there are many "creation time"-entries in same queue then it is an "Fatal Error".
             string keyName = "";
-            string keyStart = $"{fromOtaCmId}:";
+            string keyStart = $"{fromOtaCmId}:{toOtaCmId}:";
 
             foreach (string key in txQueueHash.Keys)
             {
