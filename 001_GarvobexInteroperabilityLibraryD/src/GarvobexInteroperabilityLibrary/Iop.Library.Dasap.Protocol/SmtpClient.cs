@@ -222,7 +222,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                         {
                             tmp += "Content-type: application/octet-stream" + "\r\n";
                         }
-                        tmp += "Content-Transfer-Encoding: base64" + "\r\n";
+                        tmp += "Content-Transfer-Encoding: base64" + "\r\n\r\n";
                         tmp = tmp + Convert.ToBase64String(attachment);
                         break;
                     case (Int32)OTAProtocolTypes.MailFormatType.mftStandardText:
