@@ -203,8 +203,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 XmlNode node = doc.SelectSingleNode(xpath);
                 if (node != null)
                 {
-                    cachedSettings.Add(key, node.InnerXml);
-                    return (node.InnerXml);
+                    cachedSettings.Add(key, node.InnerText);
+                    return (node.InnerText);
                 }
             }
 
@@ -304,7 +304,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 if (System.Environment.OSVersion.Platform == PlatformID.Unix)
                 {
                     System.Diagnostics.Process cp = System.Diagnostics.Process.GetCurrentProcess();
-                    throw new Exception("Below must be included when running under mono on Linux");                    
+                    return moduleName.Append(System.Reflection.Assembly.GetEntryAssembly().Location).Length;                    
                 }
                 else
                     return XP_GetModuleFileName(hModule, moduleName, cch);

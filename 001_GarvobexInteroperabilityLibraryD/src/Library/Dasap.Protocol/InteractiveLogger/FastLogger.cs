@@ -813,7 +813,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
           l.Close();
         }
       }
-      m_logWriteThread.Abort();
+      m_logWriteThread.Join();
     }
     #endregion
 
