@@ -56,6 +56,27 @@ namespace Android.App
             return true;
         }
 
+        // The system's broadcast: every receiver registered for the intent's action gets it on the main thread.
+        public static void SendBroadcast(Intent intent)
+        {
+            List<BroadcastReceiver> receivers;
+            lock (_Receivers)
+            {
+                receivers = _Receivers.Where(r => r.Value.Action == intent.Action).Select(r => r.Key).ToList();
+            }
+
+            foreach (var receiver in receivers)
+            {
+                _MainHandler.Post(() => receiver.OnReceive(Application.Context, intent));
+            }
+        }
+
+        // The system lost the network of this interface (wlan*, bt-pan*) and tells the connectivity callbacks.
+        public static void NetworkLost(string interfaceName)
+        {
+            ((ConnectivityManager)_SystemServices[Context.ConnectivityService]).Lost(new Network(interfaceName));
+        }
+
         internal static void Show(string text)
         {
             Console.WriteLine(text);

@@ -34,12 +34,12 @@ namespace Android.Net
 
     public class Network : Java.Lang.Object
     {
-        internal Network(NetworkInterface networkInterface)
+        internal Network(string interfaceName)
         {
-            Interface = networkInterface;
+            InterfaceName = interfaceName;
         }
 
-        internal NetworkInterface Interface { get; }
+        internal string InterfaceName { get; }
     }
 
     public class NetworkCapabilities : Java.Lang.Object
@@ -98,22 +98,14 @@ namespace Android.Net
             {
                 var active = NetworkInterface.GetAllNetworkInterfaces()
                     .FirstOrDefault(i => i.OperationalStatus == OperationalStatus.Up && i.NetworkInterfaceType != NetworkInterfaceType.Loopback);
-                return active == null ? null : new Network(active);
+                return active == null ? null : new Network(active.Name);
             }
         }
 
         // The transport is read from the interface's name, as Android names them (wlan*, bt-pan*).
         public NetworkCapabilities GetNetworkCapabilities(Network network)
         {
-            if (network == null)
-                return null;
-
-            var name = network.Interface.Name;
-            if (name.StartsWith("wlan"))
-                return new NetworkCapabilities(TransportType.Wifi);
-            if (name.StartsWith("bt-pan"))
-                return new NetworkCapabilities(TransportType.Bluetooth);
-            return new NetworkCapabilities(TransportType.Ethernet);
+            return network == null ? null : new NetworkCapabilities(TransportOf(network.InterfaceName));
         }
 
         public void RegisterNetworkCallback(NetworkRequest request, NetworkCallback networkCallback)
@@ -134,6 +126,30 @@ namespace Android.Net
                 if (!_Callbacks.Remove(networkCallback))
                     throw new Java.Lang.IllegalArgumentException("NetworkCallback was not registered");
             }
+        }
+
+        // The host lost this network: the callbacks registered for its transport hear it on the host's (connectivity) thread.
+        internal void Lost(Network network)
+        {
+            List<NetworkCallback> callbacks;
+            lock (_Callbacks)
+            {
+                callbacks = _Callbacks.Where(c => c.Value.Transport == TransportOf(network.InterfaceName)).Select(c => c.Key).ToList();
+            }
+
+            foreach (var callback in callbacks)
+            {
+                callback.OnLost(network);
+            }
+        }
+
+        private static TransportType TransportOf(string interfaceName)
+        {
+            if (interfaceName.StartsWith("wlan"))
+                return TransportType.Wifi;
+            if (interfaceName.StartsWith("bt-pan"))
+                return TransportType.Bluetooth;
+            return TransportType.Ethernet;
         }
 
         public class NetworkCallback : Java.Lang.Object
