@@ -83,7 +83,6 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             _execExceptions = execExceptions;
             if (runOwnLoop && _ownClient == null)
             {
-                ArtiqInstance = Configuration.ArtiqInstanceName;
                 _ownClient = new DasapMain(this, CmId, Configuration.EnableBroadcastPing, Configuration.ArtiqInstanceName, Configuration.BroadcastPort, Configuration.ListeningPort, Configuration.PingBroadcastIntervalMillis, Configuration.NicRebindIntervalMillis, false);
                 _ownClient.Start();
             }

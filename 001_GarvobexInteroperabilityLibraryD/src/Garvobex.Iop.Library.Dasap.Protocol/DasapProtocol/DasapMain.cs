@@ -146,6 +146,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 if(isAlive) Thread.Sleep(1000);
                 _clientThread.Interrupt();
             }
+            IpUtils.ReleaseNics(ref _udpClientServers);
+            IpUtils.ReleaseNics(ref _udpBroadcastClientServers);
         }
 
         public DateTime threadClock = DateTime.UtcNow;
