@@ -49,7 +49,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         private static void GetPipeInfoPartsFromFileName(string pipeFileName, out ulong fromCmId, out ulong toCmId,
             out ulong creationTime, out uint firstSn, out uint nextSn)
         {
-            var parts = pipeFileName.Split('_');
+            var parts = Path.GetFileName(pipeFileName).Split('_');
             fromCmId = Convert.ToUInt64(parts[2]);
             toCmId = Convert.ToUInt64(parts[3]);
             creationTime = Convert.ToUInt64(parts[4]);
@@ -67,12 +67,12 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         private static void GetPipeInfoPartsFromFileName(string pipeFileName, out uint nextSn)
         {
-            var parts = pipeFileName.Split('_');
+            var parts = Path.GetFileName(pipeFileName).Split('_');
             nextSn = Convert.ToUInt32(parts[6]);
         }
         private static void GetPipeInfoPartsFromFileName(string pipeFileName, out uint firstSn, out uint nextSn)
         {
-            var parts = pipeFileName.Split('_');
+            var parts = Path.GetFileName(pipeFileName).Split('_');
             firstSn = Convert.ToUInt32(parts[5]);
             nextSn = Convert.ToUInt32(parts[6]);
         }

@@ -29,7 +29,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 			QueueCreationTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second); // Remove millisecs
 			LastChangedByOriginator = QueueCreationTime;
 			SetHasChanged();
-			_otaMessageList = new SortedList<uint, OtaQueueItem>();
+			_otaMessageList = new SortedList<uint, OtaQueueItem>(Comparer<uint>.Create((a, b) => ((int)(a - b)).CompareTo(0))); // sequence numbers wrap around
 		}
 
 		/// <summary>
@@ -45,7 +45,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 			QueueCreationTime = queueCreateTime;
 			LastChangedByOriginator = QueueCreationTime;
 			SetHasChanged();
-			_otaMessageList = new SortedList<uint, OtaQueueItem>();
+			_otaMessageList = new SortedList<uint, OtaQueueItem>(Comparer<uint>.Create((a, b) => ((int)(a - b)).CompareTo(0))); // sequence numbers wrap around
 		}
 
 		/// <summary>

@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using System.Linq;
+using Garvobex.Interoperability.Library.Dasap.Protocol;
+using Garvobex.Interoperability.Library.Dasap.Protocol.Ota;
+using Xunit;
+
+namespace Mpup.Tests
+{
+    // The library keeps the clock offset (TimeOffsetHandler), the DASAP rebind flag and the broadcast port in static
+    // fields: these tests run alone, one at a time; a gateway runs in a process of its own.
+    [CollectionDefinition("Pickup points", DisableParallelization = true)]
+    public class PickupPointCollection
+    {
+    }
+
+    public class PickupPointTestConfiguration : IDasapConfiguration
+    {
+        public ulong CMID { get; set; } = 1000;
+        public int BroadcastPort { get; set; }
+        public int ListeningPort { get; set; }
+        public bool EnableBroadcastPing => false;
+        public string ArtiqInstanceName { get; set; } = "MpupTest";
+        public string MachineSerialNumber { get; set; } = "MPUP-TEST-2";
+        public int MaxNumberOfOtaMessagesInEachPutRequest => 50;
+        public int MaxAllowedTimeDiffFromGatewayInSeconds => 30;
+        public int PingBroadcastIntervalMillis => 5000;
+        public int NicRebindIntervalMillis => 0;
+        public int MinTimeBetweenSynchronizationMillis => 2000;
+        public int MinTimeBetweenSynchronizationIfNewDataMillis => 500;
+        public int UnitInRangeTimeoutMillis => 10000;
+        public int PersistenceTimesBeforeRewrite { get; set; } = 100;
+        public string ExecutingApplicationDirectory { get; set; }
+        public long TimeOffset { get; set; }
+    }
+
+    [Collection("Pickup points")]
+    public class PickupPointTests
+    {
+        private static readonly DateTime Created = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc);
+
+        private static PickupPointTestConfiguration Configure(string folderName = "mpupqueues")
+        {
+            string folder = Path.Combine(Path.GetTempPath(), folderName + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var configuration = new PickupPointTestConfiguration { ExecutingApplicationDirectory = folder };
+            TimeOffsetHandler.Configuration = configuration;
+            return configuration;
+        }
+
+        private static OtaMessageBase Event(string name)
+        {
+            return new OtaPutMachineEventDefinitionRequest(name, OtaPutMachineEventDefinitionRequest.MachineEventType.Event, "test", 0);
+        }
+
+        private static string[] Names(OtaMessageBase[] messages)
+        {
+            return messages.Select(m => ((OtaPutMachineEventDefinitionRequest)m).MachineEventName).ToArray();
+        }
+
+        private static string Sent(uint startSn, OtaMessageBase[] messages)
+        {
+            return startSn + ":" + string.Join(",", Names(messages));
+        }
+
+        [Fact]
+        public void OtaQueuesNumberEachPipeInOrderAcrossTheWrapCleanUpAcknowledgedAndReceiveOnlyTheNextNumber()
+        {
+            Configure();
+            var queues = new OtaQueueHandler(1000, 50);
+            queues.UpdateTxQueue(OtaQueueHandler.GetKey(1000, 1, Created), 0xFFFFFFFD, Created);
+            foreach (string name in new[] { "A", "B", "C", "D" })
+                queues.AddOtaMessageToTxQueue(1, Event(name));
+            queues.AddOtaMessageToTxQueue(2000, Event("M"));
+
+            Assert.Equal(new uint[] { 0xFFFFFFFE, 0xFFFFFFFF, 0, 1 }, queues.GetTxQueueItems().Single(q => q.ToCmId == 1).OtaQueueItems.Select(i => i.SequenceNumber));
+            Assert.Equal(1u, queues.GetTxQueueItems().Single(q => q.ToCmId == 2000).OtaQueueItems.Single().SequenceNumber);
+            Assert.True(queues.GetOtaMessagesFromTxQueue(1000, 1, Created, new Sn(0xFFFFFFFD), new Sn(1), out OtaMessageBase[] messages, out _, out uint startSn));
+            Assert.Equal("4294967294:A,B", Sent(startSn, messages)); // a batch ends at the wrap
+            Assert.Equal(2, queues.CleanupTxQueue(1000, 1, 0xFFFFFFFF, Created));
+            Assert.True(queues.GetOtaMessagesFromTxQueue(1000, 1, Created, new Sn(0xFFFFFFFF), new Sn(1), out messages, out _, out startSn));
+            Assert.Equal("0:C,D", Sent(startSn, messages));
+            Assert.Equal(2, queues.CleanupTxQueue(1000, 1, 1, Created));
+            Assert.Empty(queues.GetTxQueueItems().Single(q => q.ToCmId == 1).OtaQueueItems);
+
+            // The gateway's pipe to this unit: only the next number is taken, in order, across the wrap.
+            queues.UpdateTxQueueMetaData(1, 1000, 0xFFFFFFFE, Created, Created);
+            foreach ((uint sn, string name) in new[] { (0u, "early"), (0xFFFFFFFFu, "X"), (0xFFFFFFFFu, "again"), (1u, "gap"), (0u, "Y") })
+                queues.ReportReceivingOtaMessage(1, 1, 1000, Created, sn, Event(name));
+            var received = new System.Collections.Generic.List<string>();
+            while (queues.DequeueOtaRxQueueMessage(out ulong fromCmId, out OtaQueueItem item))
+                received.Add(fromCmId + ":" + item.SequenceNumber + ":" + Names(new[] { item.Message })[0]);
+            Assert.Equal(new[] { "1:4294967295:X", "1:0:Y" }, received);
+            Assert.Equal(0u, queues.GetOtaRxQueueSequenceNumbers().Single().RxQueueSequenceNumber);
+        }
+
+        [Fact]
+        public void PersistedMessagesNotConfirmedBeforeAStopAreRestoredAfterARestartAndTheFilesAreRewritten()
+        {
+            PickupPointTestConfiguration configuration = Configure();
+            configuration.PersistenceTimesBeforeRewrite = 3;
+            string snFile = Path.Combine(configuration.ExecutingApplicationDirectory, "TxSn.txt");
+            var queues = new OtaQueueHandler(1000, 50);
+            new OtaQueuePersistenceHandler(queues, configuration);
+            foreach (string name in new[] { "A", "B", "C", "D", "E", "F" })
+                queues.AddOtaMessageToTxQueue(1, Event(name));
+            DateTime created = queues.GetTxQueuePipes().Single().Created;
+            Assert.Equal(4, queues.CleanupTxQueue(1000, 1, 4, created));
+            Assert.True(File.ReadAllLines(snFile).Length > 3);
+            queues.AddOtaMessageToTxQueue(1, Event("G"));
+            Assert.Single(File.ReadAllLines(snFile));
+
+            // Restart: a new queue handler restores E, F and G from the folder, with their numbers.
+            var restarted = new OtaQueueHandler(1000, 50);
+            new OtaQueuePersistenceHandler(restarted, configuration);
+            Assert.True(restarted.GetOtaMessagesFromTxQueue(1000, 1, created, new Sn(4), new Sn(7), out OtaMessageBase[] messages, out _, out uint startSn));
+            Assert.Equal("5:E,F,G", Sent(startSn, messages));
+        }
+
+        [Fact]
+        public void RelayedPipesAreDumpedToPipeFilesAndReloadedAfterARestartInAFolderWithUnderscores()
+        {
+            PickupPointTestConfiguration configuration = Configure("mpup_relay_");
+            var queues = new OtaQueueHandler(1000, 50);
+            var executive = new MobilePickupPointDasapExecutive(queues, queues, configuration);
+            queues.UpdateTxQueueMetaData(2000, 1, 0, Created, Created);
+            for (uint sn = 1; sn <= 3; sn++)
+                queues.ReportReceivingOtaMessage(2000, 2000, 1, Created, sn, Event("R" + sn));
+
+            executive.DumpTxQueues();
+            string pipeFile = Directory.GetFiles(configuration.ExecutingApplicationDirectory).Single();
+            Assert.Equal($"_pipe_2000_1_{Created.ToFileTimeUtc() / TimeSpan.TicksPerSecond}_1_4_.bin", Path.GetFileName(pipeFile));
+            Assert.All(executive.GetTxQueues().Single().OtaQueueItems, i => Assert.Null(i.Message));
+            Assert.Equal(new[] { 1, 2, 3, 3 }, executive.ReloadMessagesFromFile(2000, 1, Created, new Sn(1)).ToArray());
+            Assert.Equal(new[] { "R1", "R2", "R3" }, Names(executive.GetTxQueues().Single().OtaQueueItems.Select(i => i.Message).ToArray()));
+
+            // Restart: the pipe and its messages come back from the pipe file.
+            var restarted = new OtaQueueHandler(1000, 50);
+            var restartedExecutive = new MobilePickupPointDasapExecutive(restarted, restarted, configuration);
+            restartedExecutive.RestoreTxQueueInfos();
+            Assert.True(restarted.GetOtaMessagesFromTxQueue(2000, 1, Created, new Sn(0), new Sn(3), out OtaMessageBase[] messages, out _, out uint startSn));
+            Assert.Equal("1:R1,R2,R3", Sent(startSn, messages));
+        }
+    }
+}
