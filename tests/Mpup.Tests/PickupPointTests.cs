@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using Garvobex.Interoperability.Library.Dasap.Protocol;
 using Garvobex.Interoperability.Library.Dasap.Protocol.Ota;
 using Xunit;
@@ -39,11 +43,14 @@ namespace Mpup.Tests
     {
         private static readonly DateTime Created = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc);
 
+        private static string NewFolder(string name)
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N"))).FullName;
+        }
+
         private static PickupPointTestConfiguration Configure(string folderName = "mpupqueues")
         {
-            string folder = Path.Combine(Path.GetTempPath(), folderName + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            var configuration = new PickupPointTestConfiguration { ExecutingApplicationDirectory = folder };
+            var configuration = new PickupPointTestConfiguration { ExecutingApplicationDirectory = NewFolder(folderName) };
             TimeOffsetHandler.Configuration = configuration;
             return configuration;
         }
@@ -61,6 +68,135 @@ namespace Mpup.Tests
         private static string Sent(uint startSn, OtaMessageBase[] messages)
         {
             return startSn + ":" + string.Join(",", Names(messages));
+        }
+
+        /// <summary>The gateway example in a process of its own; with a ping target it pings that unit every 2 seconds.</summary>
+        private static Process StartGateway(int listeningPort, List<string> lines, string pingTarget = "")
+        {
+            string folder = NewFolder("mpupgateway");
+            var gateway = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" {listeningPort} {listeningPort - 1} \"{folder}\" MpupTest {pingTarget}")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            });
+            gateway.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            gateway.ErrorDataReceived += (s, e) => { };
+            gateway.BeginOutputReadLine();
+            gateway.BeginErrorReadLine();
+            return gateway;
+        }
+
+        private static bool Printed(List<string> lines, params string[] texts)
+        {
+            lock (lines)
+                return texts.All(text => lines.Any(l => l.Contains(text)));
+        }
+
+        private static bool WaitUntil(Func<bool> condition, Action eachSecond = null)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 40000)
+            {
+                eachSecond?.Invoke();
+                for (int i = 0; i < 10; i++, Thread.Sleep(100))
+                    if (condition())
+                        return true;
+            }
+            return false;
+        }
+
+        [Fact]
+        public void ModemPickupPointEventsReachTheGatewayExampleAndItAdoptsTheGatewaysTime()
+        {
+            var lines = new List<string>();
+            Process gateway = StartGateway(4511, lines);
+            PickupPointTestConfiguration configuration = Configure();
+            configuration.ListeningPort = 4521;
+            configuration.BroadcastPort = 4520;
+            var gatewayAddress = new IPEndPoint(IPAddress.Loopback, 4511);
+            ModemPickupPoint pickupPoint = null;
+            Action ping = () => pickupPoint.Client.RequestSendingSingleCastPing(gatewayAddress, gatewayAddress.Address);
+            try
+            {
+                Assert.True(WaitUntil(() => Printed(lines, "listening on port 4511")), "gateway did not start");
+                pickupPoint = new ModemPickupPoint(configuration);
+                Assert.True(pickupPoint.StartPickupPoint(configuration.CMID, out string error), error);
+                pickupPoint.SendModemConnectedEvent();
+                pickupPoint.SendModemDisconnectedEvent();
+                pickupPoint.SendModemConnectionFailedEvent("no carrier");
+                pickupPoint.SendDeviceRebootedEvent();
+                pickupPoint.SendInfoEvent("signal weak", OtaPutMachineEventReportRequest.MachineEventLevelType.Warning);
+
+                // A gateway time within the allowed 30 s is left alone, one an hour off is adopted.
+                pickupPoint.ReportDasapServerUtcTime(1, ServiceProviderType.Gateway, TimeOffsetHandler.UtcNow.AddSeconds(20));
+                Assert.InRange(TimeOffsetHandler.OffsetInSeconds, -1, 1);
+                pickupPoint.ReportDasapServerUtcTime(1, ServiceProviderType.Gateway, DateTime.UtcNow.AddHours(1));
+                Assert.InRange(TimeOffsetHandler.OffsetInSeconds, 3599, 3601);
+
+                // In its session the gateway's own time is taken back, which is reported as a new time sync.
+                Assert.True(WaitUntil(() => Printed(lines, "event=ArtiqStartupEvent level=Normal", "event=ArtiqModemConnectedEvent level=Normal value=1",
+                    "event=ArtiqModemConnectedEvent level=Normal value=0", "event=ArtiqModemFailEvent level=Warning", "registers=[InfoMessage=no carrier]",
+                    "event=ArtiqModemRebootEvent level=Alarm", "event=ArtiqModemInfoEvent level=Warning", "registers=[InfoMessage=signal weak]", "event=NewTimeSync"), ping),
+                    string.Join("\n", lines));
+                Assert.InRange(TimeOffsetHandler.OffsetInSeconds, -1, 1);
+
+                // The shutdown event is queued at the stop and sent after the next start.
+                pickupPoint.StopPickupPoint();
+                pickupPoint = new ModemPickupPoint(configuration);
+                Assert.True(pickupPoint.StartPickupPoint(configuration.CMID, out error), error);
+                Assert.True(WaitUntil(() => Printed(lines, "event=ArtiqShutdownEvent"), ping), string.Join("\n", lines));
+            }
+            finally
+            {
+                pickupPoint?.StopPickupPoint();
+                TimeOffsetHandler.SetTime(DateTime.UtcNow);
+                gateway.Kill(true);
+                gateway.WaitForExit(5000);
+            }
+        }
+
+        [Theory]
+        [InlineData(PickupPoint.PickupPointType.MobilePickupPoint, 4611)]
+        [InlineData(PickupPoint.PickupPointType.ModemPickupPoint, 4631)]
+        public void PickupPointRunsItsExecutiveReportsQueueCountsAndServersAndDumpsItsQueues(PickupPoint.PickupPointType type, int port)
+        {
+            var lines = new List<string>();
+            Process gateway = StartGateway(port, lines, $"127.0.0.1:{port + 10}");
+            PickupPointTestConfiguration configuration = Configure();
+            configuration.ListeningPort = port + 10;
+            configuration.BroadcastPort = port + 9;
+            var counts = new List<(int toMachines, int toGateway)>();
+            var servers = new List<string>();
+            var pickupPoint = new PickupPoint(configuration);
+            pickupPoint.OnQueueStatusUpdateEvent += (toMachines, toGateway) => { lock (counts) counts.Add((toMachines, toGateway)); };
+            pickupPoint.OnServerStatusUpdateEvent += infos => { lock (servers) servers.Add(string.Join(",", infos.Select(i => i.ServiceProvider))); };
+            try
+            {
+                pickupPoint.StartPickupPoint(type);
+                // Messages of the gateway: one for machine 2000, carried by the pickup point, and one for the pickup point.
+                foreach (ulong to in new ulong[] { 2000, 1000 })
+                {
+                    pickupPoint.QueueHandler.UpdateTxQueueMetaData(1, to, 0, Created, Created);
+                    pickupPoint.QueueHandler.ReportReceivingOtaMessage(1, 1, to, Created, 1, Event("To" + to));
+                }
+                Assert.Equal((1, 2), counts.Last());
+                Assert.Contains("FromCmId:ToCmId=1:2000 NextTxSn=2", pickupPoint.GetTxQueueStringDump());
+                Assert.Contains("FromCmId:ToCmId=1:1000 NextTxSn=2", pickupPoint.GetRxQueueStringDump());
+
+                // Its executive runs by itself: the gateway confirms the startup event; its timer takes in the message for it.
+                Assert.True(WaitUntil(() => Printed(lines, "event=ArtiqStartupEvent level=CurrentState") && counts.Last() == (1, 0)), string.Join("\n", lines));
+                lock (servers)
+                    Assert.Equal(new[] { "", "Gateway" }, servers.Distinct());
+                Assert.Contains("SNSink=1", pickupPoint.GetRxSnStringDump());
+            }
+            finally
+            {
+                pickupPoint.StopPickupPoint();
+                gateway.Kill(true);
+                gateway.WaitForExit(5000);
+            }
+            Assert.Equal("-", pickupPoint.GetTxQueueStringDump());
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 sysTime.wMinute = Convert.ToUInt16(dateTime.Minute);
                 sysTime.wSecond = Convert.ToUInt16(dateTime.Second);
                 sysTime.wMilliseconds = Convert.ToUInt16(dateTime.Millisecond);
+                TimeOffsetHandler.SetTime(dateTime); // the library's clock (GetSystemTime falls back to it)
             }
             catch
             {}
