@@ -30,6 +30,9 @@ namespace Android.App
         };
         private static int _StartId;
 
+        // The user's switch for the app's notifications in the system settings: on, unless a test turns it off.
+        public static bool NotificationsEnabled { get; set; } = true;
+
         // Everything the host shows the user: toasts, dialogs, notifications, started activities.
         public static event Action<string> Shown;
 

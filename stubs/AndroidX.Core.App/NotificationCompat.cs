@@ -132,7 +132,7 @@ namespace AndroidX.Core.App
         // The host's user has not turned the app's notifications off.
         public bool AreNotificationsEnabled()
         {
-            return true;
+            return AndroidHost.NotificationsEnabled;
         }
     }
 

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using MPUP2.XamarinForms.Helpers;
 using MPUP2.XamarinForms.Providers;
 using MPUP2.XamarinForms.Services.MessagingService;
+using MPUP2.XamarinForms.Services.MPUPService;
 using NLog;
 using Xamarin.Forms;
 
@@ -26,6 +27,12 @@ namespace MPUP2.XamarinForms
             Settings.Instance = Settings.Load(ServiceProvider.GetService<IPathProvider>().SettingsPath);
 
             MainPage = new Shell();
+        }
+
+        // The app's purpose is its foreground service: it starts with the app (or asks for notifications first).
+        protected override void OnStart()
+        {
+            _ = ServiceProvider.GetService<IMPUPServiceManager>().Start();
         }
     }
 }

@@ -25,7 +25,7 @@ namespace MPUP2.XamarinForms.Helpers
         public bool EnableBluetooth { get; set; }
 
         /// <summary>
-        /// The gateway's address, pinged single-cast where broadcasts do not reach it; none by default.
+        /// The gateway's address ("host:port", by default the DASAP listening port), pinged single-cast where broadcasts do not reach it; none by default.
         /// </summary>
         public string GatewayAddress { get; set; }
 

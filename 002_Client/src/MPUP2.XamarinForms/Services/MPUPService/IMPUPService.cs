@@ -1,3 +1,4 @@
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -13,5 +14,7 @@ namespace MPUP2.XamarinForms.Services.MPUPService
         /// Returns a new task, not yet started, that runs the pickup point until the token is cancelled.
         /// </summary>
         Task RunService(CancellationToken token);
+
+        void RequestSendingSingleCastPing(IPEndPoint target, IPAddress adapter);
     }
 }

@@ -260,6 +260,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
                 _CancellationTokenSource?.Cancel();
 
                 StopForeground(StopForegroundFlags.Remove);
+                ((NotificationManager)GetSystemService(NotificationService)).Cancel(23432135);
                 StopSelf();
 
                 _Handler.RemoveCallbacksAndMessages(null);

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Android.App;
+using Android.Content;
+using Microsoft.Extensions.DependencyInjection;
+using MPUP2.XamarinForms;
+using MPUP2.XamarinForms.Helpers;
+using MPUP2.XamarinForms.Localization;
+using MPUP2.XamarinForms.Services.MPUPService;
+using Xunit;
+
+namespace Mpup.Tests
+{
+    /// <summary>
+    /// The MPUP service of the launched app: started through the host, it runs the pickup point, shows its notifications and stops.
+    /// </summary>
+    [Collection("App")]
+    public class MpupServiceTests : IDisposable
+    {
+        private const int ServiceNotification = 1;
+        private const int MachineConfirmationNotification = 23432135;
+
+        private readonly AppFixture _App;
+
+        public MpupServiceTests(AppFixture app)
+        {
+            _App = app;
+            StopService();
+            Settings.Instance.MachineSerialNumber = "MPUP-SERVICE-TEST";
+            Settings.Instance.CMID = 1000;
+            Settings.Instance.ListeningPort = 4581;
+            Settings.Instance.BroadcastPort = 4580;
+            Settings.Instance.GatewayAddress = null;
+        }
+
+        private static IMPUPService Service => App.ServiceProvider.GetService<IMPUPService>();
+
+        private static IReadOnlyDictionary<int, Notification> Notifications => ((NotificationManager)Application.Context.GetSystemService(Context.NotificationService)).Notifications;
+
+        private static bool WaitUntil(Func<bool> condition, int timeoutMillis)
+        {
+            return SpinWait.SpinUntil(() => { Thread.Sleep(50); return condition(); }, timeoutMillis);
+        }
+
+        private static void StopService()
+        {
+            Assert.True(App.ServiceProvider.GetService<IMPUPServiceManager>().Stop().Wait(20000), "Stop did not return");
+            Assert.True(WaitUntil(() => Service.ServiceState == MPUPServiceState.Stopped && !Notifications.ContainsKey(ServiceNotification), 5000), "the service did not stop");
+        }
+
+        private static void StartServiceUntil(MPUPServiceState state)
+        {
+            Assert.True(App.ServiceProvider.GetService<IMPUPServiceManager>().Start().Wait(5000));
+            Assert.True(WaitUntil(() => Service.ServiceState == state, 10000), "state " + Service.ServiceState);
+            Assert.True(WaitUntil(() => Notifications.ContainsKey(ServiceNotification), 5000));
+        }
+
+        public void Dispose()
+        {
+            StopService();
+            Settings.Instance.MachineSerialNumber = "";
+        }
+
+        [Fact]
+        public void RunningPickupPointDeliversItsStartupEventToTheGateway()
+        {
+            var folder = Directory.CreateTempSubdirectory("mpup-gateway-").FullName;
+            var gatewayLines = new List<string>();
+            var gateway = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" 4481 4480 \"{folder}\" Example")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            });
+            gateway.OutputDataReceived += (s, e) => { if (e.Data != null) lock (gatewayLines) gatewayLines.Add(e.Data); };
+            gateway.ErrorDataReceived += (s, e) => { };
+            gateway.BeginOutputReadLine();
+            gateway.BeginErrorReadLine();
+            Func<string, bool> printed = text => { lock (gatewayLines) return gatewayLines.Any(l => l.Contains(text)); };
+            try
+            {
+                Assert.True(WaitUntil(() => printed("listening on port 4481"), 20000), "the gateway did not start");
+                Settings.Instance.GatewayAddress = "127.0.0.1:4481";
+                Settings.Instance.MinTimeBetweenSynchronizationMillis = 2000;
+                Settings.Instance.MinTimeBetweenSynchronizationIfNewDataMillis = 500;
+                Settings.Instance.PingBroadcastIntervalMillis = 1000;
+
+                StartServiceUntil(MPUPServiceState.Running);
+
+                Assert.True(WaitUntil(() => printed("OtaPutMachineEventReportRequest event=ArtiqStartupEvent") && Service.SentMessages > 0, 30000), string.Join("\n", gatewayLines));
+                Assert.True(WaitUntil(() => Notifications[ServiceNotification].Text == string.Format(AppResources.ServiceRunningIn, Service.ReceivedMessages, Service.SentMessages) && Service.SentMessages > 0, 15000),
+                    Notifications[ServiceNotification].Text);
+                Assert.Equal("MPUP", Notifications[ServiceNotification].Title);
+            }
+            finally
+            {
+                gateway.Kill(true);
+                gateway.WaitForExit(5000);
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void WithoutMachineCodeTheServiceWaitsAndAsksForOne()
+        {
+            Settings.Instance.MachineSerialNumber = "";
+
+            StartServiceUntil(MPUPServiceState.EnterMachineCodeWait);
+            Assert.True(WaitUntil(() => Notifications.ContainsKey(MachineConfirmationNotification), 15000));
+            Assert.Equal(AppResources.NotificationMachineConfirmation, Notifications[MachineConfirmationNotification].Text);
+
+            Settings.Instance.MachineSerialNumber = "MPUP-SERVICE-TEST";
+            Assert.True(WaitUntil(() => Service.ServiceState == MPUPServiceState.Running, 10000));
+            Assert.True(WaitUntil(() => !Notifications.ContainsKey(MachineConfirmationNotification), 15000));
+        }
+
+        [Fact]
+        public void StopAndTheNotificationsStopActionBothStopTheService()
+        {
+            Settings.Instance.MachineSerialNumber = "";
+            StartServiceUntil(MPUPServiceState.EnterMachineCodeWait);
+            Assert.True(WaitUntil(() => Notifications.ContainsKey(MachineConfirmationNotification), 15000));
+            StopService();
+            Assert.False(Notifications.ContainsKey(MachineConfirmationNotification));
+
+            Settings.Instance.MachineSerialNumber = "MPUP-SERVICE-TEST";
+            var stopped = Regex.Matches(_App.LogText(), "Pickup point stopped").Count;
+            StartServiceUntil(MPUPServiceState.Running);
+            StopService();
+            Assert.Equal(stopped + 1, Regex.Matches(_App.LogText(), "Pickup point stopped").Count);
+
+            StartServiceUntil(MPUPServiceState.Running);
+            var stop = Notifications[ServiceNotification].Actions.Single();
+            Assert.Equal(AppResources.Stop, stop.Title);
+            stop.ActionIntent.Send();
+            Assert.True(WaitUntil(() => Service.ServiceState == MPUPServiceState.Stopped && !Notifications.ContainsKey(ServiceNotification), 10000));
+            Assert.Equal(stopped + 2, Regex.Matches(_App.LogText(), "Pickup point stopped").Count);
+        }
+
+        [Fact]
+        public void StartAsksForNotificationsAndReturnsFalseWhenTheyAreDisabled()
+        {
+            var shown = new List<string>();
+            Action<string> onShown = text => { lock (shown) shown.Add(text); };
+            AndroidHost.Shown += onShown;
+            AndroidHost.NotificationsEnabled = false;
+            try
+            {
+                var start = App.ServiceProvider.GetService<IMPUPServiceManager>().Start();
+                Assert.True(WaitUntil(() => AndroidHost.Click(AppResources.No), 5000));
+                Assert.True(start.Wait(5000));
+                Assert.False(start.Result);
+                Assert.True(WaitUntil(() => { lock (shown) return shown.Contains("[toast Long] Please enable notifications for MPUP"); }, 5000));
+                Assert.Equal(MPUPServiceState.Stopped, Service.ServiceState);
+            }
+            finally
+            {
+                AndroidHost.NotificationsEnabled = true;
+                AndroidHost.Shown -= onShown;
+            }
+        }
+    }
+}
