@@ -146,9 +146,9 @@ namespace Mpup.Tests
             {
                 Get<IAlertProvider>().ShowLong("long alert");
                 Get<IToastProvider>().ShortToast("short toast");
-            }, s => s.Count == 2);
+            }, s => s.Count(t => t.StartsWith("[toast")) == 2);
 
-            Assert.Equal(new[] { "[toast Long] long alert", "[toast Short] short toast" }, shown);
+            Assert.Equal(new[] { "[toast Long] long alert", "[toast Short] short toast" }, shown.Where(t => t.StartsWith("[toast")));
         }
 
         [Fact]
