@@ -69,40 +69,18 @@ namespace Mpup.Tests
         [Fact]
         public void RunningPickupPointDeliversItsStartupEventToTheGateway()
         {
-            var folder = Directory.CreateTempSubdirectory("mpup-gateway-").FullName;
-            var gatewayLines = new List<string>();
-            var gateway = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" 4481 4480 \"{folder}\" Example")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-            });
-            gateway.OutputDataReceived += (s, e) => { if (e.Data != null) lock (gatewayLines) gatewayLines.Add(e.Data); };
-            gateway.ErrorDataReceived += (s, e) => { };
-            gateway.BeginOutputReadLine();
-            gateway.BeginErrorReadLine();
-            Func<string, bool> printed = text => { lock (gatewayLines) return gatewayLines.Any(l => l.Contains(text)); };
-            try
-            {
-                Assert.True(WaitUntil(() => printed("listening on port 4481"), 20000), "the gateway did not start");
-                Settings.Instance.GatewayAddress = "127.0.0.1:4481";
-                Settings.Instance.MinTimeBetweenSynchronizationMillis = 2000;
-                Settings.Instance.MinTimeBetweenSynchronizationIfNewDataMillis = 500;
-                Settings.Instance.PingBroadcastIntervalMillis = 1000;
+            using var gateway = new TestGateway(4481);
+            Settings.Instance.GatewayAddress = "127.0.0.1:4481";
+            Settings.Instance.MinTimeBetweenSynchronizationMillis = 2000;
+            Settings.Instance.MinTimeBetweenSynchronizationIfNewDataMillis = 500;
+            Settings.Instance.PingBroadcastIntervalMillis = 1000;
 
-                StartServiceUntil(MPUPServiceState.Running);
+            StartServiceUntil(MPUPServiceState.Running);
 
-                Assert.True(WaitUntil(() => printed("OtaPutMachineEventReportRequest event=ArtiqStartupEvent") && Service.SentMessages > 0, 30000), string.Join("\n", gatewayLines));
-                Assert.True(WaitUntil(() => Notifications[ServiceNotification].Text == string.Format(AppResources.ServiceRunningIn, Service.ReceivedMessages, Service.SentMessages) && Service.SentMessages > 0, 15000),
-                    Notifications[ServiceNotification].Text);
-                Assert.Equal("MPUP", Notifications[ServiceNotification].Title);
-            }
-            finally
-            {
-                gateway.Kill(true);
-                gateway.WaitForExit(5000);
-                Directory.Delete(folder, true);
-            }
+            Assert.True(WaitUntil(() => gateway.Printed("OtaPutMachineEventReportRequest event=ArtiqStartupEvent") > 0 && Service.SentMessages > 0, 30000), gateway.Output);
+            Assert.True(WaitUntil(() => Notifications[ServiceNotification].Text == string.Format(AppResources.ServiceRunningIn, Service.ReceivedMessages, Service.SentMessages) && Service.SentMessages > 0, 15000),
+                Notifications[ServiceNotification].Text);
+            Assert.Equal("MPUP", Notifications[ServiceNotification].Title);
         }
 
         [Fact]

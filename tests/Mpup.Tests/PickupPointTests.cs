@@ -18,39 +18,14 @@ namespace Mpup.Tests
     {
     }
 
-    public class PickupPointTestConfiguration : IDasapConfiguration
-    {
-        public ulong CMID { get; set; } = 1000;
-        public int BroadcastPort { get; set; }
-        public int ListeningPort { get; set; }
-        public bool EnableBroadcastPing => false;
-        public string ArtiqInstanceName { get; set; } = "MpupTest";
-        public string MachineSerialNumber { get; set; } = "MPUP-TEST-2";
-        public int MaxNumberOfOtaMessagesInEachPutRequest => 50;
-        public int MaxAllowedTimeDiffFromGatewayInSeconds => 30;
-        public int PingBroadcastIntervalMillis => 5000;
-        public int NicRebindIntervalMillis => 0;
-        public int MinTimeBetweenSynchronizationMillis => 2000;
-        public int MinTimeBetweenSynchronizationIfNewDataMillis => 500;
-        public int UnitInRangeTimeoutMillis => 10000;
-        public int PersistenceTimesBeforeRewrite { get; set; } = 100;
-        public string ExecutingApplicationDirectory { get; set; }
-        public long TimeOffset { get; set; }
-    }
-
     [Collection("Pickup points")]
     public class PickupPointTests
     {
         private static readonly DateTime Created = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc);
 
-        private static string NewFolder(string name)
+        private static DasapTestConfiguration Configure(string folderName = "mpupqueues")
         {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N"))).FullName;
-        }
-
-        private static PickupPointTestConfiguration Configure(string folderName = "mpupqueues")
-        {
-            var configuration = new PickupPointTestConfiguration { ExecutingApplicationDirectory = NewFolder(folderName) };
+            var configuration = new DasapTestConfiguration { CMID = 1000, MachineSerialNumber = "MPUP-TEST-2", ExecutingApplicationDirectory = TestGateway.NewFolder(folderName) };
             TimeOffsetHandler.Configuration = configuration;
             return configuration;
         }
@@ -70,48 +45,11 @@ namespace Mpup.Tests
             return startSn + ":" + string.Join(",", Names(messages));
         }
 
-        /// <summary>The gateway example in a process of its own; with a ping target it pings that unit every 2 seconds.</summary>
-        private static Process StartGateway(int listeningPort, List<string> lines, string pingTarget = "")
-        {
-            string folder = NewFolder("mpupgateway");
-            var gateway = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" {listeningPort} {listeningPort - 1} \"{folder}\" MpupTest {pingTarget}")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                UseShellExecute = false,
-            });
-            gateway.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
-            gateway.ErrorDataReceived += (s, e) => { };
-            gateway.BeginOutputReadLine();
-            gateway.BeginErrorReadLine();
-            return gateway;
-        }
-
-        private static bool Printed(List<string> lines, params string[] texts)
-        {
-            lock (lines)
-                return texts.All(text => lines.Any(l => l.Contains(text)));
-        }
-
-        private static bool WaitUntil(Func<bool> condition, Action eachSecond = null)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 40000)
-            {
-                eachSecond?.Invoke();
-                for (int i = 0; i < 10; i++, Thread.Sleep(100))
-                    if (condition())
-                        return true;
-            }
-            return false;
-        }
-
         [Fact]
         public void ModemPickupPointEventsReachTheGatewayExampleAndItAdoptsTheGatewaysTime()
         {
-            var lines = new List<string>();
-            Process gateway = StartGateway(4511, lines);
-            PickupPointTestConfiguration configuration = Configure();
+            using var gateway = new TestGateway(4511);
+            DasapTestConfiguration configuration = Configure();
             configuration.ListeningPort = 4521;
             configuration.BroadcastPort = 4520;
             var gatewayAddress = new IPEndPoint(IPAddress.Loopback, 4511);
@@ -119,7 +57,6 @@ namespace Mpup.Tests
             Action ping = () => pickupPoint.Client.RequestSendingSingleCastPing(gatewayAddress, gatewayAddress.Address);
             try
             {
-                Assert.True(WaitUntil(() => Printed(lines, "listening on port 4511")), "gateway did not start");
                 pickupPoint = new ModemPickupPoint(configuration);
                 Assert.True(pickupPoint.StartPickupPoint(configuration.CMID, out string error), error);
                 pickupPoint.SendModemConnectedEvent();
@@ -135,24 +72,22 @@ namespace Mpup.Tests
                 Assert.InRange(TimeOffsetHandler.OffsetInSeconds, 3599, 3601);
 
                 // In its session the gateway's own time is taken back, which is reported as a new time sync.
-                Assert.True(WaitUntil(() => Printed(lines, "event=ArtiqStartupEvent level=Normal", "event=ArtiqModemConnectedEvent level=Normal value=1",
+                Assert.True(TestGateway.WaitUntil(() => gateway.PrintedAll("event=ArtiqStartupEvent level=Normal", "event=ArtiqModemConnectedEvent level=Normal value=1",
                     "event=ArtiqModemConnectedEvent level=Normal value=0", "event=ArtiqModemFailEvent level=Warning", "registers=[InfoMessage=no carrier]",
-                    "event=ArtiqModemRebootEvent level=Alarm", "event=ArtiqModemInfoEvent level=Warning", "registers=[InfoMessage=signal weak]", "event=NewTimeSync"), ping),
-                    string.Join("\n", lines));
+                    "event=ArtiqModemRebootEvent level=Alarm", "event=ArtiqModemInfoEvent level=Warning", "registers=[InfoMessage=signal weak]", "event=NewTimeSync"), 40000, ping),
+                    gateway.Output);
                 Assert.InRange(TimeOffsetHandler.OffsetInSeconds, -1, 1);
 
                 // The shutdown event is queued at the stop and sent after the next start.
                 pickupPoint.StopPickupPoint();
                 pickupPoint = new ModemPickupPoint(configuration);
                 Assert.True(pickupPoint.StartPickupPoint(configuration.CMID, out error), error);
-                Assert.True(WaitUntil(() => Printed(lines, "event=ArtiqShutdownEvent"), ping), string.Join("\n", lines));
+                Assert.True(TestGateway.WaitUntil(() => gateway.PrintedAll("event=ArtiqShutdownEvent"), 40000, ping), gateway.Output);
             }
             finally
             {
                 pickupPoint?.StopPickupPoint();
                 TimeOffsetHandler.SetTime(DateTime.UtcNow);
-                gateway.Kill(true);
-                gateway.WaitForExit(5000);
             }
         }
 
@@ -161,9 +96,8 @@ namespace Mpup.Tests
         [InlineData(PickupPoint.PickupPointType.ModemPickupPoint, 4631)]
         public void PickupPointRunsItsExecutiveReportsQueueCountsAndServersAndDumpsItsQueues(PickupPoint.PickupPointType type, int port)
         {
-            var lines = new List<string>();
-            Process gateway = StartGateway(port, lines, $"127.0.0.1:{port + 10}");
-            PickupPointTestConfiguration configuration = Configure();
+            using var gateway = new TestGateway(port, $"127.0.0.1:{port + 10}");
+            DasapTestConfiguration configuration = Configure();
             configuration.ListeningPort = port + 10;
             configuration.BroadcastPort = port + 9;
             var counts = new List<(int toMachines, int toGateway)>();
@@ -185,7 +119,7 @@ namespace Mpup.Tests
                 Assert.Contains("FromCmId:ToCmId=1:1000 NextTxSn=2", pickupPoint.GetRxQueueStringDump());
 
                 // Its executive runs by itself: the gateway confirms the startup event; its timer takes in the message for it.
-                Assert.True(WaitUntil(() => Printed(lines, "event=ArtiqStartupEvent level=CurrentState") && counts.Last() == (1, 0)), string.Join("\n", lines));
+                Assert.True(TestGateway.WaitUntil(() => gateway.PrintedAll("event=ArtiqStartupEvent level=CurrentState") && counts.Last() == (1, 0), 40000), gateway.Output);
                 lock (servers)
                     Assert.Equal(new[] { "", "Gateway" }, servers.Distinct());
                 Assert.Contains("SNSink=1", pickupPoint.GetRxSnStringDump());
@@ -193,8 +127,6 @@ namespace Mpup.Tests
             finally
             {
                 pickupPoint.StopPickupPoint();
-                gateway.Kill(true);
-                gateway.WaitForExit(5000);
             }
             Assert.Equal("-", pickupPoint.GetTxQueueStringDump());
         }
@@ -233,7 +165,7 @@ namespace Mpup.Tests
         [Fact]
         public void PersistedMessagesNotConfirmedBeforeAStopAreRestoredAfterARestartAndTheFilesAreRewritten()
         {
-            PickupPointTestConfiguration configuration = Configure();
+            DasapTestConfiguration configuration = Configure();
             configuration.PersistenceTimesBeforeRewrite = 3;
             string snFile = Path.Combine(configuration.ExecutingApplicationDirectory, "TxSn.txt");
             var queues = new OtaQueueHandler(1000, 50);
@@ -256,7 +188,7 @@ namespace Mpup.Tests
         [Fact]
         public void RelayedPipesAreDumpedToPipeFilesAndReloadedAfterARestartInAFolderWithUnderscores()
         {
-            PickupPointTestConfiguration configuration = Configure("mpup_relay_");
+            DasapTestConfiguration configuration = Configure("mpup_relay_");
             var queues = new OtaQueueHandler(1000, 50);
             var executive = new MobilePickupPointDasapExecutive(queues, queues, configuration);
             queues.UpdateTxQueueMetaData(2000, 1, 0, Created, Created);
