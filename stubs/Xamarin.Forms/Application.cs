@@ -1,4 +1,5 @@
 // Stand-in for Xamarin.Forms: the application, its pages and elements.
+using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Android.Content;
@@ -20,6 +21,24 @@ namespace Xamarin.Forms
 
     public class SearchBar : View
     {
+    }
+
+    public class Label : View
+    {
+        private string _Text;
+
+        public string Text
+        {
+            get => _Text;
+            set
+            {
+                _Text = value;
+                Draw?.Invoke(value);
+            }
+        }
+
+        // Set by the platform while the label is on screen: it draws every text the label gets.
+        internal Action<string> Draw { get; set; }
     }
 
     public class Application : Element

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -13,6 +14,7 @@ using MPUP2.XamarinForms.Helpers;
 using MPUP2.XamarinForms.Localization;
 using MPUP2.XamarinForms.Providers;
 using MPUP2.XamarinForms.Services.MessagingService;
+using MPUP2.XamarinForms.Services.MPUPService;
 using MPUP2.XamarinForms.Services.NetworkManager;
 using MPUP2.XamarinForms.Services.NetworkManager.Messages;
 using Xunit;
@@ -57,15 +59,14 @@ namespace Mpup.Tests
             throw new TimeoutException("no WifiStateChangeMessage");
         }
 
-        // What the host shows while the action runs, up to a toast shown after it.
-        private static List<string> Shown(Action action)
+        // What the host shows from the action on, until it shows the given text (at most 10 s).
+        private static List<string> Shown(Action action, string last)
         {
             var shown = new List<string>();
             Action<string> onShown = text => { lock (shown) shown.Add(text); };
             AndroidHost.Shown += onShown;
             action();
-            Get<IToastProvider>().ShortToast("done");
-            SpinWait.SpinUntil(() => { lock (shown) return shown.Contains("[toast Short] done"); }, 5000);
+            SpinWait.SpinUntil(() => { lock (shown) return shown.Contains(last); }, 10000);
             AndroidHost.Shown -= onShown;
             return shown;
         }
@@ -139,11 +140,48 @@ namespace Mpup.Tests
             network.RegisterBluetoothCallback();
 
             Assert.Equal(new[] { "[toast Short] " + AppResources.BluetoothLostMessage, "[toast Short] done" },
-                Shown(() => { AndroidHost.NetworkLost("wlan0"); AndroidHost.NetworkLost("bt-pan"); }));
+                Shown(() => { AndroidHost.NetworkLost("wlan0"); AndroidHost.NetworkLost("bt-pan"); Get<IToastProvider>().ShortToast("done"); }, "[toast Short] done"));
 
             network.UnregisterBluetoothCallback();
             network.UnregisterBluetoothCallback();
-            Assert.Equal(new[] { "[toast Short] done" }, Shown(() => AndroidHost.NetworkLost("bt-pan")));
+            Assert.Equal(new[] { "[toast Short] done" }, Shown(() => { AndroidHost.NetworkLost("bt-pan"); Get<IToastProvider>().ShortToast("done"); }, "[toast Short] done"));
+        }
+
+        [Fact]
+        public void PingPopupShowsWhetherTheUnitAnswered()
+        {
+            using var gateway = new TestGateway(4791);
+            var network = Get<INetworkManager>();
+            var messages = Messages();
+            // The units on this machine talk over 127.0.0.1 (the pickup point binds the host name's address): it is the phone's Wi-Fi address here.
+            Ip("link add wlan0 type ifb", "addr add 127.0.0.1/8 brd + dev wlan0", "link set wlan0 up");
+            try
+            {
+                var sent = DateTime.UtcNow;
+                AndroidHost.SendBroadcast(new Intent("android.net.wifi.WIFI_STATE_CHANGED"));
+                Next(messages, 3000, sent);
+                Assert.Equal(IPAddress.Loopback, network.IpAddress);
+                Assert.True(SpinWait.SpinUntil(() => File.ReadAllText("/proc/net/udp").Contains("0100007F:12B7"), 20000), "the gateway did not bind 127.0.0.1:4791");
+                Settings.Instance.MachineSerialNumber = "MPUP-PING-TEST";
+                Settings.Instance.CMID = 1000;
+                Settings.Instance.ListeningPort = 4891;
+                Settings.Instance.BroadcastPort = 4890;
+                Settings.Instance.GatewayAddress = null;
+                Assert.True(Get<IMPUPServiceManager>().Start().Result);
+                Assert.True(SpinWait.SpinUntil(() => Get<IMPUPService>().ServiceState == MPUPServiceState.Running, 10000));
+
+                var dialogs = Get<IDialogProvider>();
+                Assert.Equal(new[] { "[popup] 127.0.0.1:4791: waiting for an answer", "[popup] 127.0.0.1:4791 answered" },
+                    Shown(() => dialogs.PingDialog(new IPEndPoint(IPAddress.Loopback, 4791)), "[popup] 127.0.0.1:4791 answered").Where(s => s.StartsWith("[popup]")));
+                Assert.Equal(new[] { "[popup] 127.0.0.1:4799: waiting for an answer", "[popup] No unit to ping", "[popup] 127.0.0.1:4799 did not answer" },
+                    Shown(() => { dialogs.PingDialog(new IPEndPoint(IPAddress.Loopback, 4799)); dialogs.PingDialog(); }, "[popup] 127.0.0.1:4799 did not answer").Where(s => s.StartsWith("[popup]")));
+            }
+            finally
+            {
+                Assert.True(Get<IMPUPServiceManager>().Stop().Wait(20000));
+                Settings.Instance.MachineSerialNumber = "";
+                Ip("link del wlan0");
+            }
         }
     }
 }

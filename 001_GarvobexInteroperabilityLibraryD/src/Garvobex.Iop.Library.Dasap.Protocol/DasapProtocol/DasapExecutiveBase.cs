@@ -149,6 +149,11 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             return _dasapUnitsInRange.GetUnit(cmId);
         }
 
+        public DasapUnitInfo[] GetUnitsInRange()
+        {
+            return _dasapUnitsInRange.GetUnitsInRange();
+        }
+
         private static int Rank(ServiceProviderType serviceProvider)
         {
             if (serviceProvider == ServiceProviderType.Gateway)

@@ -13,5 +13,9 @@ namespace MPUP2.XamarinForms.Localization
         public static string Stop => "Stop";
         public static string NotificationMachineConfirmation => "Enter or confirm the machine code";
         public static string ServiceRunningIn => "Received messages: {0}, sent messages: {1}";
+        public static string PingWaiting => "{0}: waiting for an answer";
+        public static string PingAnswered => "{0} answered";
+        public static string PingNoAnswer => "{0} did not answer";
+        public static string PingNoUnit => "No unit to ping";
     }
 }

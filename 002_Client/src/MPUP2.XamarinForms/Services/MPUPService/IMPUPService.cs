@@ -1,6 +1,7 @@
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using Garvobex.Interoperability.Library.Dasap.Protocol;
 
 namespace MPUP2.XamarinForms.Services.MPUPService
 {
@@ -16,5 +17,10 @@ namespace MPUP2.XamarinForms.Services.MPUPService
         Task RunService(CancellationToken token);
 
         void RequestSendingSingleCastPing(IPEndPoint target, IPAddress adapter);
+
+        /// <summary>
+        /// The units the running pickup point has heard from lately; none while it does not run.
+        /// </summary>
+        DasapUnitInfo[] GetUnitsInRange();
     }
 }

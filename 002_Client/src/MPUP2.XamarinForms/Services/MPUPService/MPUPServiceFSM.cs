@@ -40,6 +40,11 @@ namespace MPUP2.XamarinForms.Services.MPUPService
             _PickupPoint?.Client.RequestSendingSingleCastPing(target, adapter);
         }
 
+        public DasapUnitInfo[] GetUnitsInRange()
+        {
+            return _PickupPoint?.Executive?.GetUnitsInRange() ?? new DasapUnitInfo[0];
+        }
+
         private void Run(CancellationToken token)
         {
             try
