@@ -16,12 +16,12 @@ namespace Mpup.Tests
     public sealed class TestGateway : IDisposable
     {
         private readonly Process _process;
+        private readonly string _folder = NewFolder("mpupgateway");
         private readonly List<string> _lines = new List<string>();
 
         public TestGateway(int listeningPort, string pingTarget = "")
         {
-            string folder = NewFolder("mpupgateway");
-            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" {listeningPort} {listeningPort - 1} \"{folder}\" MpupTest {pingTarget}")
+            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" {listeningPort} {listeningPort - 1} \"{_folder}\" MpupTest {pingTarget}")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -80,6 +80,7 @@ namespace Mpup.Tests
         {
             _process.Kill(true);
             _process.WaitForExit(5000);
+            Directory.Delete(_folder, true);
         }
     }
 
