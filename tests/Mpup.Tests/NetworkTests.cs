@@ -169,6 +169,7 @@ namespace Mpup.Tests
                 Settings.Instance.GatewayAddress = null;
                 Assert.True(Get<IMPUPServiceManager>().Start().Result);
                 Assert.True(SpinWait.SpinUntil(() => Get<IMPUPService>().ServiceState == MPUPServiceState.Running, 10000));
+                Assert.True(SpinWait.SpinUntil(() => File.ReadAllText("/proc/net/udp").Contains("0100007F:131B"), 20000), "the pickup point did not bind 127.0.0.1:4891");
 
                 var dialogs = Get<IDialogProvider>();
                 Assert.Equal(new[] { "[popup] 127.0.0.1:4791: waiting for an answer", "[popup] 127.0.0.1:4791 answered" },
