@@ -26,41 +26,11 @@ namespace Mpup.Tests
     [Collection("Library statics")]
     public class LibraryStaticsTests
     {
-        /// <summary>The settings a DASAP unit's application hands to the library, as test data.</summary>
-        private class ClockConfiguration : IDasapConfiguration
-        {
-            public ulong CMID { get; set; }
-            public int BroadcastPort { get; set; }
-            public int ListeningPort { get; set; }
-            public bool EnableBroadcastPing { get; set; }
-            public string ArtiqInstanceName { get; set; }
-            public string MachineSerialNumber { get; set; }
-            public int MaxNumberOfOtaMessagesInEachPutRequest { get; set; }
-            public int MaxAllowedTimeDiffFromGatewayInSeconds { get; set; }
-            public int PingBroadcastIntervalMillis { get; set; }
-            public int NicRebindIntervalMillis { get; set; }
-            public int MinTimeBetweenSynchronizationMillis { get; set; }
-            public int MinTimeBetweenSynchronizationIfNewDataMillis { get; set; }
-            public int UnitInRangeTimeoutMillis { get; set; }
-            public int PersistenceTimesBeforeRewrite { get; set; }
-            public string ExecutingApplicationDirectory { get; set; }
-            public long TimeOffset { get; set; }
-        }
-
         private class RecordingLogger : IArtiqLogger
         {
             public readonly List<string> Entries = new List<string>();
             public void Log(LogLevelType level, string message) { lock (Entries) Entries.Add(level + "|" + message); }
             public void Log(string loggerName, LogLevelType level, string message) { lock (Entries) Entries.Add(loggerName + "|" + level + "|" + message); }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         [Fact]
@@ -76,7 +46,7 @@ namespace Mpup.Tests
                 var log = new FastLogger("PickupPoint");
                 log.Level = "WARN";
                 log.FileName = file;
-                log.TelnetPort = FreePort();
+                log.TelnetPort = MailServers.FreePort();
                 log.EnableConsoleLogging = true;
                 log.EnableFileLogging = true;
                 log.EnableTelnetLogging = true;
@@ -157,7 +127,7 @@ namespace Mpup.Tests
         {
             IDasapConfiguration previous = TimeOffsetHandler.Configuration;
             long previousOffset = TimeOffsetHandler.Offset;
-            var configuration = new ClockConfiguration();
+            var configuration = new DasapTestConfiguration();
             TimeOffsetHandler.Configuration = configuration;
             try
             {

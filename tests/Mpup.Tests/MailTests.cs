@@ -74,7 +74,7 @@ service anvil {{
         public int Pop3Port { get; }
         public string Pop3Maildir => Path.Combine(Folder, "mail", User, "Maildir");
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

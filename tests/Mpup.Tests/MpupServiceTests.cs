@@ -42,22 +42,17 @@ namespace Mpup.Tests
 
         private static IReadOnlyDictionary<int, Notification> Notifications => ((NotificationManager)Application.Context.GetSystemService(Context.NotificationService)).Notifications;
 
-        private static bool WaitUntil(Func<bool> condition, int timeoutMillis)
-        {
-            return SpinWait.SpinUntil(() => { Thread.Sleep(50); return condition(); }, timeoutMillis);
-        }
-
         private static void StopService()
         {
             Assert.True(App.ServiceProvider.GetService<IMPUPServiceManager>().Stop().Wait(20000), "Stop did not return");
-            Assert.True(WaitUntil(() => Service.ServiceState == MPUPServiceState.Stopped && !Notifications.ContainsKey(ServiceNotification), 5000), "the service did not stop");
+            Assert.True(TestGateway.WaitUntil(() => Service.ServiceState == MPUPServiceState.Stopped && !Notifications.ContainsKey(ServiceNotification), 5000), "the service did not stop");
         }
 
         private static void StartServiceUntil(MPUPServiceState state)
         {
             Assert.True(App.ServiceProvider.GetService<IMPUPServiceManager>().Start().Wait(5000));
-            Assert.True(WaitUntil(() => Service.ServiceState == state, 10000), "state " + Service.ServiceState);
-            Assert.True(WaitUntil(() => Notifications.ContainsKey(ServiceNotification), 5000));
+            Assert.True(TestGateway.WaitUntil(() => Service.ServiceState == state, 10000), "state " + Service.ServiceState);
+            Assert.True(TestGateway.WaitUntil(() => Notifications.ContainsKey(ServiceNotification), 5000));
         }
 
         public void Dispose()
@@ -77,8 +72,8 @@ namespace Mpup.Tests
 
             StartServiceUntil(MPUPServiceState.Running);
 
-            Assert.True(WaitUntil(() => gateway.Printed("OtaPutMachineEventReportRequest event=ArtiqStartupEvent") > 0 && Service.SentMessages > 0, 30000), gateway.Output);
-            Assert.True(WaitUntil(() => Notifications[ServiceNotification].Text == string.Format(AppResources.ServiceRunningIn, Service.ReceivedMessages, Service.SentMessages) && Service.SentMessages > 0, 15000),
+            Assert.True(TestGateway.WaitUntil(() => gateway.Printed("OtaPutMachineEventReportRequest event=ArtiqStartupEvent") > 0 && Service.SentMessages > 0, 30000), gateway.Output);
+            Assert.True(TestGateway.WaitUntil(() => Notifications[ServiceNotification].Text == string.Format(AppResources.ServiceRunningIn, Service.ReceivedMessages, Service.SentMessages) && Service.SentMessages > 0, 15000),
                 Notifications[ServiceNotification].Text);
             Assert.Equal("MPUP", Notifications[ServiceNotification].Title);
         }
@@ -89,12 +84,12 @@ namespace Mpup.Tests
             Settings.Instance.MachineSerialNumber = "";
 
             StartServiceUntil(MPUPServiceState.EnterMachineCodeWait);
-            Assert.True(WaitUntil(() => Notifications.ContainsKey(MachineConfirmationNotification), 15000));
+            Assert.True(TestGateway.WaitUntil(() => Notifications.ContainsKey(MachineConfirmationNotification), 15000));
             Assert.Equal(AppResources.NotificationMachineConfirmation, Notifications[MachineConfirmationNotification].Text);
 
             Settings.Instance.MachineSerialNumber = "MPUP-SERVICE-TEST";
-            Assert.True(WaitUntil(() => Service.ServiceState == MPUPServiceState.Running, 10000));
-            Assert.True(WaitUntil(() => !Notifications.ContainsKey(MachineConfirmationNotification), 15000));
+            Assert.True(TestGateway.WaitUntil(() => Service.ServiceState == MPUPServiceState.Running, 10000));
+            Assert.True(TestGateway.WaitUntil(() => !Notifications.ContainsKey(MachineConfirmationNotification), 15000));
         }
 
         [Fact]
@@ -102,7 +97,7 @@ namespace Mpup.Tests
         {
             Settings.Instance.MachineSerialNumber = "";
             StartServiceUntil(MPUPServiceState.EnterMachineCodeWait);
-            Assert.True(WaitUntil(() => Notifications.ContainsKey(MachineConfirmationNotification), 15000));
+            Assert.True(TestGateway.WaitUntil(() => Notifications.ContainsKey(MachineConfirmationNotification), 15000));
             StopService();
             Assert.False(Notifications.ContainsKey(MachineConfirmationNotification));
 
@@ -116,7 +111,7 @@ namespace Mpup.Tests
             var stop = Notifications[ServiceNotification].Actions.Single();
             Assert.Equal(AppResources.Stop, stop.Title);
             stop.ActionIntent.Send();
-            Assert.True(WaitUntil(() => Service.ServiceState == MPUPServiceState.Stopped && !Notifications.ContainsKey(ServiceNotification), 10000));
+            Assert.True(TestGateway.WaitUntil(() => Service.ServiceState == MPUPServiceState.Stopped && !Notifications.ContainsKey(ServiceNotification), 10000));
             Assert.Equal(stopped + 2, Regex.Matches(_App.LogText(), "Pickup point stopped").Count);
         }
 
@@ -130,10 +125,10 @@ namespace Mpup.Tests
             try
             {
                 var start = App.ServiceProvider.GetService<IMPUPServiceManager>().Start();
-                Assert.True(WaitUntil(() => AndroidHost.Click(AppResources.No), 5000));
+                Assert.True(TestGateway.WaitUntil(() => AndroidHost.Click(AppResources.No), 5000));
                 Assert.True(start.Wait(5000));
                 Assert.False(start.Result);
-                Assert.True(WaitUntil(() => { lock (shown) return shown.Contains("[toast Long] Please enable notifications for MPUP"); }, 5000));
+                Assert.True(TestGateway.WaitUntil(() => { lock (shown) return shown.Contains("[toast Long] Please enable notifications for MPUP"); }, 5000));
                 Assert.Equal(MPUPServiceState.Stopped, Service.ServiceState);
             }
             finally
