@@ -133,18 +133,16 @@ namespace Android.App
             return intent.Component;
         }
 
+        // The stopped service takes no more intents: one sent after this creates a new instance. OnDestroy follows on the main thread.
         internal static void StopService(Service service)
         {
-            _MainHandler.Post(() =>
+            lock (_Services)
             {
-                lock (_Services)
-                {
-                    if (!_Services.Remove(service.GetType()))
-                        return;
-                }
+                if (!_Services.Remove(service.GetType()))
+                    return;
+            }
 
-                service.OnDestroy();
-            });
+            _MainHandler.Post(service.OnDestroy);
         }
 
         internal static IList<Type> RunningServices()
