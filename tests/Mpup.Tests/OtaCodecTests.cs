@@ -58,6 +58,43 @@ namespace Mpup.Tests
         }
 
         [Fact]
+        public void RegisterGetResponseAndPutRequestComeBackEqualAloneAndInAStream()
+        {
+            foreach (var value in new[] { BitConverter.GetBytes((short)-5), BitConverter.GetBytes(70000), BitConverter.GetBytes(2.5) })
+            {
+                foreach (var sequenceNumber in new int?[] { null, 79 })
+                {
+                    var response = sequenceNumber == null
+                        ? new OtaGetRegisterResponse(70001, OtaExecutionStatusType.FailedGeneral, value)
+                        : new OtaGetRegisterResponse(70001, OtaExecutionStatusType.FailedGeneral, value, sequenceNumber.Value);
+                    var put = sequenceNumber == null
+                        ? new OtaPutRegisterRequest(70002, true, value)
+                        : new OtaPutRegisterRequest(70002, value, true, sequenceNumber.Value);
+                    var stream = RoundTrip(put, new OtaGetRegisterRequest(7, 3), response, new OtaGetRegisterRequest(8, 4));
+                    Assert.Equal(4, stream.Length);
+                    Assert.Equal(8u, Assert.IsType<OtaGetRegisterRequest>(stream[3]).RegisterId);
+
+                    foreach (var back in new[] { Assert.Single(RoundTrip(response)), stream[2] })
+                    {
+                        var backResponse = Assert.IsType<OtaGetRegisterResponse>(back);
+                        Assert.Equal(sequenceNumber, backResponse.GetMessageSequenceNumber(value.Length));
+                        Assert.Equal(70001u, backResponse.RegisterId);
+                        Assert.Equal(OtaExecutionStatusType.FailedGeneral, backResponse.ExecutionStatus);
+                        Assert.Equal(value, backResponse.RegisterData);
+                    }
+                    foreach (var back in new[] { Assert.Single(RoundTrip(put)), stream[0] })
+                    {
+                        var backPut = Assert.IsType<OtaPutRegisterRequest>(back);
+                        Assert.Equal(sequenceNumber, backPut.GetMessageSequenceNumber(value.Length));
+                        Assert.Equal(70002u, backPut.RegisterId);
+                        Assert.True(backPut.RequestResponse);
+                        Assert.Equal(value, backPut.RegisterData);
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void MachineModelGivesSystemDefinitionsByName()
         {
             Assert.True(MachineSystemRegister.GetType("ArtiqHeartbeatInterval", out MachineSystemRegisterType register));

@@ -68,7 +68,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         {
             if (RegisterData.Length - byteSizeOfRegisterData >= 4)
             {
-                _messageSequenceNumber = BitConverter.ToInt32(RegisterData, RegisterData.Length - byteSizeOfRegisterData);
+                _messageSequenceNumber = BitConverter.ToInt32(RegisterData, byteSizeOfRegisterData);
             }
 
             return _messageSequenceNumber;
@@ -113,7 +113,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             RegisterId = ProtocolUtils.StreamToUInt32(otaBytes, ref index);
             ExecutionStatus = (OtaExecutionStatusType)ProtocolUtils.StreamToByte(otaBytes, ref index);
 
-            int dataLength = messageLen - 4;
+            int dataLength = messageLen - GetThisLength();
             if (dataLength < 0 || dataLength > otaBytes.Length - index)
             {
                 throw new ArgumentException("Message length does not match the received data.", nameof(otaBytes));
