@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Garvobex.Interoperability.Library.Dasap.Protocol;
 using Xunit;
@@ -93,12 +94,27 @@ service anvil {{
             return process;
         }
 
-        /// <summary>The lines of the first message the SMTP server received.</summary>
-        public List<string> ReceivedMessage()
+        /// <summary>The headers and the body of the message with this subject that the SMTP server received.</summary>
+        public List<string> ReceivedMessage(string subject, out List<string> body)
         {
-            SpinWait.SpinUntil(() => { lock (_SmtpOutput) return _SmtpOutput.Contains("------------ END MESSAGE ------------"); }, 10000);
-            lock (_SmtpOutput)
-                return _SmtpOutput.SkipWhile(l => l != "---------- MESSAGE FOLLOWS ----------").Skip(1).TakeWhile(l => l != "------------ END MESSAGE ------------").ToList();
+            var message = new List<string>();
+            SpinWait.SpinUntil(() =>
+            {
+                lock (_SmtpOutput)
+                {
+                    int subjectLine = _SmtpOutput.IndexOf("Subject: " + subject);
+                    int end = subjectLine < 0 ? -1 : _SmtpOutput.IndexOf("------------ END MESSAGE ------------", subjectLine);
+                    if (end < 0)
+                        return false;
+                    int start = _SmtpOutput.LastIndexOf("---------- MESSAGE FOLLOWS ----------", subjectLine) + 1;
+                    message = _SmtpOutput.GetRange(start, end - start);
+                    return true;
+                }
+            }, 10000);
+            int separator = message.FindIndex(l => l.StartsWith("X-Peer:")); // printed where the headers end
+            Assert.True(separator > 0 && message[separator + 1] == "", string.Join("\n", message));
+            body = message.Skip(separator + 2).ToList();
+            return message.GetRange(0, separator);
         }
 
         private static void WaitForPort(int port)
@@ -133,34 +149,62 @@ service anvil {{
             _Servers = servers;
         }
 
+        private const string TextBody = "Fuel: 73%\r\nPressure: 2.1 bar";
+
         private static byte[] Report()
         {
-            return Enumerable.Range(0, 300).Select(i => (byte)(i * 7)).ToArray();
+            return Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
+        }
+
+        private void Send(OTAProtocolTypes.MailFormatType mailType, string subject, string attachmentName, byte[] attachment)
+        {
+            new SmtpClient("127.0.0.1", _Servers.SmtpPort, "pickup@mpup.example")
+                .SendSmtpMail("gateway@mpup.example", (int)mailType, subject, attachmentName, attachment);
         }
 
         [Fact]
-        public void SmtpClientDeliversAMailWithABase64Attachment()
+        public void SmtpClientDeliversBase64AndTextMailsAndThrowsWhenTheServerRefuses()
         {
             byte[] report = Report();
 
-            new SmtpClient("127.0.0.1", _Servers.SmtpPort, "pickup@mpup.example")
-                .SendSmtpMail("gateway@mpup.example", (int)OTAProtocolTypes.MailFormatType.mftBase64BinaryReport, "Pickup report 17", "report.bin", report);
+            Send(OTAProtocolTypes.MailFormatType.mftBase64BinaryReport, "Pickup report 17", "report.bin", report);
+            Send(OTAProtocolTypes.MailFormatType.mftStandardText, "Fuel level", null, Encoding.ASCII.GetBytes(TextBody));
+            Send(OTAProtocolTypes.MailFormatType.mftTextGlobalgram, "Globalgram 3", null, Encoding.ASCII.GetBytes(TextBody));
 
-            List<string> mail = _Servers.ReceivedMessage();
-            int separator = mail.FindIndex(l => l.StartsWith("X-Peer:")); // printed where the headers end
-            Assert.True(separator > 0, string.Join("\n", mail));
-            List<string> headers = mail.GetRange(0, separator);
+            List<string> headers = _Servers.ReceivedMessage("Pickup report 17", out List<string> body);
             Assert.Contains("From: pickup@mpup.example", headers);
             Assert.Contains("To: gateway@mpup.example", headers);
-            Assert.Contains("Subject: Pickup report 17", headers);
             Assert.Contains("Content-type: application/octet-stream; name=\"report.bin\"", headers);
             Assert.Contains("Content-Transfer-Encoding: base64", headers);
-            Assert.Equal("", mail[separator + 1]);
-            Assert.Equal(report, Convert.FromBase64String(string.Concat(mail.Skip(separator + 2))));
+            Assert.Equal(report, Convert.FromBase64String(string.Concat(body)));
+
+            headers = _Servers.ReceivedMessage("Fuel level", out body);
+            Assert.Contains("Content-Type: text/plain", headers);
+            Assert.Equal(TextBody, string.Join("\r\n", body));
+            headers = _Servers.ReceivedMessage("Globalgram 3", out body);
+            Assert.Contains("Content-Type: text/plain", headers);
+            Assert.Equal("\x02" + TextBody, string.Join("\r\n", body));
+
+            var refused = Assert.Throws<Exception>(() => new SmtpClient("127.0.0.1", _Servers.SmtpPort, "pickup@mpup.example")
+                .SendSmtpMail("gateway@@mpup.example", (int)OTAProtocolTypes.MailFormatType.mftStandardText, "Refused", null, Encoding.ASCII.GetBytes(TextBody)));
+            Assert.StartsWith("553", refused.Message);
+        }
+
+        private PopMail ReadAndDeleteTheOnlyMail()
+        {
+            var client = new Pop3Client();
+            Assert.True(client.ConnectSocket("127.0.0.1", _Servers.Pop3Port));
+            Assert.True(client.Login(MailServers.User, MailServers.Password));
+            Assert.Equal(1, client.GetNumberOfNewMessages());
+            PopMail mail = client.GetMailNumber(1);
+            Assert.True(client.DeleteMsg(1));
+            Assert.True(client.LogOff());
+            client.DisconnectFromServer();
+            return mail;
         }
 
         [Fact]
-        public void Pop3ClientCountsReadsAndDeletesAMail()
+        public void Pop3ClientReadsAndDeletesAMultipartMailAndATextMailFromSmtpClient()
         {
             byte[] report = Report();
             string attachment = string.Join("\r\n", Convert.ToBase64String(report).Chunk(76).Select(c => new string(c)));
@@ -186,14 +230,7 @@ service anvil {{
                 attachment + "\r\n" +
                 "--b1_commissioning--\r\n");
 
-            var client = new Pop3Client();
-            Assert.True(client.ConnectSocket("127.0.0.1", _Servers.Pop3Port));
-            Assert.True(client.Login(MailServers.User, MailServers.Password));
-            Assert.Equal(1, client.GetNumberOfNewMessages());
-            PopMail mail = client.GetMailNumber(1);
-            Assert.True(client.DeleteMsg(1));
-            Assert.True(client.LogOff());
-            client.DisconnectFromServer();
+            PopMail mail = ReadAndDeleteTheOnlyMail();
 
             Assert.True(mail.GotOk);
             Assert.True(mail.MultiPart);
@@ -201,6 +238,15 @@ service anvil {{
             Assert.Equal("New commissioning file", mail.Subject);
             Assert.StartsWith("The commissioning file is attached.", mail.Body);
             Assert.Equal(report, mail.BinaryBody);
+
+            // A text mail from SmtpClient, as the SMTP server received it.
+            Send(OTAProtocolTypes.MailFormatType.mftStandardText, "Fuel level read back", null, Encoding.ASCII.GetBytes(TextBody));
+            List<string> headers = _Servers.ReceivedMessage("Fuel level read back", out List<string> body);
+            File.WriteAllText(Path.Combine(_Servers.Pop3Maildir, "new", "1796900001.mpup1.example"), string.Join("\r\n", headers.Append("").Concat(body)) + "\r\n");
+            mail = ReadAndDeleteTheOnlyMail();
+            Assert.True(mail.GotOk);
+            Assert.Equal("Fuel level read back", mail.Subject);
+            Assert.Equal("Fuel: 73%, Pressure: 2.1 bar, ", mail.Body);
 
             var again = new Pop3Client();
             Assert.True(again.ConnectSocket("127.0.0.1", _Servers.Pop3Port));

@@ -223,7 +223,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                             tmp += "Content-type: application/octet-stream" + "\r\n";
                         }
                         tmp += "Content-Transfer-Encoding: base64" + "\r\n\r\n";
-                        tmp = tmp + Convert.ToBase64String(attachment);
+                        tmp = tmp + Convert.ToBase64String(attachment, Base64FormattingOptions.InsertLineBreaks);
                         break;
                     case (Int32)OTAProtocolTypes.MailFormatType.mftStandardText:
                     case (Int32)OTAProtocolTypes.MailFormatType.mftTextGlobalgram:
@@ -234,8 +234,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                         else
                             tmp += subjectStr;
                         tmp += "\r\n";
-                        tmp += "Content-mailType: text/plain" + "\r\n";
-                        tmp += "Content-Transfer-Encoding: 7bit" + "\r\n";
+                        tmp += "Content-Type: text/plain" + "\r\n";
+                        tmp += "Content-Transfer-Encoding: 7bit" + "\r\n\r\n";
                         string attachmentString = new ASCIIEncoding().GetString(attachment, 0,
                                                                          attachment.Length);
                         if (mail_Type == (Int32)OTAProtocolTypes.MailFormatType.mftTextGlobalgram)
@@ -267,7 +267,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                         {
                             errMsg += result;
                             errMsg += msg[i];
-                            return;
+                            throw new Exception(errMsg);
                         }
                     }
                 } // for 
