@@ -135,16 +135,18 @@ namespace Mpup.Tests
         public void OtaQueuesNumberEachPipeInOrderAcrossTheWrapCleanUpAcknowledgedAndReceiveOnlyTheNextNumber()
         {
             Configure();
-            var queues = new OtaQueueHandler(1000, 50);
-            queues.UpdateTxQueue(OtaQueueHandler.GetKey(1000, 1, Created), 0xFFFFFFFD, Created);
+            var queues = new OtaQueueHandler(0, 50);
+            queues.UpdateTxQueue(OtaQueueHandler.GetKey(0, 1, Created), 0xFFFFFFFD, Created);
             foreach (string name in new[] { "A", "B", "C", "D" })
                 queues.AddOtaMessageToTxQueue(1, Event(name));
             queues.AddOtaMessageToTxQueue(2000, Event("M"));
+            queues.ReportCmIdAssigned(1000);
+            queues.ReportCmIdAssigned(1000); // the same CmId again keeps the queues
 
             Assert.Equal(new uint[] { 0xFFFFFFFE, 0xFFFFFFFF, 0, 1 }, queues.GetTxQueueItems().Single(q => q.ToCmId == 1).OtaQueueItems.Select(i => i.SequenceNumber));
             Assert.Equal(1u, queues.GetTxQueueItems().Single(q => q.ToCmId == 2000).OtaQueueItems.Single().SequenceNumber);
             Assert.True(queues.GetOtaMessagesFromTxQueue(1000, 1, Created, new Sn(0xFFFFFFFD), new Sn(1), out OtaMessageBase[] messages, out _, out uint startSn));
-            Assert.Equal("4294967294:A,B", Sent(startSn, messages)); // a batch ends at the wrap
+            Assert.Equal("4294967294:A,B,C,D", Sent(startSn, messages)); // a batch goes on across the wrap
             Assert.Equal(2, queues.CleanupTxQueue(1000, 1, 0xFFFFFFFF, Created));
             Assert.True(queues.GetOtaMessagesFromTxQueue(1000, 1, Created, new Sn(0xFFFFFFFF), new Sn(1), out messages, out _, out startSn));
             Assert.Equal("0:C,D", Sent(startSn, messages));

@@ -157,7 +157,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                 ulong newCmId = value;
                 cmId = value;
 
-                SetNewCmId(currentCmId, newCmId);
+                if (newCmId != currentCmId)
+                    SetNewCmId(currentCmId, newCmId);
             }
         }
 
@@ -593,7 +594,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                 for (int i = 0; i < items.Length; i++)
                 {
                     uint snTmp = items[i].SequenceNumber;
-                    if ((messagesStartTxSn + i) != snTmp)
+                    if ((uint)(messagesStartTxSn + i) != snTmp)
                     {
                         ApplicationLog.WriteTraceToLogger(DasapClientLoggerName, $"{DasapClientLoggerName}:Splitted up data to send - more data is available. First batch=StartSn={messagesStartTxSn}, LastSn={messagesStartTxSn + i}, Next batch to follow=StartSn={snTmp}");
                         break;
@@ -642,7 +643,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                             for (int i = 0; i < items.Length; i++)
                             {
                                 uint snTmp = items[i].SequenceNumber;
-                                if ((messagesStartTxSn + i) != snTmp)
+                                if ((uint)(messagesStartTxSn + i) != snTmp)
                                 {
                                     ApplicationLog.WriteTraceToLogger(DasapClientLoggerName, $"{DasapClientLoggerName}:Splitted up data to send - more data is available. First batch=StartSn={messagesStartTxSn}, LastSn={messagesStartTxSn + i}, Next batch to follow=StartSn={snTmp}");
                                     break;
