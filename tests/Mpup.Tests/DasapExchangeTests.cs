@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -24,6 +26,37 @@ namespace Mpup.Tests
             return ((MobilePickupPointDasapExecutive)pickupPoint.Executive).GetTxQueues().Sum(q => q.OtaQueueItems.Length);
         }
 
+        /// <summary>Pings the unit on the port as a machine (CmId 77) and gives the originator CmId of its answer, or null.</summary>
+        private static ulong? PingAsMachine(UdpClient machine, int port, uint frameSn)
+        {
+            var ping = new DasapPingBroadcastMessage(ServiceProviderType.Machine, "MpupTest", DateTime.UtcNow);
+            byte[] frame = MessageBasedFrameFatory.Serialize(MessageBasedFrameFatory.CreateFrames(frameSn, FrameDataTypeType.Dasap, 77, CarrierType.Udp, DasapMessageFormatter.Serialize(ping))[0]);
+            machine.Send(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, port));
+            try
+            {
+                IPEndPoint from = null;
+                byte[] reply = machine.Receive(ref from);
+                return MessageBasedFrameFatory.Deserialize(reply, reply.Length, out MessageBasedFrame replyFrame) ? replyFrame.originatorCmId : (ulong?)null;
+            }
+            catch (SocketException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>Starts the app through its launcher in a process of its own, with the settings in a folder of its own.</summary>
+        private static Process StartApp(string settingsJson)
+        {
+            string folder = TestGateway.NewFolder("mpupapp");
+            File.WriteAllText(Path.Combine(folder, "settings.json"), settingsJson);
+            var startInfo = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Launcher.dll")}\"") { RedirectStandardOutput = true, UseShellExecute = false };
+            startInfo.Environment["XDG_DOCUMENTS_DIR"] = folder;
+            Process app = Process.Start(startInfo);
+            app.OutputDataReceived += (s, e) => { };
+            app.BeginOutputReadLine();
+            return app;
+        }
+
         [Fact]
         public void PickupPointGetsCmIdFromGatewayExampleAndDeliversItsStartupEvent()
         {
@@ -39,6 +72,9 @@ namespace Mpup.Tests
             };
             TimeOffsetHandler.Configuration = configuration;
             MobilePickupPoint pickupPoint = null;
+            Process secondUnit = null;
+            var machine = new UdpClient(new IPEndPoint(IPAddress.Loopback, 4391));
+            machine.Client.ReceiveTimeout = 1500;
             Action ping = () => pickupPoint.Client.RequestSendingSingleCastPing(configuration.GatewayAddress, configuration.GatewayAddress.Address);
             try
             {
@@ -48,14 +84,21 @@ namespace Mpup.Tests
                 Assert.True(TestGateway.WaitUntil(() => gateway.Printed("event=ArtiqMobileInfoEvent level") > 0, 30000, ping), "no info event after the CmId: " + gateway.Output);
                 Assert.True(gateway.Printed("CmId 1000 assigned") > 0);
                 Assert.Equal(1000ul, configuration.CMID);
+                Assert.Equal(1000ul, PingAsMachine(machine, configuration.ListeningPort, 2)); // its frames carry the CmId it was given
+
+                // A second unit, the app in a process of its own, starts with CmId 0 while the first runs: it gets its own CmId and delivers.
+                secondUnit = StartApp("{ \"GatewayAddress\": \"127.0.0.1:4181\", \"MachineSerialNumber\": \"MPUP-TEST-B\", \"CMID\": 0, \"ListeningPort\": 4491, \"BroadcastPort\": 4490 }");
+                Assert.True(TestGateway.WaitUntil(() => gateway.Printed("OTA from 1001 #3: OtaPutMachineEventReportRequest event=ArtiqMobileInfoEvent") > 0, 30000, ping), "the second unit: " + gateway.Output);
+                Assert.True(gateway.Printed("CmId 1001 assigned to machine serial 'MPUP-TEST-B'") > 0);
                 Assert.True(TestGateway.WaitUntil(() => TxQueueCount(pickupPoint) == 0, 30000, ping), "confirmed messages stay in the pickup point's queue");
                 pickupPoint.StopPickupPoint();
 
-                // Started again with its CmId: the startup event and the info event reach the gateway.
+                // Started again with its CmId: the startup event and the info event reach the gateway (within a minute: the gateway
+                // drops frame numbers it has heard from this CmId in the last minute, and the restarted unit numbers from 1 again).
                 pickupPoint = new MobilePickupPoint(configuration);
                 Assert.True(pickupPoint.StartPickupPoint(configuration.CMID));
                 Assert.True(TxQueueCount(pickupPoint) > 0);
-                Assert.True(TestGateway.WaitUntil(() => gateway.Printed("event=ArtiqStartupEvent level=Normal") > 0 && gateway.Printed("event=ArtiqMobileInfoEvent level") > 1, 30000, ping), gateway.Output);
+                Assert.True(TestGateway.WaitUntil(() => gateway.Printed("event=ArtiqStartupEvent level=Normal") > 0 && gateway.Printed("event=ArtiqMobileInfoEvent level") > 1, 70000, ping), gateway.Output);
                 Assert.True(gateway.PrintedAll("OtaPutMachineEventDefinitionRequest event=ArtiqStartupEvent", "OtaPutMachineRegisterDefinitionRequest register=Version",
                     "event=ArtiqStartupEvent level=Normal value=0 time="), gateway.Output);
                 Assert.Contains("registers=[Version=0.9.1]", gateway.Output);
@@ -64,6 +107,8 @@ namespace Mpup.Tests
             finally
             {
                 pickupPoint?.StopPickupPoint();
+                secondUnit?.Kill(true);
+                machine.Dispose();
             }
         }
 
@@ -98,22 +143,7 @@ namespace Mpup.Tests
             var machine = new UdpClient(new IPEndPoint(IPAddress.Loopback, 4391));
             machine.Client.ReceiveTimeout = 1500;
             uint frameSn = 2;
-            Func<bool> pingAnswered = () =>
-            {
-                var ping = new DasapPingBroadcastMessage(ServiceProviderType.Machine, "MpupTest", DateTime.UtcNow);
-                byte[] frame = MessageBasedFrameFatory.Serialize(MessageBasedFrameFatory.CreateFrames(frameSn++, FrameDataTypeType.Dasap, 77, CarrierType.Udp, DasapMessageFormatter.Serialize(ping))[0]);
-                machine.Send(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, 4381));
-                try
-                {
-                    IPEndPoint from = null;
-                    byte[] reply = machine.Receive(ref from);
-                    return MessageBasedFrameFatory.Deserialize(reply, reply.Length, out MessageBasedFrame replyFrame) && replyFrame.originatorCmId == 1;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            };
+            Func<bool> pingAnswered = () => PingAsMachine(machine, 4381, frameSn++) == 1;
             try
             {
                 dasapMain.Start();

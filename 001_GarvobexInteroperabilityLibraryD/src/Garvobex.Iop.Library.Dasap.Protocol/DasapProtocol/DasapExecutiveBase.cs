@@ -217,7 +217,10 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 case DasapMessageType.GetCmIdRequest:
                     if (_getCmIdProvider == null)
                         return null;
-                    return new DasapGetCmIdResponse(_getCmIdProvider.GetCmId(((DasapGetCmIdRequest)request).MachineSerialNumber));
+                    var cmIdResponse = new DasapGetCmIdResponse(_getCmIdProvider.GetCmId(((DasapGetCmIdRequest)request).MachineSerialNumber));
+                    if (!busyWithOther)
+                        _sessionInfo.CounterpartCmId = cmIdResponse.CmId; // the unit goes on under the CmId it is given
+                    return cmIdResponse;
 
                 case DasapMessageType.GetCmIdResponse:
                     ReportCmIdAssigned(senderCmId, ((DasapGetCmIdResponse)request).CmId);

@@ -309,11 +309,12 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 { 
                     while(_frameHandler.GetReceivedDasapOrOtaMessage(out uint frameSn, out DasapMessageBase dasapRequest, out OtaMessageBase[] otaMessages, out IPEndPoint receiveEp, out IPEndPoint destEp, out ulong receivingCmId))
                     {
-                        if (receivingCmId != _thisCmId)
+                        if (receivingCmId != _dasapExecutive.CmId)
                         {
                             if (dasapRequest != null)
                             {
                                 DasapMessageBase[] dasapResponse = _dasapExecutive.HandleDasapServerRequest(frameSn, dasapRequest, receiveEp, destEp, receivingCmId);
+                                _frameHandler.OriginatorCmId = _dasapExecutive.CmId;
 
                                 if (dasapResponse != null && dasapResponse.Length > 0 && dasapResponse[0] != null)
                                 {
