@@ -176,10 +176,12 @@ namespace Mpup.Tests
         public void MicrosoftLoggingReachesNLog()
         {
             Get<ILogger<AppStartTests>>().LogWarning("warning through the provider");
+            Get<ILogger<AppStartTests>>().LogDebug("debug through the provider"); // LogLevel Debug in settings.json
             new NLogLoggerFactory().CreateLogger("Factory").LogError("error through the factory");
 
             var log = _App.LogText();
             Assert.Contains("WARN Mpup.Tests.AppStartTests warning through the provider", log);
+            Assert.Contains("DEBUG Mpup.Tests.AppStartTests debug through the provider", log);
             Assert.Contains("ERROR Factory error through the factory", log);
         }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Android.App;
@@ -65,7 +67,7 @@ namespace Mpup.Tests
         public void RunningPickupPointDeliversItsStartupEventToTheGateway()
         {
             using var gateway = new TestGateway(4481);
-            Settings.Instance.GatewayAddress = "127.0.0.1:4481";
+            Settings.Instance.GatewayAddress = "localhost:4481";
             Settings.Instance.MinTimeBetweenSynchronizationMillis = 2000;
             Settings.Instance.MinTimeBetweenSynchronizationIfNewDataMillis = 500;
             Settings.Instance.PingBroadcastIntervalMillis = 1000;
@@ -76,6 +78,25 @@ namespace Mpup.Tests
             Assert.True(TestGateway.WaitUntil(() => Notifications[ServiceNotification].Text == string.Format(AppResources.ServiceRunningIn, Service.ReceivedMessages, Service.SentMessages) && Service.SentMessages > 0, 15000),
                 Notifications[ServiceNotification].Text);
             Assert.Equal("MPUP", Notifications[ServiceNotification].Title);
+        }
+
+        [Fact]
+        public void AGatewayNameThatDoesNotResolveIsLoggedAndLeavesNoPickupPointBehind()
+        {
+            Settings.Instance.GatewayAddress = "gateway-host:4481";
+            const string Error = "The gateway address gateway-host:4481 does not resolve";
+            var errors = Regex.Matches(_App.LogText(), Error).Count;
+            Func<bool> portFree = () =>
+            {
+                try { new UdpClient(new IPEndPoint(IPAddress.Any, Settings.Instance.ListeningPort)).Dispose(); return true; }
+                catch (SocketException) { return false; }
+            };
+
+            Assert.True(App.ServiceProvider.GetService<IMPUPServiceManager>().Start().Wait(5000));
+            Assert.True(TestGateway.WaitUntil(() => Regex.Matches(_App.LogText(), Error).Count > errors && Service.ServiceState == MPUPServiceState.Stopped, 15000), "state " + Service.ServiceState);
+            Assert.True(portFree());
+            StopService();
+            Assert.True(portFree());
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using MPUP2.XamarinForms.Helpers;
 using MPUP2.XamarinForms.Providers;
 using MPUP2.XamarinForms.Services.MessagingService;
@@ -19,7 +20,7 @@ namespace MPUP2.XamarinForms
             LogManager.Setup().LoadConfigurationFromFile(Path.Combine(AppContext.BaseDirectory, "NLog.config"));
 
             var serviceCollection = new ServiceCollection();
-            serviceCollection.AddLogging();
+            serviceCollection.AddLogging(builder => builder.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Trace)); // NLog's rules decide
             serviceCollection.AddSingleton<IMessageService, MessageService>();
             registerPlatformServices(serviceCollection);
             ServiceProvider = serviceCollection.BuildServiceProvider();

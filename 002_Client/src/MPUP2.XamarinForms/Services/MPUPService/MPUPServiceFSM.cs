@@ -62,6 +62,16 @@ namespace MPUP2.XamarinForms.Services.MPUPService
 
                 ServiceState = MPUPServiceState.Starting;
                 var settings = Settings.Instance;
+
+                // Broadcasts do not reach every unit: the gateway, if set, is pinged single-cast ("host:port", by default the DASAP listening port).
+                var gatewayAddress = (settings.GatewayAddress ?? "").Split(':');
+                var gateway = gatewayAddress[0] == "" ? null : IpUtils.GetIpEndPoint(gatewayAddress[0], gatewayAddress.Length > 1 ? int.Parse(gatewayAddress[1]) : settings.ListeningPort);
+                if (gateway == null && gatewayAddress[0] != "")
+                {
+                    _Logger.Error($"The gateway address {settings.GatewayAddress} does not resolve");
+                    return;
+                }
+
                 _PickupPoint = new MobilePickupPoint(settings);
                 if (!_PickupPoint.StartPickupPoint(settings.CMID))
                 {
@@ -72,11 +82,6 @@ namespace MPUP2.XamarinForms.Services.MPUPService
 
                 ServiceState = MPUPServiceState.Running;
                 _Logger.Info($"Pickup point started, CmId {settings.CMID}");
-
-                // Broadcasts do not reach every unit: the gateway, if set, is pinged single-cast ("host:port", by default the DASAP listening port).
-                var gateway = string.IsNullOrEmpty(settings.GatewayAddress) ? null : IPEndPoint.Parse(settings.GatewayAddress);
-                if (gateway != null && gateway.Port == 0)
-                    gateway.Port = settings.ListeningPort;
 
                 CountMessages(true);
                 var nextPing = DateTime.UtcNow;
