@@ -65,11 +65,15 @@ namespace MPUP2.XamarinForms.Services.MPUPService
 
                 // Broadcasts do not reach every unit: the gateway, if set, is pinged single-cast ("host:port", by default the DASAP listening port).
                 var gatewayAddress = (settings.GatewayAddress ?? "").Split(':');
-                var gateway = gatewayAddress[0] == "" ? null : IpUtils.GetIpEndPoint(gatewayAddress[0], gatewayAddress.Length > 1 ? int.Parse(gatewayAddress[1]) : settings.ListeningPort);
-                if (gateway == null && gatewayAddress[0] != "")
+                IPEndPoint gateway = null;
+                if (gatewayAddress[0] != "")
                 {
-                    _Logger.Error($"The gateway address {settings.GatewayAddress} does not resolve");
-                    return;
+                    gateway = IpUtils.GetIpEndPoint(gatewayAddress[0], gatewayAddress.Length > 1 ? int.Parse(gatewayAddress[1]) : settings.ListeningPort);
+                    if (gateway == null)
+                    {
+                        _Logger.Error($"The gateway address {settings.GatewayAddress} does not resolve");
+                        return;
+                    }
                 }
 
                 _PickupPoint = new MobilePickupPoint(settings);
