@@ -156,10 +156,10 @@ service anvil {{
             return Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
         }
 
-        private void Send(OTAProtocolTypes.MailFormatType mailType, string subject, string attachmentName, byte[] attachment)
+        private void Send(OTAProtocolTypes.MailFormatType mailType, string subject, string attachmentName, byte[] attachment, string to = "gateway@mpup.example")
         {
             new SmtpClient("127.0.0.1", _Servers.SmtpPort, "pickup@mpup.example")
-                .SendSmtpMail("gateway@mpup.example", (int)mailType, subject, attachmentName, attachment);
+                .SendSmtpMail(to, (int)mailType, subject, attachmentName, attachment);
         }
 
         [Fact]
@@ -185,8 +185,7 @@ service anvil {{
             Assert.Contains("Content-Type: text/plain", headers);
             Assert.Equal("\x02" + TextBody, string.Join("\r\n", body));
 
-            var refused = Assert.Throws<Exception>(() => new SmtpClient("127.0.0.1", _Servers.SmtpPort, "pickup@mpup.example")
-                .SendSmtpMail("gateway@@mpup.example", (int)OTAProtocolTypes.MailFormatType.mftStandardText, "Refused", null, Encoding.ASCII.GetBytes(TextBody)));
+            var refused = Assert.Throws<Exception>(() => Send(OTAProtocolTypes.MailFormatType.mftStandardText, "Refused", null, Encoding.ASCII.GetBytes(TextBody), "gateway@@mpup.example"));
             Assert.StartsWith("553", refused.Message);
         }
 
