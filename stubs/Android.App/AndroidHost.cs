@@ -133,6 +133,24 @@ namespace Android.App
             return intent.Component;
         }
 
+        // After killing the process of a started service that returned Sticky, Android re-creates it and calls OnStartCommand with a null intent.
+        // The console host cannot kill the app's process: it hands that null intent to each running service, on the main thread.
+        public static void RestartStickyServices()
+        {
+            foreach (var type in RunningServices())
+            {
+                _MainHandler.Post(() =>
+                {
+                    Service service;
+                    lock (_Services)
+                    {
+                        _Services.TryGetValue(type, out service);
+                    }
+                    service?.OnStartCommand(null, 0, ++_StartId);
+                });
+            }
+        }
+
         // The stopped service takes no more intents: one sent after this creates a new instance. OnDestroy follows on the main thread.
         internal static void StopService(Service service)
         {

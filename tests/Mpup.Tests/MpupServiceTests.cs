@@ -137,6 +137,15 @@ namespace Mpup.Tests
         }
 
         [Fact]
+        public void StickyRestartWithANullIntentLeavesTheServiceStoppable()
+        {
+            Settings.Instance.MachineSerialNumber = "";
+            StartServiceUntil(MPUPServiceState.EnterMachineCodeWait);
+            AndroidHost.RestartStickyServices();
+            StopService();
+        }
+
+        [Fact]
         public void StartAsksForNotificationsAndReturnsFalseWhenTheyAreDisabled()
         {
             var shown = new List<string>();

@@ -176,7 +176,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
             [return: GeneratedEnum]
             public override StartCommandResult OnStartCommand(Intent intent, [GeneratedEnum] StartCommandFlags flags, int startId)
             {
-                if (intent.Action == "StartMPUPService")
+                if (intent?.Action == "StartMPUPService")
                 {
                     if (_IsStarted)
                     {
@@ -193,7 +193,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
                         _IsStarted = true;
                     }
                 }
-                else if (intent.Action == "StopMPUPService")
+                else if (intent?.Action == "StopMPUPService")
                 {
                     if (!_IsStarted)
                     {
