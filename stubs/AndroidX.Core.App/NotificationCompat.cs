@@ -138,15 +138,29 @@ namespace AndroidX.Core.App
 
     public static class ActivityCompat
     {
+        private static readonly HashSet<string> _Denied = new HashSet<string>();
+
+        // Android asks for the app's rationale once the user has denied the permission at a request.
         public static bool ShouldShowRequestPermissionRationale(Activity activity, string permission)
         {
-            return false;
+            lock (_Denied)
+            {
+                return _Denied.Contains(permission);
+            }
         }
 
         // The host grants what the manifest declares and answers the activity on the main thread.
         public static void RequestPermissions(Activity activity, string[] permissions, int requestCode)
         {
             var results = System.Array.ConvertAll(permissions, p => Content.ContextCompat.CheckSelfPermission(activity, p));
+            lock (_Denied)
+            {
+                for (var i = 0; i < permissions.Length; i++)
+                {
+                    if (results[i] == Android.Content.PM.Permission.Denied)
+                        _Denied.Add(permissions[i]);
+                }
+            }
             AndroidHost.Show("[permission request] " + string.Join(", ", permissions));
             activity.RunOnUiThread(() => activity.OnRequestPermissionsResult(requestCode, permissions, results));
         }

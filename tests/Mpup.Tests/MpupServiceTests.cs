@@ -154,6 +154,10 @@ namespace Mpup.Tests
             AndroidHost.NotificationsEnabled = false;
             try
             {
+                // First the system's request, then, once denied, the app's dialog.
+                var request = App.ServiceProvider.GetService<IMPUPServiceManager>().Start();
+                Assert.True(request.Wait(5000) && !request.Result);
+                lock (shown) Assert.Contains("[permission request] " + Android.Manifest.Permission.PostNotifications, shown);
                 var start = App.ServiceProvider.GetService<IMPUPServiceManager>().Start();
                 Assert.True(TestGateway.WaitUntil(() => AndroidHost.Click(AppResources.No), 5000));
                 Assert.True(start.Wait(5000));

@@ -58,12 +58,12 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
             if (NotificationManagerCompat.From(Application.Context).AreNotificationsEnabled())
                 return true;
 
-            var activityPermissionValue = ContextCompat.CheckSelfPermission(Application.Context, "android.permission-group.NOTIFICATIONS");
+            var activityPermissionValue = ContextCompat.CheckSelfPermission(Application.Context, Manifest.Permission.PostNotifications);
 
             if (activityPermissionValue == Permission.Granted)
                 return true;
 
-            if (ActivityCompat.ShouldShowRequestPermissionRationale(MainActivity.Instance, Manifest.Permission.PostNotifications))
+            if (!ActivityCompat.ShouldShowRequestPermissionRationale(MainActivity.Instance, Manifest.Permission.PostNotifications))
             {
                 ActivityCompat.RequestPermissions(MainActivity.Instance, new[] { Manifest.Permission.PostNotifications }, 1);
                 return false;
