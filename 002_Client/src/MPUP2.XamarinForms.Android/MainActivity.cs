@@ -34,7 +34,9 @@ namespace MPUP2.XamarinForms.Droid
             SetTheme(Resource.Style.MainTheme);
             base.OnCreate(savedInstanceState);
             Instance = this;
+#if DEBUG
             Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
+#endif
             Xamarin.Essentials.Platform.Init(this, savedInstanceState);
             Xamarin.Forms.Forms.Init(this, savedInstanceState);
             Xamarin.Forms.FormsMaterial.Init(this, savedInstanceState);
