@@ -123,6 +123,7 @@ namespace Mpup.Tests
                 Assert.Equal(NetworkStatuses.BluetoothConnected, Next(messages, 3000, sent).Message.Status);
                 Assert.Equal(IPAddress.Parse("10.98.0.2"), network.IpAddress);
                 Assert.False(network.IsWifiEnabled());
+                Assert.False(network.IsWifiConnected());
             }
             finally
             {

@@ -98,7 +98,7 @@ namespace MPUP2.XamarinForms.Droid.Services.NetworkManager
         public bool IsWifiConnected()
         {
             var capabilities = _ConnectivityManager.GetNetworkCapabilities(_ConnectivityManager.ActiveNetwork);
-            return capabilities != null;
+            return capabilities != null && capabilities.HasTransport(TransportType.Wifi);
         }
 
         /// <summary>
