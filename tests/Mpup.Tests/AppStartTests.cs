@@ -177,11 +177,15 @@ namespace Mpup.Tests
         {
             Get<ILogger<AppStartTests>>().LogWarning("warning through the provider");
             Get<ILogger<AppStartTests>>().LogDebug("debug through the provider"); // LogLevel Debug in settings.json
+            Get<ILogger<AppStartTests>>().LogInformation("information through the provider");
+            Get<ILogger<AppStartTests>>().LogCritical("critical through the provider");
             new NLogLoggerFactory().CreateLogger("Factory").LogError("error through the factory");
 
             var log = _App.LogText();
             Assert.Contains("WARN Mpup.Tests.AppStartTests warning through the provider", log);
             Assert.Contains("DEBUG Mpup.Tests.AppStartTests debug through the provider", log);
+            Assert.Contains("INFO Mpup.Tests.AppStartTests information through the provider", log);
+            Assert.Contains("FATAL Mpup.Tests.AppStartTests critical through the provider", log);
             Assert.Contains("ERROR Factory error through the factory", log);
         }
 

@@ -58,14 +58,23 @@ namespace MPUP2.Droid.Providers
         {
             switch (logLevel)
             {
+                case Microsoft.Extensions.Logging.LogLevel.Trace:
+                    return NLog.LogLevel.Trace;
+
                 case Microsoft.Extensions.Logging.LogLevel.Debug:
                     return NLog.LogLevel.Debug;
+
+                case Microsoft.Extensions.Logging.LogLevel.Information:
+                    return NLog.LogLevel.Info;
 
                 case Microsoft.Extensions.Logging.LogLevel.Warning:
                     return NLog.LogLevel.Warn;
 
                 case Microsoft.Extensions.Logging.LogLevel.Error:
                     return NLog.LogLevel.Error;
+
+                case Microsoft.Extensions.Logging.LogLevel.Critical:
+                    return NLog.LogLevel.Fatal;
 
                 default:
                     return NLog.LogLevel.Off;
