@@ -106,6 +106,8 @@ namespace MPUP2.XamarinForms.Services.MPUPService
             catch (Exception e)
             {
                 _Logger.Error(e);
+                _PickupPoint?.StopPickupPoint();
+                _PickupPoint = null;
             }
             finally
             {
