@@ -130,6 +130,13 @@ namespace Mpup.Tests
             }
             Assert.True(MessageBasedFrameFatory.ExtractMessageDataFromFrames(received, out byte[] joined));
             Assert.Equal(payload, joined);
+
+            // A part beyond the count of a one-part frame begun under the same number (a restarted unit) is dropped.
+            var handler = new DasapFrameHandler(1);
+            byte[] single = MessageBasedFrameFatory.Serialize(MessageBasedFrameFatory.CreateFrames(42, FrameDataTypeType.Ota, 1000, CarrierType.Udp, new byte[1])[0]);
+            byte[] last = MessageBasedFrameFatory.Serialize(frames[2]);
+            Assert.True(handler.AddReceivedFrame(single, single.Length, null, null));
+            Assert.False(handler.AddReceivedFrame(last, last.Length, null, null));
         }
 
         [Fact]

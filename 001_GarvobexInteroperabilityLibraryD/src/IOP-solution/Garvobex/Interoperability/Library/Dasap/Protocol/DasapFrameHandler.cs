@@ -218,6 +218,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     _rxFrameHash.Add(key, rxFrameQueItem);
                 }
 
+                if (rxFrame.PartIndex >= rxFrameQueItem.Frames.Length)
+                    return false;
+
                 rxFrameQueItem.Frames[rxFrame.PartIndex] = rxFrame;
                 rxFrameQueItem.RxNic = rxNic;
                 rxFrameQueItem.IPEndPoint = ipEndPoint;
