@@ -140,6 +140,21 @@ namespace Mpup.Tests
         }
 
         [Fact]
+        public void UdpClientServerSetsTtlOnePollsInSecondsAndIsNotConnectedAfterAFailedBind()
+        {
+            using var taken = new UdpClient(new IPEndPoint(IPAddress.Loopback, 4395));
+            var udp = new UdpClientServer();
+            Assert.False(udp.Connect(new IPEndPoint(IPAddress.Loopback, 4395)));
+            Assert.False(udp.IsConnected());
+            Assert.True(udp.Connect(new IPEndPoint(IPAddress.Loopback, 4396)));
+            Assert.Equal(1, (int)udp._udpSocket.GetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive));
+            var watch = Stopwatch.StartNew();
+            Assert.False(udp.PollRead(1));
+            Assert.True(watch.ElapsedMilliseconds >= 900, "PollRead(1) waited " + watch.ElapsedMilliseconds + " ms");
+            udp.Disconnect();
+        }
+
+        [Fact]
         public void DasapMainAnswersPingsAfterResumeAndAfterRestartNotWhilePausedOrStopped()
         {
             var configuration = new DasapTestConfiguration { CMID = 1, ListeningPort = 4381, BroadcastPort = 4380, ExecutingApplicationDirectory = TestGateway.NewFolder("mpupdasap") };

@@ -48,6 +48,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             var success = true;
             try
             {
+                Disconnect();
                 if (localIpEndPoint.AddressFamily != AddressFamily.InterNetwork)
                 {
                     _udpSocket = null;
@@ -58,7 +59,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     SocketType.Dgram, ProtocolType.Udp);
                 _udpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast,
                     broadcast ? 1 : 0);
-                _udpSocket.SetSocketOption(SocketOptionLevel.Socket,
+                _udpSocket.SetSocketOption(SocketOptionLevel.IP,
                     SocketOptionName.IpTimeToLive, 1);
                 _udpSocket.Bind(localIpEndPoint);
 
@@ -77,6 +78,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             catch (Exception e)
             {
                 ApplicationLog.WriteError("Could not open socket!", e);
+                Disconnect();
                 success = false;
             }
             return success;
@@ -165,6 +167,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             {
                 var broadcastAdress = _broadcastAdress == null ? "null" : _broadcastAdress.ToString();
                 ApplicationLog.WriteError($"Could not send broadcast UDP data on socket to address:{broadcastAdress}", ex);
+                sent = -1;
             }
             return sent;
         }
@@ -248,7 +251,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         public bool PollRead(int timeoutSeconds)
         {
-            return _udpSocket.Poll(timeoutSeconds, SelectMode.SelectRead);
+            return _udpSocket.Poll(timeoutSeconds * 1000000, SelectMode.SelectRead);
         }
 
         public int ReceiveFromAsUtf8String(out string rxString, out IPEndPoint ipEndPoint)
