@@ -155,6 +155,17 @@ namespace Mpup.Tests
         }
 
         [Fact]
+        public void UnitsInRangeLetNoOtherUnitsPipesSynchronizeWithAMachineOrAnUnknownUnit()
+        {
+            var configuration = new DasapTestConfiguration();
+            TimeOffsetHandler.Configuration = configuration;
+            var unitsInRange = new DasapUnitsInRange(configuration);
+            unitsInRange.AddUnitOrUpdate(ServiceProviderType.Machine, 77);
+            unitsInRange.AddUnitOrUpdate(ServiceProviderType.MobileApplication, 1000);
+            Assert.Equal(new[] { false, true, false }, new ulong[] { 77, 1000, 78 }.Select(cmId => unitsInRange.IsSynchronizationOfOtherUnitsPipesAllowed(cmId, ServiceProviderType.Gateway)));
+        }
+
+        [Fact]
         public void DasapMainAnswersPingsAfterResumeAndAfterRestartNotWhilePausedOrStopped()
         {
             var configuration = new DasapTestConfiguration { CMID = 1, ListeningPort = 4381, BroadcastPort = 4380, ExecutingApplicationDirectory = TestGateway.NewFolder("mpupdasap") };

@@ -438,7 +438,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             if (ourServiceProviderType != ServiceProviderType.Machine)
             {
                 var unit = this.GetUnit(counterpartCmId);
-                if (unit.ServiceProvider == ServiceProviderType.Machine)
+                if (unit == null || unit.ServiceProvider == ServiceProviderType.Machine)
                 {
                     returnVal = false;
                 }
