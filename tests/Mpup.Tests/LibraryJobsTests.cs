@@ -287,6 +287,12 @@ namespace Mpup.Tests
             Assert.Equal(new object[] { -42, (ushort)513, (byte)7, 21.5f, "Crusher å1", "°C", 9u, "North" },
                 new object[] { back.Id, back.Register, back.Quality, back.Value, back.Machine, back.Unit, back.Where.Zone, back.Where.Name });
             Assert.Equal(new short[] { 1, -2, 300 }, back.History);
+            byte[] cut = buffer.Take(length).ToArray();
+            index = 0;
+            cut[30] = cut[31] = 0xFF; // History's length: far more than the rest of the message holds
+            long allocated = GC.GetAllocatedBytesForCurrentThread();
+            Assert.Throws<ArgumentException>(() => BinaryObjectStreamer.ToHost<Reading>(cut, ref index));
+            Assert.True(GC.GetAllocatedBytesForCurrentThread() - allocated < 65535 * 2, "an array of the claimed length was allocated");
 
             var pickup = new Pickup { Serial = "MPUP-17", Collected = new DateTime(2026, 12, 10, 8, 30, 0, DateTimeKind.Utc), Registers = new List<int> { 3, 5 } };
             string xml = XMLObjectStreamer<Pickup>.ObjectToXml(pickup);

@@ -192,7 +192,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
             foreach (ScanTypeType element in TraverseObjectTree(obj))
             {
-                if (index == buffer.Length)
+                if (index == buffer.Length && !(element.type.IsArray && element.fieldInfo != null && element.fieldInfo.GetCustomAttributes(typeof(ArrayRepAttribute), false).Any(a => ((ArrayRepAttribute)a).LengthSize == -1)))
                     throw new ArgumentException(string.Format("Reading past en of buffer. fieldInfo={0} type={1} @", element.fieldInfo != null ? element.fieldInfo.Name : "", element.type) + PlaceInfo(element));
 
                 if (element.containingObj.GetType().IsArray) // array trailer (object in an array)
@@ -240,6 +240,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                                 throw new ArgumentException("Size of array element is not even dividable by lentgh of rest of buffer. " + PlaceInfo(element));
                             arrayLen = (buffer.Length - index) / sizeOfElem;
                         }
+                        if (lengthType != null && arrayLen > buffer.Length - index)
+                            throw new ArgumentException(string.Format("Array length({0}) exceeds rest of buffer({1}) @", arrayLen, buffer.Length - index) + PlaceInfo(element));
                         Array valueArray = Array.CreateInstance(element.type.GetElementType(), arrayLen);
                         SetValueInAggregate(element.containingObj, valueArray, element.fieldInfo, element.index);
                         continue; // Continue with next tree item
