@@ -162,6 +162,7 @@ namespace Mpup.Tests
                 received.Add(fromCmId + ":" + item.SequenceNumber + ":" + Names(new[] { item.Message })[0]);
             Assert.Equal(new[] { "1:4294967295:X", "1:0:Y" }, received);
             Assert.Equal(0u, queues.GetOtaRxQueueSequenceNumbers().Single().RxQueueSequenceNumber);
+            Assert.Contains("'LastChangedByOriginator':0, 'Created':0,", new PipeInfo { FromCMID = 1, ToCMID = 1000 }.ToString()); // dates never set
         }
 
         [Fact]

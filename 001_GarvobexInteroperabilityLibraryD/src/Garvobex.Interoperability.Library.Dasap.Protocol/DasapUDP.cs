@@ -199,8 +199,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 			allText += "\n\t\t\t{";
 
 			allText += $"'ToCMID':{ToCMID}, 'FromCMID':{FromCMID}, 'SnSink':{SnSink}, " +
-						$"'MessageCount':{MessageCount}, 'LastChangedByOriginator':{LastChangedByOriginator.ToFileTimeUtc() / 10000000.0}, " +
-						$"'Created':{Created.ToFileTimeUtc() / 10000000.0}, 'LastChangedLocal':{lastChanged}, " +
+						$"'MessageCount':{MessageCount}, 'LastChangedByOriginator':{(LastChangedByOriginator.Year < 1601 ? 0 : LastChangedByOriginator.ToFileTimeUtc() / 10000000.0)}, " +
+						$"'Created':{(Created.Year < 1601 ? 0 : Created.ToFileTimeUtc() / 10000000.0)}, 'LastChangedLocal':{lastChanged}, " +
 						$"'MachineName':'{MachineName}', 'Serial':'{MachineSerial}'," +
 						"";
 
