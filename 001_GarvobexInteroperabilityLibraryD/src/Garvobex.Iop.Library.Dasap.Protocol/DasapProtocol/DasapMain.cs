@@ -23,7 +23,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         protected UdpClientServer[] _udpClientServers = new UdpClientServer[0];
 
-        protected UdpClientServer[] _udpBroadcastClientServers;
+        protected UdpClientServer[] _udpBroadcastClientServers = new UdpClientServer[0];
 
         private bool _doExit;
         private Thread _clientThread;
@@ -508,7 +508,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                         {
                             if (!found || udpClientServer.LocalIpEndPoint.Equals(txNic))
                             {
-                                udpClientServer.SendTo(dasapResponseFrame, ipEndPoint);
+                                if (udpClientServer.SendTo(dasapResponseFrame, ipEndPoint) > 0)
+                                    sendSuccess = true;
                                 if(found)
                                     break;
                             }
@@ -546,6 +547,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         public bool SendPingBroadcast()
         {
             bool success = false;
+            bool anyFailed = false;
             
             DasapMessageBase dasapPingMessage = _dasapExecutive.GetPingMessage();
 
@@ -559,6 +561,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     success = sentLen > 0;
                     if (!success)
                     {
+                        anyFailed = true;
                         if (sentLen == -1)
                         {
                             RebindNics();
@@ -569,15 +572,19 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     }
                 }
             }
-            return success;
+            return success && !anyFailed;
         }
 
         public void ProcessOtaOnlineRequests()
         {
-            if (otaOnlineRequestQueue.Count == 0)
-                return;
+            OtaOnlineRequest msg;
+            lock (otaOnlineRequestQueue)
+            {
+                if (otaOnlineRequestQueue.Count == 0)
+                    return;
 
-            OtaOnlineRequest msg = otaOnlineRequestQueue.Dequeue();
+                msg = otaOnlineRequestQueue.Dequeue();
+            }
             var nic = GetTxNicForUnit(msg.cmId);
             ApplicationLog.WriteTrace("Send " + msg.otaMessages.Length.ToString() + " OTA messages to unit" + msg.ipEndPoint.ToString());
 
@@ -639,7 +646,10 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 msg.cmId = cmId;
                 msg.otaMessages = otaMessages;
                 msg.ipEndPoint = ipEndPoint;
-                otaOnlineRequestQueue.Enqueue(msg);
+                lock (otaOnlineRequestQueue)
+                {
+                    otaOnlineRequestQueue.Enqueue(msg);
+                }
                 return true;
             }
             return false;
