@@ -20,7 +20,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		#region Constructors
 
 		public DasapGetServerProviderResponse(ServiceProviderType serviceProviderType, string artiqInstance, DateTime utcTime)
-			: base((ushort)(6 + artiqInstance.Length + 1), (DasapMessageType)MessageTypeBase.GET_SERVER_PROVIDER_RESPONSE)
+			: base((ushort)(6 + System.Text.Encoding.UTF8.GetByteCount(artiqInstance) + 1), (DasapMessageType)MessageTypeBase.GET_SERVER_PROVIDER_RESPONSE)
 		{
 			_serviceProviderType = serviceProviderType;
 			_artiqInstance = artiqInstance;

@@ -6,7 +6,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
     public class DasapPingBroadcastMessage : DasapMessageBase
     {
         public DasapPingBroadcastMessage(ServiceProviderType serviceProviderType, string artiqInstance, DateTime lastPipeUpdate) :
-            base((UInt16)(2 + artiqInstance.Length + 1 + 4), DasapMessageType.PingBroadcastMessage)
+            base((UInt16)(2 + System.Text.Encoding.UTF8.GetByteCount(artiqInstance) + 1 + 4), DasapMessageType.PingBroadcastMessage)
         {
             this.ServiceProviderType = serviceProviderType;
             this.ArtiqInstance = artiqInstance;
