@@ -534,7 +534,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     if (udpClientServer.LocalIpEndPoint.Address.Equals(fromAdapter))
                     {
                         int sentLen = udpClientServer.SendTo(dasapPingBrodcastFrame, targetServer);
-                        sendFailed = sendFailed && (sentLen == 0);
+                        sendFailed = sendFailed && (sentLen <= 0);
 
                         ApplicationLog.WriteTraceToLogger(DasapClientLoggerName, $"ThisCmId:'{_thisCmId:X}'-SendPing: Sent Udp frame ({sentLen} bytes-{dasapPingMessage.MessageType.ToString()}) from adapter: {udpClientServer.LocalIpEndPoint.ToString()} to address: {targetServer.ToString()}");
                         break;
