@@ -130,6 +130,39 @@ namespace Mpup.Tests
             }
             Assert.True(MessageBasedFrameFatory.ExtractMessageDataFromFrames(received, out byte[] joined));
             Assert.Equal(payload, joined);
+
+            // A part beyond the count of a one-part frame begun under the same number (a restarted unit) is dropped.
+            var handler = new DasapFrameHandler(1);
+            byte[] single = MessageBasedFrameFatory.Serialize(MessageBasedFrameFatory.CreateFrames(42, FrameDataTypeType.Ota, 1000, CarrierType.Udp, new byte[1])[0]);
+            byte[] last = MessageBasedFrameFatory.Serialize(frames[2]);
+            Assert.True(handler.AddReceivedFrame(single, single.Length, null, null));
+            Assert.False(handler.AddReceivedFrame(last, last.Length, null, null));
+        }
+
+        [Fact]
+        public void UdpClientServerSetsTtlOnePollsInSecondsAndIsNotConnectedAfterAFailedBind()
+        {
+            using var taken = new UdpClient(new IPEndPoint(IPAddress.Loopback, 4395));
+            var udp = new UdpClientServer();
+            Assert.False(udp.Connect(new IPEndPoint(IPAddress.Loopback, 4395)));
+            Assert.False(udp.IsConnected());
+            Assert.True(udp.Connect(new IPEndPoint(IPAddress.Loopback, 4396)));
+            Assert.Equal(1, (int)udp._udpSocket.GetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive));
+            var watch = Stopwatch.StartNew();
+            Assert.False(udp.PollRead(1));
+            Assert.True(watch.ElapsedMilliseconds >= 900, "PollRead(1) waited " + watch.ElapsedMilliseconds + " ms");
+            udp.Disconnect();
+        }
+
+        [Fact]
+        public void UnitsInRangeLetNoOtherUnitsPipesSynchronizeWithAMachineOrAnUnknownUnit()
+        {
+            var configuration = new DasapTestConfiguration();
+            TimeOffsetHandler.Configuration = configuration;
+            var unitsInRange = new DasapUnitsInRange(configuration);
+            unitsInRange.AddUnitOrUpdate(ServiceProviderType.Machine, 77);
+            unitsInRange.AddUnitOrUpdate(ServiceProviderType.MobileApplication, 1000);
+            Assert.Equal(new[] { false, true, false }, new ulong[] { 77, 1000, 78 }.Select(cmId => unitsInRange.IsSynchronizationOfOtherUnitsPipesAllowed(cmId, ServiceProviderType.Gateway)));
         }
 
         [Fact]
