@@ -152,6 +152,11 @@ namespace Mpup.Tests
             Assert.Equal("0:C,D", Sent(startSn, messages));
             Assert.Equal(2, queues.CleanupTxQueue(1000, 1, 1, Created));
             Assert.Empty(queues.GetTxQueueItems().Single(q => q.ToCmId == 1).OtaQueueItems);
+            Assert.False(queues.GetOtaMessagesFromTxQueue(1000, 5, Created, new Sn(0), new Sn(1), out _, out _, out _)); // no such pipe
+            int reported = 0;
+            queues.AfterEnqueue += (queue, key, item) => reported++;
+            queues.AddOtaMessageToTxQueue(OtaQueueHandler.GetKey(1000, 1, Created), Event("gap"), new Sn(5), Created, new Sn(0));
+            Assert.Equal(0, reported); // not the next number: not queued, and not reported as queued
 
             // The gateway's pipe to this unit: only the next number is taken, in order, across the wrap.
             queues.UpdateTxQueueMetaData(1, 1000, 0xFFFFFFFE, Created, Created);
@@ -185,6 +190,13 @@ namespace Mpup.Tests
             new OtaQueuePersistenceHandler(restarted, configuration);
             Assert.True(restarted.GetOtaMessagesFromTxQueue(1000, 1, created, new Sn(4), new Sn(7), out OtaMessageBase[] messages, out _, out uint startSn));
             Assert.Equal("5:E,F,G", Sent(startSn, messages));
+
+            // An SN rewrite cut off after moving the file aside: the next start rewrites the file from that copy alone.
+            string snLine = File.ReadAllText(snFile);
+            File.Move(snFile, Path.Combine(configuration.ExecutingApplicationDirectory, "TxSnTemp.txt"));
+            File.WriteAllText(snFile, "1000:1:");
+            new OtaQueuePersistenceHandler(new OtaQueueHandler(1000, 50), configuration);
+            Assert.Equal(snLine, File.ReadAllText(snFile));
         }
 
         [Fact]
@@ -210,6 +222,11 @@ namespace Mpup.Tests
             restartedExecutive.RestoreTxQueueInfos();
             Assert.True(restarted.GetOtaMessagesFromTxQueue(2000, 1, Created, new Sn(0), new Sn(3), out OtaMessageBase[] messages, out _, out uint startSn));
             Assert.Equal("1:R1,R2,R3", Sent(startSn, messages));
+
+            // A relayed message on a pipe whose metadata never came: no pipe file marks it as stored.
+            restarted.ReportReceivingOtaMessage(3000, 3000, 1, Created, 1, Event("N"));
+            restartedExecutive.DumpTxQueues();
+            Assert.Empty(Directory.GetFiles(configuration.ExecutingApplicationDirectory, "_pipe_3000_*"));
         }
     }
 }

@@ -141,17 +141,18 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                         var tmp3 = firstToStoreSn + "_" + tmp2;
                         var fileName = Path.Combine(Configuration.ExecutingApplicationDirectory,
                             "_pipe_" + tmp1 + "_" + tmp3 + "_.bin");
+                        //Without the pipe no file is written: a file's name marks its range as stored
+                        var pipeProperty = otaTransmitHandler.GetTxQueuePipe(q.FromCmId, q.ToCmId, q.Created);
+                        if (pipeProperty == null)
+                        {
+                            continue;
+                        }
                         using (var binaryFilestream = _FileHandler.Open(fileName, FileMode.CreateNew,
                             FileAccess.Write, FileShare.Read))
                         {
                             using (var bin = new BinaryWriter(binaryFilestream))
                             {
                                 bin.Write(q.LastChanged.ToFileTimeUtc());
-                                var pipeProperty = otaTransmitHandler.GetTxQueuePipe(q.FromCmId, q.ToCmId, q.Created);
-                                if (pipeProperty == null)
-                                {
-                                    continue;
-                                }
                                 bin.Write(pipeProperty.MachineName);
                                 bin.Write(pipeProperty.MachineSerial);
                                 var nrOfMessages = tmp2 - firstToStoreSn;

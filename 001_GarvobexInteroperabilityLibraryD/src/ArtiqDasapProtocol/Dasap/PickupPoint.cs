@@ -31,6 +31,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         private void OnRxDequeueTimer(object sender)
         {
+            OtaQueueHandler queueHandler = this.queueHandler; // StopPickupPoint may set the field to null meanwhile
             if (queueHandler != null)
             {
                 ulong fromCmId;
@@ -101,6 +102,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             catch (Exception e)
             {
                 ApplicationLog.WriteError("Error on Pickup Point Starting: " + e.ToString());
+                throw;
             }
             ApplicationLog.WriteTrace("Pickup Point init done");
         }

@@ -107,7 +107,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 		/// <returns>Returns string representation of object.</returns>
 		public override string ToString()
 		{
-			return string.Format("SN={0}, OtaMessage='{1}'", SequenceNumber, Message.ToString());
+			return string.Format("SN={0}, OtaMessage='{1}'", SequenceNumber, Message?.ToString());
 		}
 
 	}

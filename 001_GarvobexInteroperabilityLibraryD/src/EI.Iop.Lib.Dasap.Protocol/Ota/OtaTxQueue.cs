@@ -291,12 +291,11 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 		/// <param name="message">Message to be queued.</param>
 		/// <param name="otaMessageSn">Sequence number to use.</param>
 		/// <param name="createdUtcTime">Not local time, rather OtaHost time or Ota Time with other origin.</param>
-		/// <returns>Created OtaQueueItem.</returns>
+		/// <returns>Created OtaQueueItem, or null if it was not queued (duplicate or not the next sequence number).</returns>
 		public OtaQueueItem EnqueueMessage(OtaMessageBase message, uint otaMessageSn, DateTime createdUtcTime)
 		{
 			OtaQueueItem otaQueueItem = new OtaQueueItem(message, otaMessageSn, createdUtcTime);
-			InsertOtaQueueItem(otaQueueItem);
-			return otaQueueItem;
+			return InsertOtaQueueItem(otaQueueItem) ? otaQueueItem : null;
 		}
 		
 		/// <summary>

@@ -413,9 +413,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 				{
 					File.Move(FilePathSNPersistenceFile, FilePathSNPersistenceTempFile);
 				}
-				else if (File.Exists(FilePathQueuePersistenceTempFile))
+				else if (File.Exists(FilePathSNPersistenceTempFile))
 				{
-					File.Delete(FilePathQueuePersistenceFile);
+					File.Delete(FilePathSNPersistenceFile);
 				}
 
 				RecoverSNFromFile(FilePathSNPersistenceTempFile);

@@ -11,9 +11,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         ulong cmId;
         DateTime _lastQueueChangedTime = TimeOffsetHandler.UtcNow;
 
-        Dictionary<string, OtaTxQueue> txQueueHash;
+        readonly Dictionary<string, OtaTxQueue> txQueueHash = new Dictionary<string, OtaTxQueue>();
         OtaTxSessionHandler txSessionHandler;
-        Dictionary<string, OtaRxQueue> rxQueueHash;
+        readonly Dictionary<string, OtaRxQueue> rxQueueHash = new Dictionary<string, OtaRxQueue>();
 
         readonly int _maximumNumberOfOtaMessagesInEachPutRequest;
 
@@ -91,17 +91,20 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         public void Reset()
         {
             //Release event handlers first
-            if (txQueueHash != null)
+            lock (txQueueHash)
             {
                 foreach (var item in txQueueHash)
                 {
                     item.Value.OnQueueChanged -= Tx_OnQueueChanged;
                 }
+                //Then reinitialize the object state; the dictionaries stay the objects that are locked.
+                txQueueHash.Clear();
             }
-            //Then reinitialize the object state.
-            txQueueHash = new Dictionary<string, OtaTxQueue>();
             txSessionHandler = new OtaTxSessionHandler();
-            rxQueueHash = new Dictionary<string, OtaRxQueue>();
+            lock (rxQueueHash)
+            {
+                rxQueueHash.Clear();
+            }
         }
 
         /// <summary>
@@ -112,7 +115,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         /// <param name="toCmId">Keep toCmId</param>
         public void ResetOtherTxQueueMessages(ulong fromCmId, ulong toCmId)
         {
-            string skipMyKey = GetKey(CmId, 1ul);
+            string skipMyKey = $"{CmId}:";
             string skipKey = GetKey(fromCmId, toCmId);
 
             var queueItems = from x in txQueueHash
@@ -121,29 +124,41 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                                && !x.Key.StartsWith(skipKey)
                              select x;
 
-            foreach (KeyValuePair<string, OtaTxQueue> x in queueItems)
+            lock (txQueueHash)
             {
-                x.Value.ResetAllMessages();
+                foreach (KeyValuePair<string, OtaTxQueue> x in queueItems)
+                {
+                    x.Value.ResetAllMessages();
+                }
             }
         }
 
         public void ResetTxQueueMessages(ulong fromCmId, ulong toCmId, DateTime creationTime)
         {
             string keyName = GetKey(fromCmId, toCmId, creationTime);
-            if (txQueueHash.ContainsKey(keyName))
-                txQueueHash[keyName].ResetAllMessages();
+            lock (txQueueHash)
+            {
+                if (txQueueHash.ContainsKey(keyName))
+                    txQueueHash[keyName].ResetAllMessages();
+            }
         }
 
         public void SetMessage(ulong fromCmId, ulong toCmId, DateTime creationTime, uint sequenceNumber, OtaMessageBase otaMessage)
         {
             string keyName = GetKey(fromCmId, toCmId, creationTime);
-            txQueueHash[keyName].SetMessage(sequenceNumber, otaMessage);
+            lock (txQueueHash)
+            {
+                txQueueHash[keyName].SetMessage(sequenceNumber, otaMessage);
+            }
         }
 
         public OtaMessageBase GetMessage(ulong fromCmId, ulong toCmId, DateTime creationTime, uint sequenceNumber)
         {
             string keyName = GetKey(fromCmId, toCmId, creationTime);
-            return txQueueHash[keyName].GetMessage(sequenceNumber);
+            lock (txQueueHash)
+            {
+                return txQueueHash[keyName].GetMessage(sequenceNumber);
+            }
         }
         #endregion
 
@@ -295,23 +310,26 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             //is newer than existing queue at same key.
             if (toCmId == CmId)
             {
-                OtaRxQueue rxQueue;
-                if (!rxQueueHash.ContainsKey(keyName))
+                lock (rxQueueHash)
                 {
-                    rxQueue = new OtaRxQueue(queueCreateTime, snSink);
-                    rxQueueHash[keyName] = rxQueue;
-                }
-                else
-                {
-                    rxQueue = rxQueueHash[keyName];
-                    if (rxQueue.QueueCreationTime < queueCreateTime)
+                    OtaRxQueue rxQueue;
+                    if (!rxQueueHash.ContainsKey(keyName))
                     {
-                        //The sender has restarted the queue! Start clean on receiver side also.
                         rxQueue = new OtaRxQueue(queueCreateTime, snSink);
                         rxQueueHash[keyName] = rxQueue;
                     }
+                    else
+                    {
+                        rxQueue = rxQueueHash[keyName];
+                        if (rxQueue.QueueCreationTime < queueCreateTime)
+                        {
+                            //The sender has restarted the queue! Start clean on receiver side also.
+                            rxQueue = new OtaRxQueue(queueCreateTime, snSink);
+                            rxQueueHash[keyName] = rxQueue;
+                        }
+                    }
+                    rxQueue.RaiseSink(snSink);
                 }
-                rxQueue.RaiseSink(snSink);
             }
         }
 
@@ -325,18 +343,18 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             string keyName = "";
             string keyStart = $"{fromOtaCmId}:{toOtaCmId}:";
 
-            foreach (string key in txQueueHash.Keys)
-            {
-                if (key.StartsWith(keyStart))
-                {
-                    keyName = key;
-                    break;
-                }
-            }
-
             OtaQueueItem queueItem = null;
             lock (txQueueHash)
             {
+                foreach (string key in txQueueHash.Keys)
+                {
+                    if (key.StartsWith(keyStart))
+                    {
+                        keyName = key;
+                        break;
+                    }
+                }
+
                 if (string.IsNullOrEmpty(keyName))
                 {
                     //No queue was found, create a new one!
@@ -583,9 +601,19 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             messages = null;
             bool result = false;
             string keyName = GetKey(fromOtaCmId, toOtaCmId, creationTime);
-            OtaTxQueue txQueue = txQueueHash[keyName];
-            result = txQueue.GetOtaMessagesToSend(txSnSink, txSnTop, _maximumNumberOfOtaMessagesInEachPutRequest, out OtaQueueItem[] items, out messagesStartTxSn);
-            totalNumberOfMessagesLeft = txQueue.GetNumberOfMessagesLeft(txSnSink);
+            OtaQueueItem[] items;
+            lock (txQueueHash)
+            {
+                if (!txQueueHash.TryGetValue(keyName, out OtaTxQueue txQueue))
+                {
+                    //The queue was replaced or is not created yet: nothing to send from it.
+                    totalNumberOfMessagesLeft = 0;
+                    messagesStartTxSn = txSnSink.Value;
+                    return false;
+                }
+                result = txQueue.GetOtaMessagesToSend(txSnSink, txSnTop, _maximumNumberOfOtaMessagesInEachPutRequest, out items, out messagesStartTxSn);
+                totalNumberOfMessagesLeft = txQueue.GetNumberOfMessagesLeft(txSnSink);
+            }
             if (result)
             {
                 messagesStartTxSn = items[0].SequenceNumber;
@@ -764,13 +792,16 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         public RxQueueCmSequenceNumberType[] GetOtaRxQueueSequenceNumbers()
         {
             List<RxQueueCmSequenceNumberType> list = new List<RxQueueCmSequenceNumberType>();
-            foreach (KeyValuePair<string, OtaRxQueue> item in rxQueueHash)
+            lock (rxQueueHash)
             {
-                string key = item.Key;
-                uint snSink = (item.Value).SnSink;
-                KeyToValues(key, out ulong fromCmId, out ulong toCmId, out DateTime _);
-                RxQueueCmSequenceNumberType rqSnInfo = new RxQueueCmSequenceNumberType(fromCmId, toCmId, snSink);
-                list.Add(rqSnInfo);
+                foreach (KeyValuePair<string, OtaRxQueue> item in rxQueueHash)
+                {
+                    string key = item.Key;
+                    uint snSink = (item.Value).SnSink;
+                    KeyToValues(key, out ulong fromCmId, out ulong toCmId, out DateTime _);
+                    RxQueueCmSequenceNumberType rqSnInfo = new RxQueueCmSequenceNumberType(fromCmId, toCmId, snSink);
+                    list.Add(rqSnInfo);
+                }
             }
             return list.ToArray();
         }
@@ -907,11 +938,14 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             string result = "";
             try
             {
-                foreach (KeyValuePair<string, OtaRxQueue> item in rxQueueHash)
+                lock (rxQueueHash)
                 {
-                    string key = item.Key;
-                    uint sn = (item.Value).SnSink;
-                    result += $"FromCmId:ToCmId={key}, SNSink={sn}\n";
+                    foreach (KeyValuePair<string, OtaRxQueue> item in rxQueueHash)
+                    {
+                        string key = item.Key;
+                        uint sn = (item.Value).SnSink;
+                        result += $"FromCmId:ToCmId={key}, SNSink={sn}\n";
+                    }
                 }
             }
             catch (InvalidOperationException) { }
