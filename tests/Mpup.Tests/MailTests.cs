@@ -170,6 +170,7 @@ service anvil {{
             Send(OTAProtocolTypes.MailFormatType.mftBase64BinaryReport, "Pickup report 17", "report.bin", report);
             Send(OTAProtocolTypes.MailFormatType.mftStandardText, "Fuel level", null, Encoding.ASCII.GetBytes(TextBody));
             Send(OTAProtocolTypes.MailFormatType.mftTextGlobalgram, "Globalgram 3", null, Encoding.ASCII.GetBytes(TextBody));
+            Send(OTAProtocolTypes.MailFormatType.mftStandardText, "No attachment", null, null);
 
             List<string> headers = _Servers.ReceivedMessage("Pickup report 17", out List<string> body);
             Assert.Contains("From: pickup@mpup.example", headers);
@@ -184,6 +185,8 @@ service anvil {{
             headers = _Servers.ReceivedMessage("Globalgram 3", out body);
             Assert.Contains("Content-Type: text/plain", headers);
             Assert.Equal("\x02" + TextBody, string.Join("\r\n", body));
+            _Servers.ReceivedMessage("No attachment", out body);
+            Assert.Equal("", string.Concat(body));
 
             var refused = Assert.Throws<Exception>(() => Send(OTAProtocolTypes.MailFormatType.mftStandardText, "Refused", null, Encoding.ASCII.GetBytes(TextBody), "gateway@@mpup.example"));
             Assert.StartsWith("553", refused.Message);

@@ -95,7 +95,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             if (intCount == 0)
                 return serverResponse;
 
-            serverResponse = new ASCIIEncoding().GetString(arrDataBuffer);
+            serverResponse = new ASCIIEncoding().GetString(arrDataBuffer, 0, intCount);
             return serverResponse;
         }
 
@@ -108,7 +108,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         /// <returns>Bool true if smtp code included</returns>
         private bool DoesStringContainSMTPCode(string s, string SMTPCode)
         {
-            if (s.IndexOf(SMTPCode, 0, 10) == -1)
+            if (s.IndexOf(SMTPCode, 0, Math.Min(10, s.Length)) == -1)
                 return false;
             else
                 return true;
@@ -139,6 +139,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             Byte[] attachment;
 
             attachment = new Byte[256];
+            errMsg = "";
 
             toEmail = StripLineBreaks(toEmail);
             subjectStr = StripLineBreaks(subjectStr);
@@ -205,7 +206,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     mail_Type = mailType;
                 else
                     mail_Type = (Int32)OTAProtocolTypes.MailFormatType.mftBase64BinaryMessage;
-                attachment = attachmentBytes;
+                attachment = attachmentBytes ?? new Byte[0];
                 switch (mail_Type)
                 {
                     case (Int32)OTAProtocolTypes.MailFormatType.mftBase64BinaryReport:
@@ -243,6 +244,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                             tmp += "\x02";
                         }
                         tmp += attachmentString;
+                        tmp = tmp.Replace("\n.", "\n.."); // a line that begins with a period gets one more (dot-stuffing)
                         break;
                 }
                 tmp += "\r\n.\r\n";
