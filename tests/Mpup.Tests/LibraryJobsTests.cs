@@ -211,6 +211,8 @@ namespace Mpup.Tests
         public void SecurityHashesInHexAndCodesBase64()
         {
             Assert.Equal("A9993E364706816ABA3E25717850C26C9CD0D89D", Security.GetHashedPasswordInHex("abc"));
+            Assert.Equal("5335DDB1EF7D2E92EC48BF073A48B120CE96D3CD", Security.GetHashedPasswordInHex("åäö")); // one byte a character
+            Assert.Equal("B36AF61A5D76B466E25A17DD979530303417C16F", Security.GetHashedPasswordInHex("ключ")); // beyond 255: UTF-8
             Assert.Equal("R2Fydm9iZXggw6XDpMO2", Security.EncodeToBase64("Garvobex åäö"));
             Assert.Equal("Garvobex åäö", Security.DecodeFromBase64("R2Fydm9iZXggw6XDpMO2"));
             Assert.Throws<FormatException>(() => Security.DecodeFromBase64("not base64!"));

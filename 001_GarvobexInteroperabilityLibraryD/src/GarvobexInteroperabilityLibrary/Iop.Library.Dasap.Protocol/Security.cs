@@ -11,6 +11,11 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             Byte[] passwordBytes = new Byte[clearTextPassword.Length];
             for (Int32 charIx = 0; charIx < clearTextPassword.Length; charIx++)
             {
+                if (clearTextPassword[charIx] > 255)
+                {
+                    passwordBytes = Encoding.UTF8.GetBytes(clearTextPassword); // one byte a character only up to 255; beyond, the UTF-8 bytes
+                    break;
+                }
                 passwordBytes[charIx] = Convert.ToByte(clearTextPassword[charIx]);
             }
             SHA1Managed sha = new SHA1Managed();
