@@ -98,7 +98,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                                     else
                                         if (serverdata.ToUpper().IndexOf("SUBJECT:") > -1)
                                         {
-                                            mail.Subject = serverdata.Substring(9);
+                                            mail.Subject = serverdata.Substring(Math.Min(9, serverdata.Length));
                                         }
 
                                         else
@@ -124,7 +124,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                                                         mail.Encoding = serverdata.Substring(27);
                                                 }
                                                 else
-                                                    if (serverdata.ToUpper().IndexOf("FROM:") > -1)
+                                                    if (serverdata.ToUpper().StartsWith("FROM:"))
                                                     {
                                                         mail.SenderMailBox = serverdata.Substring(6);
                                                     }
