@@ -23,7 +23,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 			{
 				ulong serverCmId = Convert.ToUInt64(stringSplit[0]);
 				ulong fromOtaCmId = Convert.ToUInt64(stringSplit[1]);
-				long toOtaCmId = Convert.ToInt64(stringSplit[2]);
+				ulong toOtaCmId = Convert.ToUInt64(stringSplit[2]);
 				return string.Format("'{0:X}':'{1:X}':'{2:X}'", serverCmId, fromOtaCmId, toOtaCmId);
 			}
 			return "-";

@@ -128,7 +128,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
 		public static bool operator !=(Sn val1, Sn val2)
 		{
-			return val1.Initated && val2.Initated && (val1._value != val2._value);
+			return !(val1 == val2);
 		}
 
 		public static bool operator ==(Sn val1, uint val2)
@@ -138,7 +138,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
 		public static bool operator !=(Sn val1, uint val2)
 		{
-			return val1.Initated && (val1._value != val2);
+			return !(val1 == val2);
 		}
 
 		public static bool operator ==(uint val1, Sn val2)
@@ -148,7 +148,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
 		public static bool operator !=(uint val1, Sn val2)
 		{
-			return val2.Initated && (val1 != val2._value);
+			return !(val1 == val2);
 		}
 
 		public static bool operator <(Sn val1, Sn val2)

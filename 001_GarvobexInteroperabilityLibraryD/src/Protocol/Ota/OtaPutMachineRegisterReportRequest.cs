@@ -151,7 +151,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                     {
                         if (p.PropertyType.Equals(typeof(object[])))
                         {
-                            resultString += string.Format(", {0}[", p.Name, i++);
+                            resultString += string.Format(", {0}[", p.Name);
                             foreach (var value in element.Values)
                             {
                                 resultString += string.Format(", {0}", Convert.ToString(value));
