@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Garvobex.Interoperability.Library.Dasap.Protocol;
@@ -13,7 +15,8 @@ using Xunit;
 namespace Mpup.Tests
 {
     /// <summary>
-    /// Starts Debian's aiosmtpd (SMTP, writing into a maildir) and dovecot (POP3, one user with a maildir) on 127.0.0.1.
+    /// Starts Debian's aiosmtpd (SMTP, writing into a maildir) and dovecot (POP3 with STLS, one user with a maildir) on 127.0.0.1.
+    /// Dovecot's certificate for 127.0.0.1 is made here and trusted by this user while the tests run.
     /// </summary>
     public sealed class MailServers : IDisposable
     {
@@ -22,6 +25,7 @@ namespace Mpup.Tests
         private readonly Process _Smtp;
         private readonly Process _Pop3;
         private readonly List<string> _SmtpOutput = new List<string>();
+        private readonly X509Certificate2 _Certificate;
 
         public MailServers()
         {
@@ -36,12 +40,29 @@ namespace Mpup.Tests
             foreach (string dir in new[] { "mail", $"mail/{User}", Pop3Maildir, Pop3Maildir + "/new", Pop3Maildir + "/cur", Pop3Maildir + "/tmp" })
                 File.SetUnixFileMode(Directory.CreateDirectory(Path.Combine(Folder, dir)).FullName, (UnixFileMode)0x1FF);
             File.WriteAllText(Path.Combine(Folder, "passwd"), $"{User}:{{PLAIN}}{Password}::::::\n");
+            using (RSA key = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var names = new SubjectAlternativeNameBuilder();
+                names.AddIpAddress(IPAddress.Loopback);
+                request.CertificateExtensions.Add(names.Build());
+                _Certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+                File.WriteAllText(Path.Combine(Folder, "cert.pem"), _Certificate.ExportCertificatePem());
+                File.WriteAllText(Path.Combine(Folder, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+            }
+            using (var trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                trusted.Open(OpenFlags.ReadWrite);
+                trusted.Add(_Certificate);
+            }
             File.WriteAllText(Path.Combine(Folder, "dovecot.conf"), $@"base_dir = {Folder}/run
 state_dir = {Folder}/state
 log_path = {Folder}/dovecot.log
 protocols = pop3
 listen = 127.0.0.1
-ssl = no
+ssl = yes
+ssl_cert = <{Folder}/cert.pem
+ssl_key = <{Folder}/key.pem
 disable_plaintext_auth = no
 auth_mechanisms = plain
 default_login_user = dovenull
@@ -135,6 +156,11 @@ service anvil {{
                 server.Kill(true);
                 server.WaitForExit(5000);
                 server.Dispose();
+            }
+            using (var trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                trusted.Open(OpenFlags.ReadWrite);
+                trusted.Remove(_Certificate);
             }
             Directory.Delete(Folder, true);
         }
@@ -240,6 +266,7 @@ service anvil {{
             Assert.Equal("New commissioning file", mail.Subject);
             Assert.StartsWith("The commissioning file is attached.", mail.Body);
             Assert.Equal(report, mail.BinaryBody);
+            Assert.Contains(", TLS,", File.ReadAllText(Path.Combine(_Servers.Folder, "dovecot.log"))); // the login went over TLS
 
             // A text mail from SmtpClient, as the SMTP server received it.
             Send(OTAProtocolTypes.MailFormatType.mftStandardText, "Fuel level read back", null, Encoding.ASCII.GetBytes(TextBody));

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Net.Sockets;
+using System.Net.Security;
 using System.IO;
 
 
@@ -26,7 +27,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         private String serverResonse = "";
 
         private TcpClient server;
-        private NetworkStream netStream;
+        private string serverHost;
+        private Stream netStream;
         private StreamReader readStream;
         private String data;
         private Byte[] szData;
@@ -190,8 +192,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 			bool DeleteMsg = false;
 			if ( socketConnected && popLoggedIn ) {
 				try {
-					netStream = server.GetStream();
-					readStream = new StreamReader(server.GetStream());
+					readStream = new StreamReader(netStream);
 					data = "DELE " + id.ToString() + CRLF;
 					szData = System.Text.Encoding.ASCII.GetBytes( data.ToCharArray() );
 					netStream.Write( szData, 0, szData.Length );
@@ -211,6 +212,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		public bool ConnectSocket( string host, int serverPort ) {
 			try {
 				server = new TcpClient( host, serverPort );
+				serverHost = host;
 			}
             catch(Exception ex)
             {
@@ -255,6 +257,19 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 readStream = new StreamReader(server.GetStream());
                 serverResonse += readStream.ReadLine();
 
+                // User name and password go only over TLS (STLS, RFC 2595), checked against the host name as usual.
+                data = "STLS" + CRLF;
+                szData = System.Text.Encoding.ASCII.GetBytes(data.ToCharArray());
+                netStream.Write(szData, 0, szData.Length);
+                string tlsResult;
+                serverResonse += tlsResult = readStream.ReadLine();
+                if (tlsResult.IndexOf("+OK") < 0)
+                    throw new IOException("The server offers no TLS: " + tlsResult);
+                SslStream tlsStream = new SslStream(server.GetStream());
+                tlsStream.AuthenticateAsClient(serverHost);
+                netStream = tlsStream;
+                readStream = new StreamReader(tlsStream);
+
                 data = "USER " + UserName + CRLF;
                 szData = System.Text.Encoding.ASCII.GetBytes(data.ToCharArray());
                 netStream.Write(szData, 0, szData.Length);
@@ -289,8 +304,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 			bool LogOff = false;
 			if ( socketConnected && popLoggedIn ) {
 				try {
-					netStream = server.GetStream();
-					readStream = new StreamReader(server.GetStream());
+					readStream = new StreamReader(netStream);
 					data = "QUIT" + CRLF;
 					szData = System.Text.Encoding.ASCII.GetBytes( data.ToCharArray() );
 					netStream.Write( szData, 0, szData.Length );
@@ -311,8 +325,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 			int numberOfMsgs = 0;
 			if ( socketConnected && popLoggedIn ) {
 				try {
-					netStream = server.GetStream();
-					readStream = new StreamReader(server.GetStream());
+					readStream = new StreamReader(netStream);
 					data = "STAT" + CRLF;
 					szData = System.Text.Encoding.ASCII.GetBytes( data.ToCharArray() );
 					netStream.Write( szData, 0, szData.Length );
