@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -48,7 +49,15 @@ namespace Mpup.Tests
                 log.FileName = file;
                 log.TelnetPort = MailServers.FreePort();
                 log.EnableConsoleLogging = true;
-                log.EnableFileLogging = true;
+                var enablingFile = new Thread(() => log.EnableFileLogging = true);
+                lock (Console.Out) // the writer thread waits in the console sink while the file sink is enabled
+                {
+                    log.Warn("console entry");
+                    Thread.Sleep(300);
+                    enablingFile.Start();
+                    Thread.Sleep(300);
+                }
+                enablingFile.Join();
                 log.EnableTelnetLogging = true;
                 using var telnet = new TcpClient("127.0.0.1", log.TelnetPort) { ReceiveTimeout = 10000 };
                 Thread.Sleep(500); // the sink accepts the client on its own thread
@@ -61,6 +70,10 @@ namespace Mpup.Tests
                 string block = new string('x', 1000);
                 for (int i = 0; i < 70; i++)
                     log.Write(block);
+                Assert.True(AssoicateListeners.TieDebuggerToFastLogger(true));
+                log.Level = "DEBUG";
+                Debug.WriteLine("debugger entry");
+                log.Level = "WARN";
                 FastLogger.Shutdown();
 
                 string telnetText = new StreamReader(telnet.GetStream()).ReadToEnd();
@@ -74,6 +87,7 @@ namespace Mpup.Tests
                     Assert.DoesNotContain("debug entry", text);
                     Assert.Equal(70, text.Split(block).Length - 1);
                     Assert.Contains("Terminate logging", text);
+                    Assert.Matches(@"DEBUG\t \[[^\]]*\]\[\] debugger entry", text);
                 }
                 Assert.True(new FileInfo(file).Length < 256 * 252);
             }
@@ -305,6 +319,7 @@ namespace Mpup.Tests
             string application = Assembly.GetEntryAssembly().Location;
             string name = Path.GetFileNameWithoutExtension(application);
             string configFile = application + ".config";
+            string otherFolder = Directory.CreateTempSubdirectory("settings-").FullName;
             new XDocument(new XElement("configuration", new XElement("applicationSettings", new XElement(name + ".Properties.Settings",
                 new XElement("setting", new XAttribute("name", "CommissioningServerPath"), new XAttribute("serializeAs", "String"), new XElement("value", "http://gateway.example/commission?unit=7&mode=full")),
                 new XElement("setting", new XAttribute("name", "ListeningPort"), new XAttribute("serializeAs", "String"), new XElement("value", "4181")))))).Save(configFile);
@@ -321,9 +336,15 @@ namespace Mpup.Tests
                 Assert.Equal(new[] { "http://gateway.example/commission?unit=7&mode=full", "4281", "Warn" }, settings.Elements("setting").Select(s => s.Element("value").Value));
                 Assert.Equal("LogLevel", (string)settings.Elements("setting").Last().Attribute("name"));
                 Assert.Equal("4281", ConfigurationSettings.GetSetting("ListeningPort"));
+
+                ConfigurationSettings.UseExternalApplicationConfigFileFilePath = Path.Combine(otherFolder, Path.GetFileName(application));
+                File.WriteAllText(ConfigurationSettings.UseExternalApplicationConfigFileFilePath + ".config", File.ReadAllText(configFile).Replace("ListeningPort", "SyncStationPort"));
+                Assert.Equal("4281", ConfigurationSettings.GetSetting(ConfigurationSettings.Setting2.SyncStationPort));
             }
             finally
             {
+                ConfigurationSettings.UseExternalApplicationConfigFileFilePath = null;
+                Directory.Delete(otherFolder, true);
                 File.Delete(configFile);
             }
         }

@@ -19,6 +19,11 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
 		protected string m_currentLine = "";
 
 		/// <summary>
+		/// Guards the current line.
+		/// </summary>
+		private readonly object m_currentLineLock = new object();
+
+		/// <summary>
 		/// Binds listener to specified fast logger name.
 		/// </summary>
 		/// <param name="name"> The name of the FastLogger to which messages are sent.</param>
@@ -137,7 +142,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
 		{
 			if (message != null)
 			{
-				lock (this.m_currentLine)
+				lock (this.m_currentLineLock)
 				{
 					this.m_currentLine += message;
 
@@ -256,6 +261,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
 				{
 					m_blAssociatedDebugger = true;
 					FastDebugListener x = new FastDebugListener("");
+					Trace.Listeners.Add(x); // Debug output goes to the same listeners as Trace
 					return true;
 				}
 			}

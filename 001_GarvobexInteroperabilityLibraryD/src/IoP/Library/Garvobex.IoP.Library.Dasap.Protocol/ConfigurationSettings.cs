@@ -131,16 +131,16 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 }
                 else
                 {
-                    applicationName = UseExternalApplicationConfigFileFilePath;
-                    path.Append(Path.GetFileName(UseExternalApplicationConfigFileFilePath));
+                    applicationName = Path.GetFileNameWithoutExtension(UseExternalApplicationConfigFileFilePath);
+                    path.Append(UseExternalApplicationConfigFileFilePath);
                 }
                 string directoryPath = Path.GetDirectoryName(path.ToString());
-                filePath = Path.Combine(directoryPath, "App.config");
+                string appConfigFilePath = Path.Combine(directoryPath, "App.config");
                 path.Append(".config");
                 filePath = path.ToString();
                 if (!File.Exists(filePath))
                 {
-                    filePath = path?.ToString() + ".config";
+                    filePath = appConfigFilePath;
 
                     if (!File.Exists(filePath))
                     {
@@ -245,7 +245,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             string filepath, applicationName;
             if (getSettingsDocument(out filepath, out doc, out applicationName))
             {
-                string xpath = string.Format(getSearchPattern(applicationName), key);
+                string xpath = string.Format(getSearchPattern(applicationName.Replace(".vshost", "")), key);
 
                 XmlNode node = doc.SelectSingleNode(xpath);
                 if (node != null)
@@ -257,7 +257,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     XmlElement valueElement = doc.CreateElement("value");
                     valueElement.InnerText = value;
 
-                    xpath = string.Format(getSearchPattern(applicationName), key);
+                    xpath = string.Format(_settingsRootNode + "/setting[@name='{0}']", key);
                     node = doc.SelectSingleNode(xpath);
                     if (node != null)
                     {

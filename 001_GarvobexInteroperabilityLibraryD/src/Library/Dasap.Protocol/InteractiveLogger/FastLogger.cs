@@ -86,7 +86,10 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
             LogSink obj;
             obj = TelnetSink.GetInstance();
             obj.Open();
-            m_logSinks.Add(obj);
+            lock (m_logSinks)
+            {
+              m_logSinks.Add(obj);
+            }
           }
         }
       }
@@ -105,7 +108,10 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
             LogSink obj;
             obj = ConsoleSink.GetInstance();
             obj.Open();
-            m_logSinks.Add(obj);
+            lock (m_logSinks)
+            {
+              m_logSinks.Add(obj);
+            }
           }
         }
       }
@@ -138,7 +144,10 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
             LogSink obj;
             obj = FileSink.GetInstance();
             obj.Open();
-            m_logSinks.Add(obj);
+            lock (m_logSinks)
+            {
+              m_logSinks.Add(obj);
+            }
           }
         }
       }

@@ -203,6 +203,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
                 {
                     // Open or create a new...
                     m_file = new FileStream(m_fileName, FileMode.Create, FileAccess.Write, FileShare.Read);
+                    m_currentFileSize = 0;
                 }
             }
             catch
