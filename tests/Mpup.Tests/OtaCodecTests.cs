@@ -103,6 +103,7 @@ namespace Mpup.Tests
             Assert.Equal(MachineDataType.UInt32, registerDefinition.DataType);
             Assert.Equal("s", registerDefinition.Unit);
             Assert.False(MachineSystemRegister.GetType("NoSuchRegister", out _));
+            Assert.Equal(MachineDataType.UInt32, MachineSystemRegister.GetRegisterDefinition(MachineSystemRegisterType.ArtiqTotalInsertedRegisters).DataType);
 
             var eventType = (MachineSystemEventType)Enum.Parse(typeof(MachineSystemEventType), "ArtiqMachineRegisterQuotaExeeded");
             var eventDefinition = MachineSystemEvent.GetEventDefinition(eventType);

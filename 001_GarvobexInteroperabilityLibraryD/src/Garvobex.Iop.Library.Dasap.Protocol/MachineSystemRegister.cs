@@ -216,7 +216,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 				case MachineSystemRegisterType.ArtiqTotalInsertedRegisters:
 				    retVal.RegisterName = GetName(systemRegister);
 					retVal.Description = "Total stored parameters";
-					retVal.DataType = MachineDataType.Boolean;
+					retVal.DataType = MachineDataType.UInt32;
 					retVal.Unit = ""; 
                     retVal.DecimalCount = 0;
 					retVal.DefaultGraphType = MachineRegisterGraphType.BarGraphGroupBySum;
@@ -224,7 +224,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 				case MachineSystemRegisterType.ArtiqTotalInsertedRegisterArrays:
 				    retVal.RegisterName = GetName(systemRegister);
 					retVal.Description = "Total stored parameter arrays";
-					retVal.DataType = MachineDataType.Boolean;
+					retVal.DataType = MachineDataType.UInt32;
 					retVal.Unit = ""; 
                     retVal.DecimalCount = 0;
 					retVal.DefaultGraphType = MachineRegisterGraphType.BarGraphGroupBySum;
@@ -232,7 +232,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 				case MachineSystemRegisterType.ArtiqDailyInsertedRegisters:
 				    retVal.RegisterName = GetName(systemRegister);
 					retVal.Description = "Daily stored parameters";
-					retVal.DataType = MachineDataType.Boolean;
+					retVal.DataType = MachineDataType.UInt32;
 					retVal.Unit = ""; 
                     retVal.DecimalCount = 0;
 					retVal.DefaultGraphType = MachineRegisterGraphType.BarGraphGroupBySumDelta;
@@ -240,7 +240,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 				case MachineSystemRegisterType.ArtiqDailyInsertedRegisterArrays:
 				    retVal.RegisterName = GetName(systemRegister);
 					retVal.Description = "Daily stored parameter arrays";
-					retVal.DataType = MachineDataType.Boolean;
+					retVal.DataType = MachineDataType.UInt32;
 					retVal.Unit = ""; 
                     retVal.DecimalCount = 0;
 					retVal.DefaultGraphType = MachineRegisterGraphType.BarGraphGroupBySumDelta;
