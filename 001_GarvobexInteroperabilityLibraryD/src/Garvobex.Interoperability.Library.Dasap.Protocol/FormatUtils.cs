@@ -91,7 +91,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         public static int GetNumberOfDecimals(string registerUnitString, int defaultDecimals)
         {
-            int NoOfDecimal = 0;
+            int NoOfDecimal = -1;
 
             if(!string.IsNullOrEmpty(registerUnitString))
             {

@@ -28,7 +28,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		/// <param name="serializedStringObj"></param>
 		public MachineLogset(object serializedStringObj)
 		{
-			RegisterNames = Convert.ToString(serializedStringObj).Split(';');
+			RegisterNames = Convert.ToString(serializedStringObj).Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		/// <summary>

@@ -55,7 +55,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		/// <returns>Serialized string.</returns>
 		public string Serialize()
 		{
-			return string.Format("{0};{1};{2}",SampleInterval, UtcStartTime.ToString(ARTIQ_DATETIME_FORMAT), UtcStopTime.ToString(ARTIQ_DATETIME_FORMAT));
+			return string.Format("{0};{1};{2}",SampleInterval, UtcStartTime.ToString(ARTIQ_DATETIME_FORMAT, usCultureInfo), UtcStopTime.ToString(ARTIQ_DATETIME_FORMAT, usCultureInfo));
 		}
 	}
 }

@@ -28,7 +28,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
         public string Serialize()
         {
-            return string.Format("{0};{1};{2}", SampleInterval, UtcStartTime.ToString(ARTIQ_DATETIME_FORMAT), UtcStopTime.ToString(ARTIQ_DATETIME_FORMAT));
+            return string.Format("{0};{1};{2}", SampleInterval, UtcStartTime.ToString(ARTIQ_DATETIME_FORMAT, usCultureInfo), UtcStopTime.ToString(ARTIQ_DATETIME_FORMAT, usCultureInfo));
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
     {
         public static UInt16 StreamToUInt16(Byte[] bytes, ref Int32 index)
         {
-            if (index < bytes.Length)
+            if (index + 2 <= bytes.Length)
             {
                 UInt16 val = (UInt16)Swap(bytes[index] << 8 | bytes[index + 1], 2);
                 index += 2;
@@ -27,7 +27,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         /// <returns>Int16 represenation of bytestream</returns>
         public static Int16 StreamToInt16(Byte[] bytes, ref Int32 index)
         {
-            if (index < bytes.Length)
+            if (index + 2 <= bytes.Length)
             {
                 Int16 val = (Int16)Swap(bytes[index] << 8 | bytes[index + 1], 2);
                 index += 2;
@@ -38,7 +38,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         public static UInt32 StreamToUInt32(Byte[] bytes, ref Int32 index)
         {
-            if (index < bytes.Length)
+            if (index + 4 <= bytes.Length)
             {
                 return (UInt32)Swap((bytes[index++] << 24) | (bytes[index++] << 16) | (bytes[index++] << 8) | bytes[index++], 4);
             }
@@ -58,7 +58,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         public static Int32 StreamToInt32(Byte[] bytes, ref Int32 index)
         {
-            if (index < bytes.Length)
+            if (index + 4 <= bytes.Length)
             {
                 return Swap((bytes[index++] << 24) | (bytes[index++] << 16) | (bytes[index++] << 8) | bytes[index++], 4);
             }
