@@ -119,10 +119,10 @@ namespace Mpup.Tests
                 Assert.Contains("FromCmId:ToCmId=1:1000 NextTxSn=2", pickupPoint.GetRxQueueStringDump());
 
                 // Its executive runs by itself: the gateway confirms the startup event; its timer takes in the message for it.
-                Assert.True(TestGateway.WaitUntil(() => gateway.PrintedAll("event=ArtiqStartupEvent level=CurrentState") && counts.Last() == (1, 0), 40000), gateway.Output);
+                Assert.True(TestGateway.WaitUntil(() => gateway.PrintedAll("event=ArtiqStartupEvent level=CurrentState") && counts.Last() == (1, 0)
+                    && pickupPoint.GetRxSnStringDump().Contains("SNSink=1"), 40000), gateway.Output);
                 lock (servers)
                     Assert.Equal(new[] { "", "Gateway" }, servers.Distinct());
-                Assert.Contains("SNSink=1", pickupPoint.GetRxSnStringDump());
             }
             finally
             {
