@@ -58,7 +58,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
             if (NotificationManagerCompat.From(Application.Context).AreNotificationsEnabled())
                 return true;
 
-            var activityPermissionValue = ContextCompat.CheckSelfPermission(Application.Context, Manifest.Permission.PostNotifications);
+            var activityPermissionValue = ContextCompat.CheckSelfPermission(Application.Context, "android.permission-group.NOTIFICATIONS");
 
             if (activityPermissionValue == Permission.Granted)
                 return true;
