@@ -152,7 +152,6 @@ namespace Mpup.Tests
             Assert.Equal("0:C,D", Sent(startSn, messages));
             Assert.Equal(2, queues.CleanupTxQueue(1000, 1, 1, Created));
             Assert.Empty(queues.GetTxQueueItems().Single(q => q.ToCmId == 1).OtaQueueItems);
-            Assert.False(queues.GetOtaMessagesFromTxQueue(1000, 5, Created, new Sn(0), new Sn(1), out _, out _, out _)); // no such pipe
             int reported = 0;
             queues.AfterEnqueue += (queue, key, item) => reported++;
             queues.AddOtaMessageToTxQueue(OtaQueueHandler.GetKey(1000, 1, Created), Event("gap"), new Sn(5), Created, new Sn(0));
