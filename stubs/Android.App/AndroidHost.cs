@@ -137,17 +137,14 @@ namespace Android.App
         // The console host cannot kill the app's process: it hands that null intent to each running service, on the main thread.
         public static void RestartStickyServices()
         {
-            foreach (var type in RunningServices())
+            List<Service> services;
+            lock (_Services)
             {
-                _MainHandler.Post(() =>
-                {
-                    Service service;
-                    lock (_Services)
-                    {
-                        _Services.TryGetValue(type, out service);
-                    }
-                    service?.OnStartCommand(null, 0, ++_StartId);
-                });
+                services = _Services.Values.ToList();
+            }
+            foreach (var service in services)
+            {
+                _MainHandler.Post(() => service.OnStartCommand(null, 0, ++_StartId));
             }
         }
 
