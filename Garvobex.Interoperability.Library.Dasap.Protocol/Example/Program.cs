@@ -109,7 +109,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Example
 
     public class GatewayConfiguration : IDasapConfiguration
     {
-        public ulong CMID { get; set; } = 1;
+        public ulong CMID { get; set; } = PipeInfo.GWCmid;
         public int BroadcastPort { get; set; }
         public int ListeningPort { get; set; }
         public bool EnableBroadcastPing => false;

@@ -108,8 +108,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 			{
 				var result = SessionSessionSnTop - SessionSessionInitialSnSink;
 
-				if (result.Value > 0xFFFF)
-					return 0xFFFF;
+				if (result.Value > ushort.MaxValue)
+					return ushort.MaxValue;
 
 				return Convert.ToInt32(result.Value);
 			}
@@ -119,8 +119,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 			get
 			{
 				var result = SessionSessionSnTop - SessionSessionCurrentSnSink;
-				if (result.Value > 0xFFFF)
-					return 0xFFFF;
+				if (result.Value > ushort.MaxValue)
+					return ushort.MaxValue;
 
 				return Convert.ToInt32(result.Value);
 			}

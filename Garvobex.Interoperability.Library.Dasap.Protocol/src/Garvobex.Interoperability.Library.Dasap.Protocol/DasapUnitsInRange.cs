@@ -306,7 +306,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         /// <returns>True if the unit can have the lock, otherwise false.</returns>
         public bool IsUnitNextInSynchronizationQueue(UInt64 unitCmid)
         {
-            if (unitCmid == 1) return true; /// If unitCmId = 1 and we only have a few units, it is possible to enter priority queue.
+            if (unitCmid == PipeInfo.GWCmid) return true; /// If unitCmId = 1 and we only have a few units, it is possible to enter priority queue.
 
             var prioritizedSynchronizationQueue = new SortedList<DateTime, DasapUnitInfo>();
             var utcNow = TimeOffsetHandler.UtcNow;

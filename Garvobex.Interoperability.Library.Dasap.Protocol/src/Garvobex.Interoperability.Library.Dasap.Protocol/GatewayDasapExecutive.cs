@@ -13,7 +13,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         /// <param name="getCmIdProvider"></param>
         /// <param name="configuration"></param>
         public GatewayDasapExecutive(IOtaTransmitHandler otaTransmitHandler, IOtaReceiveHandler otaReceiveHandler, IGetCmIdProvider getCmIdProvider, IDasapConfiguration configuration)
-            : base(1, ServiceProviderType.Gateway, otaTransmitHandler, otaReceiveHandler, getCmIdProvider, configuration)
+            : base(PipeInfo.GWCmid, ServiceProviderType.Gateway, otaTransmitHandler, otaReceiveHandler, getCmIdProvider, configuration)
         {
         }
 
@@ -26,7 +26,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         /// <param name="localIpEndPoints">The local endpoints to use for communication on the LAN.</param>
         /// <param name="configuration"></param>
         public GatewayDasapExecutive(IOtaTransmitHandler otaTransmitHandler, IOtaReceiveHandler otaReceiveHandler, IGetCmIdProvider getCmIdProvider, IPEndPoint[] localIpEndPoints, IDasapConfiguration configuration)
-            : base(1, ServiceProviderType.Gateway, otaTransmitHandler, otaReceiveHandler, getCmIdProvider, localIpEndPoints, configuration)
+            : base(PipeInfo.GWCmid, ServiceProviderType.Gateway, otaTransmitHandler, otaReceiveHandler, getCmIdProvider, localIpEndPoints, configuration)
         {
         }
     }

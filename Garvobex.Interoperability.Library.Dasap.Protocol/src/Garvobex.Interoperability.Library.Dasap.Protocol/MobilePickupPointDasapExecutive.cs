@@ -62,7 +62,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         {
             ulong fileTime;
             GetPipeInfoPartsFromFileName(pipeFileName, out fromCmId, out toCmId, out fileTime, out firstSn, out nextSn);
-            creationTime = DateTime.FromFileTimeUtc((long)fileTime * 10 * 1000000);
+            creationTime = DateTime.FromFileTimeUtc((long)fileTime * TimeSpan.TicksPerSecond);
         }
 
         private static void GetPipeInfoPartsFromFileName(string pipeFileName, out uint nextSn)
@@ -119,7 +119,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         {
             foreach (var q in otaTransmitHandler.GetTxQueueItems())
             {
-                if (q.FromCmId != CmId && q.FromCmId != 1)
+                if (q.FromCmId != CmId && q.FromCmId != PipeInfo.GWCmid)
                 {
                     //Dump the messages in the tx queue to disk, to prevent loss of messages if program is shut down 
                     //Dump from the sink
