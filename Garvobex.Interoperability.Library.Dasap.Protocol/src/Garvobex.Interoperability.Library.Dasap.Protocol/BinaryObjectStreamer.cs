@@ -215,7 +215,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                             ArrayRepAttribute arrayRepAttribute = (ArrayRepAttribute)arrayRepAttributes[0];
                             if (arrayRepAttribute.LengthSize == 0) // fixed sized array, don't send length in message
                             {
-                                arrayLen = (int)arrayRepAttribute.FixedSize;
+                                arrayLen = arrayRepAttribute.FixedSize;
                             }
                             else
                             {
@@ -302,7 +302,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                         {
                             ArrayRepAttribute arrayRepAttribute = (ArrayRepAttribute)arrayRepAttributes[0];
                             if (arrayRepAttribute.LengthSize == 0) // fixed sized array, don't send length in message
-                                arrayLen = (int)arrayRepAttribute.FixedSize;
+                                arrayLen = arrayRepAttribute.FixedSize;
                             else
                                 throw new ArgumentException("Can't determen size of variabl length arrays @" + PlaceInfo(stt));
                         }
@@ -331,8 +331,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     }
                     else
                     {
-                        int size = Marshal.SizeOf(stt.type);
-                        sum += size;
+                        sum += Marshal.SizeOf(stt.type);
                     }
                 }
             }

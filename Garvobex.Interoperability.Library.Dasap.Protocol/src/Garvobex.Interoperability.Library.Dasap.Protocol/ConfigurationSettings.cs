@@ -303,7 +303,6 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
                 if (System.Environment.OSVersion.Platform == PlatformID.Unix)
                 {
-                    System.Diagnostics.Process cp = System.Diagnostics.Process.GetCurrentProcess();
                     return moduleName.Append(System.Reflection.Assembly.GetEntryAssembly().Location).Length;                    
                 }
                 else

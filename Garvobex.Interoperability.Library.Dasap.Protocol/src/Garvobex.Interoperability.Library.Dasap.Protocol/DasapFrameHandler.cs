@@ -10,7 +10,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
     public class DasapFrameHandler
     {
 
-        uint _txFrameSequenceNumber = (uint)1;
+        uint _txFrameSequenceNumber = 1;
 
         ulong _originatorCmId;
 
@@ -24,7 +24,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         {
             if (_txFrameSequenceNumber >= uint.MaxValue - 2)
             {
-                _txFrameSequenceNumber = (uint)1;
+                _txFrameSequenceNumber = 1;
             }
             else
             {

@@ -334,7 +334,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                                     {
                                         receiveEp = GetTxNicForUnit(receivingCmId);
                                     }
-                                    bool success = SendResponse(frameSn, dasapResponse, receiveEp, destEp);
+                                    SendResponse(frameSn, dasapResponse, receiveEp, destEp);
                                 }
                             }
                             else if (otaMessages != null)

@@ -157,8 +157,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		{
 			base.Serialize(byteList);
 
-			ushort ln = (ushort)_rxQueueCmSequenceNumbers.Length;
-			ProtocolUtils.AddToStream(byteList, ln);
+			ProtocolUtils.AddToStream(byteList, (ushort)_rxQueueCmSequenceNumbers.Length);
 			foreach (RxQueueCmSequenceNumberType rx in _rxQueueCmSequenceNumbers)
 			{
 				ProtocolUtils.AddToStream(byteList, rx.FromCmId);

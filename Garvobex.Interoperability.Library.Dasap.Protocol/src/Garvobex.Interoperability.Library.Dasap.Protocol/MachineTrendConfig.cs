@@ -44,8 +44,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 		{
 			string[] splitted = Convert.ToString(serializedStringObj).Split(';');
 			SampleInterval = Int32.Parse(splitted[0]);
-			UtcStartTime = DateTime.ParseExact(Convert.ToString(splitted[1]), ARTIQ_DATETIME_FORMAT, usCultureInfo);
-			UtcStopTime = DateTime.ParseExact(Convert.ToString(splitted[2]), ARTIQ_DATETIME_FORMAT, usCultureInfo);
+			UtcStartTime = DateTime.ParseExact(splitted[1], ARTIQ_DATETIME_FORMAT, usCultureInfo);
+			UtcStopTime = DateTime.ParseExact(splitted[2], ARTIQ_DATETIME_FORMAT, usCultureInfo);
 		}
 
 		/// <summary>

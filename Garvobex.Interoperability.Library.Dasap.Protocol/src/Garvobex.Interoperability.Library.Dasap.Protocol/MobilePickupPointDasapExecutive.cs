@@ -384,8 +384,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     pInfo.MessageCount += (ushort)(nextSn - firstSn);
                     var data = new[] { pInfo };
                     _dasapUnitsInRange.AddUnitOrUpdate(ServiceProviderType.RemoteOperation, fromCmId);
-                    var seqNr = (uint)0;
-                    var message = new DasapPipeInfoRequestMessage(ServiceProviderType.RemoteOperation, seqNr,
+                    var message = new DasapPipeInfoRequestMessage(ServiceProviderType.RemoteOperation, 0,
                         data);
                     HandleIncomingPipeInformation(message, fromCmId);
                     UpdateSessionStatus(fromCmId);
@@ -458,8 +457,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         private string[] GetPipeFileNames(ulong fromCmId, ulong toCmId, DateTime creationTime)
         {
-            var cT = (ulong)creationTime.ToFileTimeUtc() / TimeSpan.TicksPerSecond;
-            return GetPipeFileNames(fromCmId, toCmId, cT);
+            return GetPipeFileNames(fromCmId, toCmId, (ulong)creationTime.ToFileTimeUtc() / TimeSpan.TicksPerSecond);
         }
 
         public IEnumerable<int> ReloadMessagesFromFile(ulong fromOtaCmId, ulong toOtaCmId, DateTime creationTime,

@@ -69,8 +69,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         {
             if (index < bytes.Length)
             {
-                Byte val = bytes[index++];
-                return val;
+                return bytes[index++];
             }
             return 0;
         }

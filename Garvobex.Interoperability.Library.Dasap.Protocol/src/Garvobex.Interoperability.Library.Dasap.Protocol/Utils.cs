@@ -23,14 +23,12 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
         public static Byte GetHiByte(UInt16 data)
         {
-            Byte hi = (Byte)(data >> 8);
-            return hi;
+            return (Byte)(data >> 8);
         }
 
         public static Byte GetLowByte(UInt16 data)
         {
-            Byte low = (Byte)(data);
-            return low;
+            return (Byte)(data);
         }
 
         public static UInt16 MakeWord(Byte highByte, Byte lowByte)

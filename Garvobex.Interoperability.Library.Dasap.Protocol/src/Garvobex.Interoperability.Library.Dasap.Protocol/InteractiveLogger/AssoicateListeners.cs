@@ -260,8 +260,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
 				if (!m_blAssociatedDebugger)
 				{
 					m_blAssociatedDebugger = true;
-					FastDebugListener x = new FastDebugListener("");
-					Trace.Listeners.Add(x); // Debug output goes to the same listeners as Trace
+					Trace.Listeners.Add(new FastDebugListener("")); // Debug output goes to the same listeners as Trace
 					return true;
 				}
 			}
@@ -277,7 +276,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
 			if (!m_blAssociatedConsole)
 			{
 				m_blAssociatedConsole = true;
-				FastConsoleListener x = new FastConsoleListener("");
+				new FastConsoleListener("");
 			}
 			throw new System.NotImplementedException("TieStandardStreamsToFastLogger is not implemented yet");
 		}
@@ -291,8 +290,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
 			if (!m_blAssociatedTrace)
 			{
 				m_blAssociatedTrace = true;
-				FastTraceListener x = new FastTraceListener("");
-				Trace.Listeners.Add(x);
+				Trace.Listeners.Add(new FastTraceListener(""));
 				return true;
 			}
 			return false;

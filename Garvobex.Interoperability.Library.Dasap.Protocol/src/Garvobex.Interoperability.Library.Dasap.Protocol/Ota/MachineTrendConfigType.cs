@@ -22,8 +22,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         {
             var split = serializedString.Split(';');
             SampleInterval = int.Parse(split[0]);
-            UtcStartTime = DateTime.ParseExact(Convert.ToString(split[1]), ARTIQ_DATETIME_FORMAT, usCultureInfo);
-            UtcStopTime = DateTime.ParseExact(Convert.ToString(split[2]), ARTIQ_DATETIME_FORMAT, usCultureInfo);
+            UtcStartTime = DateTime.ParseExact(split[1], ARTIQ_DATETIME_FORMAT, usCultureInfo);
+            UtcStopTime = DateTime.ParseExact(split[2], ARTIQ_DATETIME_FORMAT, usCultureInfo);
         }
 
         public string Serialize()

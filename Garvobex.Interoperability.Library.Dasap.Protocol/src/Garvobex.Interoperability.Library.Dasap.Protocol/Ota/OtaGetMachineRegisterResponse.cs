@@ -56,7 +56,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             MachineDataType = (MachineDataType)ProtocolUtils.StreamToByte(otaBytes, ref index);
             UInt16 valueCount = ProtocolUtils.StreamToUInt16(otaBytes, ref index);
 
-            Values = new Object[(int)valueCount];
+            Values = new Object[valueCount];
 
             for (int i = 0; i < valueCount; i++)
             {

@@ -91,9 +91,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             IsArray = isArray;
             ArraySize = arraySize;
             if (registerType != null)
-                RegisterType = (RegisterTypeType)registerType;
+                RegisterType = registerType;
             if (registerValueType != null)
-                RegisterValueType = (RegisterValueTypeType)registerValueType;
+                RegisterValueType = registerValueType;
             if (numberOfDecimals != null)
                 NumberOfDecimals = numberOfDecimals;
             if (transmissionPriority != null)

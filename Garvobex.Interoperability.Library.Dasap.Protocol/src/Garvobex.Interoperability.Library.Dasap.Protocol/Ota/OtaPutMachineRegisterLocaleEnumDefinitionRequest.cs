@@ -40,7 +40,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                 descriptionLength += shortSize;
             }
 
-            this.messageLen = (UInt16)((int)staticLength + descriptionLength + OtaMessageFormatter.GetStringSize(this.MachineRegisterName, this.LanguageCode));
+            this.messageLen = (UInt16)(staticLength + descriptionLength + OtaMessageFormatter.GetStringSize(this.MachineRegisterName, this.LanguageCode));
 
         }
         #endregion

@@ -41,7 +41,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                 }
             }
 
-            this.messageLen = (UInt16)((int)staticLength + variableLength);
+            this.messageLen = (UInt16)(staticLength + variableLength);
         }
         #endregion
 

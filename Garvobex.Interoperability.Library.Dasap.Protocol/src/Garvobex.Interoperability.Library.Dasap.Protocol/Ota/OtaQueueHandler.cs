@@ -703,13 +703,12 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         //Useful for filtering idle connection attempts
         public bool IsOtaMessagesFromTxQueueAvailable(ulong serverCmId)
         {
-            bool result = GetOtaMessagesFromTxQueue(serverCmId,
+            return GetOtaMessagesFromTxQueue(serverCmId,
                                                     out _,
                                                     out _,
                                                     out _,
                                                     out OtaMessageBase[] _,
                                                     out _);
-            return result;
         }
 
         public void ReportOtaMessagesSentFromTxQueue(ulong sentToServerCmId, ulong fromOtaCmId, ulong toOtaCmId, uint sentUpToSn)

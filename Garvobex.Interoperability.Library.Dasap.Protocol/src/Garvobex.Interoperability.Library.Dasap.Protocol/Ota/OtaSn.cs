@@ -45,8 +45,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
 		public static Sn operator +(Sn val1, Sn val2)
 		{
-			Sn result = new Sn(val1.Value + val2.Value);
-			return result;
+			return new Sn(val1.Value + val2.Value);
 		}
 
 		public static Sn operator +(Sn val1, int val2)
