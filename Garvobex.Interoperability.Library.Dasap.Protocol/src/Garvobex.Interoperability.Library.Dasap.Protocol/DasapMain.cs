@@ -88,8 +88,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
             public void Run()
             {
-                EventHandler dasapClient = ReceivedOTAMessage;
-                if (dasapClient != null) dasapClient(fromCmId, receivedMessages, new EventArgs());
+                EventHandler handler = ReceivedOTAMessage;
+                if (handler != null) handler(fromCmId, receivedMessages, new EventArgs());
             }
         }
 
@@ -307,13 +307,13 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
                 while(CheckServerRequests() && !_doExit)
                 { 
-                    while(_frameHandler.GetReceivedDasapOrOtaMessage(out uint frameSn, out DasapMessageBase dasapRequest, out OtaMessageBase[] otaMessages, out IPEndPoint receiveEp, out IPEndPoint destEp, out ulong receivingCmId))
+                    while(_frameHandler.GetReceivedDasapOrOtaMessage(out uint frameSn, out DasapMessageBase dasapRequest, out OtaMessageBase[] otaMessages, out IPEndPoint receiveEp, out IPEndPoint destEp, out ulong senderCmId))
                     {
-                        if (receivingCmId != _dasapExecutive.CmId)
+                        if (senderCmId != _dasapExecutive.CmId)
                         {
                             if (dasapRequest != null)
                             {
-                                DasapMessageBase[] dasapResponse = _dasapExecutive.HandleDasapServerRequest(frameSn, dasapRequest, receiveEp, destEp, receivingCmId);
+                                DasapMessageBase[] dasapResponse = _dasapExecutive.HandleDasapServerRequest(frameSn, dasapRequest, receiveEp, destEp, senderCmId);
                                 _frameHandler.OriginatorCmId = _dasapExecutive.CmId;
 
                                 if (dasapResponse != null && dasapResponse.Length > 0 && dasapResponse[0] != null)
@@ -332,14 +332,14 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
                                     if(receiveEp == null)
                                     {
-                                        receiveEp = GetTxNicForUnit(receivingCmId);
+                                        receiveEp = GetTxNicForUnit(senderCmId);
                                     }
                                     SendResponse(frameSn, dasapResponse, receiveEp, destEp);
                                 }
                             }
                             else if (otaMessages != null)
                             {
-                                RaiseReceivedOTAMessagesEvent(receivingCmId, otaMessages);
+                                RaiseReceivedOTAMessagesEvent(senderCmId, otaMessages);
                             }
                         }
                     }
@@ -525,15 +525,15 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             bool sendFailed = true;
             DasapMessageBase dasapPingMessage = _dasapExecutive.GetPingMessage();
 
-            MessageBasedFrame[] broadcastFrames = _frameHandler.CreateStandaloneMessageFrames(dasapPingMessage);
-            foreach (var frame in broadcastFrames)
+            MessageBasedFrame[] pingFrames = _frameHandler.CreateStandaloneMessageFrames(dasapPingMessage);
+            foreach (var frame in pingFrames)
             {
-                var dasapPingBrodcastFrame = MessageBasedFrameFatory.Serialize(frame);
+                var dasapPingFrame = MessageBasedFrameFatory.Serialize(frame);
                 foreach (UdpClientServer udpClientServer in this._udpClientServers)
                 {
                     if (udpClientServer.LocalIpEndPoint.Address.Equals(fromAdapter))
                     {
-                        int sentLen = udpClientServer.SendTo(dasapPingBrodcastFrame, targetServer);
+                        int sentLen = udpClientServer.SendTo(dasapPingFrame, targetServer);
                         sendFailed = sendFailed && (sentLen <= 0);
 
                         ApplicationLog.WriteTraceToLogger(DasapClientLoggerName, $"ThisCmId:'{_thisCmId:X}'-SendPing: Sent Udp frame ({sentLen} bytes-{dasapPingMessage.MessageType.ToString()}) from adapter: {udpClientServer.LocalIpEndPoint.ToString()} to address: {targetServer.ToString()}");

@@ -267,12 +267,11 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 			}
 
 			PipeInfo rbuilt = receivedPipeInfo;
-			Ota.Sn pnt = new Ota.Sn(receivedPipeInfo.SnSink);
-			pnt += receivedPipeInfo.MessageCount;
-			Ota.Sn pi2 = pnt;
+			Ota.Sn topSn = new Ota.Sn(receivedPipeInfo.SnSink);
+			topSn += receivedPipeInfo.MessageCount;
 			rbuilt.SessionSessionInitialSnSink = new Ota.Sn(receivedPipeInfo.SnSink);
-			rbuilt.SessionCounterpartSnTop = pi2;
-			rbuilt.SessionSessionSnTop = pnt;
+			rbuilt.SessionCounterpartSnTop = topSn;
+			rbuilt.SessionSessionSnTop = topSn;
 
 			return rbuilt;
 		}

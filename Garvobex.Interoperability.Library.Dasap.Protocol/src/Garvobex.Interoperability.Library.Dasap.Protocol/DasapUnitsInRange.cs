@@ -383,8 +383,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             if (this._dasapServerInfos.ContainsKey(dasapUnitCmId))
             {
                 var info = this._dasapServerInfos[dasapUnitCmId];
-                var msSinceLastSynchStarted = TimeOffsetHandler.UtcNow.Subtract(info.LastSynchronizationCompleteUtcTime).TotalMilliseconds;
-                msSinceLastSynchStarted = (msSinceLastSynchStarted < 0) ? (msSinceLastSynchStarted * -1) : msSinceLastSynchStarted;
+                var msSinceLastSynchCompleted = TimeOffsetHandler.UtcNow.Subtract(info.LastSynchronizationCompleteUtcTime).TotalMilliseconds;
+                msSinceLastSynchCompleted = (msSinceLastSynchCompleted < 0) ? (msSinceLastSynchCompleted * -1) : msSinceLastSynchCompleted;
 
                 if (info.ForceSynchronization)
                 {
@@ -400,13 +400,13 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                 if ((lastUpdateOfCounterpartsQueues.Ticks > info.LastSynchronizationCompleteUtcTime.Ticks) ||
                     (lastUpdateOfLocalQueues.Ticks >= info.LastSynchronizationCompleteUtcTime.Ticks))
                 {
-                    if (msSinceLastSynchStarted > this._synchronizationBlockTimeoutIfNewData.TotalMilliseconds)
+                    if (msSinceLastSynchCompleted > this._synchronizationBlockTimeoutIfNewData.TotalMilliseconds)
                     {
                         return true;
                     }
                 } else
                 {
-                    if (msSinceLastSynchStarted > this._synchronizationBlockTimeoutIfNoNewData.TotalMilliseconds)
+                    if (msSinceLastSynchCompleted > this._synchronizationBlockTimeoutIfNoNewData.TotalMilliseconds)
                         /// There are no new data to update. We still need to check with the other unit, since we cannot tell have recieved ALL data.
                         /// This kind of junction should only occur "sometimes" for slow OTA connections...
                     {

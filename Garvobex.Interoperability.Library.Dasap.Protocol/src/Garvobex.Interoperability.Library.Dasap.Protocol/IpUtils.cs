@@ -169,20 +169,20 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 
             for (int idx = 0; idx < availableNics.Length; idx++)
             {
-                var timeClient = new UdpClientServer();
+                var nicClient = new UdpClientServer();
 
-                if (timeClient.Connect(availableNics[idx], broadcast))
+                if (nicClient.Connect(availableNics[idx], broadcast))
                 {
-                    if (subnetsBuffer.ContainsKey(timeClient.LocalIpEndPoint.Address))
+                    if (subnetsBuffer.ContainsKey(nicClient.LocalIpEndPoint.Address))
                     {
-                        timeClient.SubnetMask = subnetsBuffer[timeClient.LocalIpEndPoint.Address];
+                        nicClient.SubnetMask = subnetsBuffer[nicClient.LocalIpEndPoint.Address];
                     }
                     else
                     {
                         querySubnets = true;
                     }
 
-                    connectedNics.Add(timeClient);                }
+                    connectedNics.Add(nicClient);                }
                 list += $" {availableNics[idx].ToString()}";
             }
 

@@ -134,13 +134,13 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     }
                     if (q.NextSn > nextSnToStore)
                     {
-                        var tmp1 = OtaQueueHandler.GetKey(q.FromCmId, q.ToCmId, q.Created);
-                        tmp1 = tmp1.Replace(':', '_');
+                        var pipeKey = OtaQueueHandler.GetKey(q.FromCmId, q.ToCmId, q.Created);
+                        pipeKey = pipeKey.Replace(':', '_');
 
-                        var tmp2 = q.NextSn;
-                        var tmp3 = firstToStoreSn + "_" + tmp2;
+                        var nextSn = q.NextSn;
+                        var snRange = firstToStoreSn + "_" + nextSn;
                         var fileName = Path.Combine(Configuration.ExecutingApplicationDirectory,
-                            "_pipe_" + tmp1 + "_" + tmp3 + "_.bin");
+                            "_pipe_" + pipeKey + "_" + snRange + "_.bin");
                         //Without the pipe no file is written: a file's name marks its range as stored
                         var pipeProperty = otaTransmitHandler.GetTxQueuePipe(q.FromCmId, q.ToCmId, q.Created);
                         if (pipeProperty == null)
@@ -155,7 +155,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                                 bin.Write(q.LastChanged.ToFileTimeUtc());
                                 bin.Write(pipeProperty.MachineName);
                                 bin.Write(pipeProperty.MachineSerial);
-                                var nrOfMessages = tmp2 - firstToStoreSn;
+                                var nrOfMessages = nextSn - firstToStoreSn;
                                 bin.Write(BitConverter.GetBytes(nrOfMessages));
                                 foreach (var item in
                                     q.OtaQueueItems.Where(x =>
@@ -197,9 +197,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                     var pipeFiles = GetPipeFileNames(q.FromCmId, q.ToCmId, q.Created);
                     foreach (var fn in pipeFiles)
                     {
-                        uint x;
-                        GetPipeInfoPartsFromFileName(fn, out x);
-                        if (x < q.FirstSn)
+                        uint nextSn;
+                        GetPipeInfoPartsFromFileName(fn, out nextSn);
+                        if (nextSn < q.FirstSn)
                         {
                             _FileHandler.Delete(fn);
                         }
@@ -410,11 +410,11 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                                 }
                                 var sn = bin.ReadUInt32();
                                 var length = bin.ReadInt32();
-                                var data1 = bin.ReadBytes(length);
-                                OtaMessageBase o;
-                                OtaMessageFormatter.Deserialize(data1, out o);
+                                var dataBytes = bin.ReadBytes(length);
+                                OtaMessageBase otaMessage;
+                                OtaMessageFormatter.Deserialize(dataBytes, out otaMessage);
                                 var ret = otaReceiveHandler.ReportReceivingOtaMessage(fromCmId, fromCmId, toCmId,
-                                    creationTime, sn, o);
+                                    creationTime, sn, otaMessage);
                                 if (ret)
                                 {
                                     _sessionInfo.ReceivedPipeMessage(fromCmId, fromCmId, toCmId, sn, true);
@@ -498,7 +498,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                             {
                                 messageCount++;
                                 var sn = (uint)0;
-                                OtaMessageBase oota = null;
+                                OtaMessageBase otaMessage = null;
                                 try
                                 {
                                     sn = bin.ReadUInt32();
@@ -506,7 +506,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                                     var dataBytes = bin.ReadBytes(dataLength);
                                     if (sn >= fromSn.Value)
                                     {
-                                        OtaMessageFormatter.Deserialize(dataBytes, out oota);
+                                        OtaMessageFormatter.Deserialize(dataBytes, out otaMessage);
                                     }
                                     else
                                     {
@@ -519,7 +519,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
                                     result = -1;
                                     break;
                                 }
-                                otaTransmitHandler.SetMessage(fromOtaCmId, toOtaCmId, creationTime, sn, oota);
+                                otaTransmitHandler.SetMessage(fromOtaCmId, toOtaCmId, creationTime, sn, otaMessage);
                                 result = (int)sn;
                                 yield return result;
                                 if (stopReload)

@@ -246,34 +246,34 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         public void SendModemConnectionFailedEvent(string message)
         {
             ApplicationLog.WriteTrace("SendModemConnectionFailedEvent");
-            OtaPutMachineEventDefinitionRequest putArtiqModemInfoEefinitionRequest = new OtaPutMachineEventDefinitionRequest("ArtiqModemFailEvent", OtaPutMachineEventDefinitionRequest.MachineEventType.Time, "Application modem connection failed", 0);
+            OtaPutMachineEventDefinitionRequest putEventDefinition = new OtaPutMachineEventDefinitionRequest("ArtiqModemFailEvent", OtaPutMachineEventDefinitionRequest.MachineEventType.Time, "Application modem connection failed", 0);
             OtaPutMachineRegisterDefinitionRequest putMachineRegisterDefinitionInfoMessage = new OtaPutMachineRegisterDefinitionRequest("InfoMessage", MachineDataType.CHARN, 0, "InfoMessage", "", false, 0);
             Ota.MachineRegister[] registers = new Ota.MachineRegister[1] { new MachineRegister("InfoMessage", 0, MachineDataType.CHARN, new object[1] { message }) };
-            OtaPutMachineEventReportRequest putArtiqModemInfoEventReportRequest = new OtaPutMachineEventReportRequest("ArtiqModemFailEvent", MachineEventLevelType.Warning, 0, 0, TimeOffsetHandler.UtcNow, registers);
+            OtaPutMachineEventReportRequest putMachineEventReport = new OtaPutMachineEventReportRequest("ArtiqModemFailEvent", MachineEventLevelType.Warning, 0, 0, TimeOffsetHandler.UtcNow, registers);
 
-            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putArtiqModemInfoEefinitionRequest, new System.Collections.Generic.KeyValuePair<string, string>[] { });
+            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putEventDefinition, new System.Collections.Generic.KeyValuePair<string, string>[] { });
             queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putMachineRegisterDefinitionInfoMessage, new System.Collections.Generic.KeyValuePair<string, string>[] { });
-            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putArtiqModemInfoEventReportRequest, new System.Collections.Generic.KeyValuePair<string, string>[] { });
+            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putMachineEventReport, new System.Collections.Generic.KeyValuePair<string, string>[] { });
         }
 
         public void SendDeviceRebootedEvent()
         {
             ApplicationLog.WriteTrace("SendDeviceRebooted");
-            OtaPutMachineEventDefinitionRequest putArtiqModemInfoEefinitionRequest = new OtaPutMachineEventDefinitionRequest("ArtiqModemRebootEvent", OtaPutMachineEventDefinitionRequest.MachineEventType.Time, "Application modem failed and forced a reboot", 0);
-            OtaPutMachineEventReportRequest putArtiqModemInfoEventReportRequest = new OtaPutMachineEventReportRequest("ArtiqModemRebootEvent", MachineEventLevelType.Alarm, 0, 0, TimeOffsetHandler.UtcNow, new MachineRegister[0] { });
+            OtaPutMachineEventDefinitionRequest putEventDefinition = new OtaPutMachineEventDefinitionRequest("ArtiqModemRebootEvent", OtaPutMachineEventDefinitionRequest.MachineEventType.Time, "Application modem failed and forced a reboot", 0);
+            OtaPutMachineEventReportRequest putMachineEventReport = new OtaPutMachineEventReportRequest("ArtiqModemRebootEvent", MachineEventLevelType.Alarm, 0, 0, TimeOffsetHandler.UtcNow, new MachineRegister[0] { });
 
-            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putArtiqModemInfoEefinitionRequest, new System.Collections.Generic.KeyValuePair<string, string>[] { });
-            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putArtiqModemInfoEventReportRequest, new System.Collections.Generic.KeyValuePair<string, string>[] { });
+            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putEventDefinition, new System.Collections.Generic.KeyValuePair<string, string>[] { });
+            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putMachineEventReport, new System.Collections.Generic.KeyValuePair<string, string>[] { });
         }
 
         public void SendNewTimeSyncEvent()
         {
             ApplicationLog.WriteTrace("SendNewTimeSync");
-            OtaPutMachineEventDefinitionRequest putArtiqModemInfoEefinitionRequest = new OtaPutMachineEventDefinitionRequest("NewTimeSync", OtaPutMachineEventDefinitionRequest.MachineEventType.Time, "New DASAP time sync received", 0);
-            OtaPutMachineEventReportRequest putArtiqModemInfoEventReportRequest = new OtaPutMachineEventReportRequest("NewTimeSync", MachineEventLevelType.Normal, 0, 0, TimeOffsetHandler.UtcNow, new MachineRegister[0] { });
+            OtaPutMachineEventDefinitionRequest putEventDefinition = new OtaPutMachineEventDefinitionRequest("NewTimeSync", OtaPutMachineEventDefinitionRequest.MachineEventType.Time, "New DASAP time sync received", 0);
+            OtaPutMachineEventReportRequest putMachineEventReport = new OtaPutMachineEventReportRequest("NewTimeSync", MachineEventLevelType.Normal, 0, 0, TimeOffsetHandler.UtcNow, new MachineRegister[0] { });
 
-            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putArtiqModemInfoEefinitionRequest, new System.Collections.Generic.KeyValuePair<string, string>[] { });
-            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putArtiqModemInfoEventReportRequest, new System.Collections.Generic.KeyValuePair<string, string>[] { });
+            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putEventDefinition, new System.Collections.Generic.KeyValuePair<string, string>[] { });
+            queueHandler.AddOtaMessageToTxQueue(GatewayCmid, putMachineEventReport, new System.Collections.Generic.KeyValuePair<string, string>[] { });
         }
     }
 }

@@ -4,7 +4,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
 {
     public class WGS84LatLongClass
     {
-        const double EQUATOR_RADIUS = 6.371e6;
+        const double MEAN_EARTH_RADIUS = 6.371e6;
         const double DEGREES_FOR_CIRCLE = 360;
 
         double latRad, longRad, height;
@@ -47,11 +47,10 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
             double squareRoot = System.Math.Sqrt(1 -
                 (ECCENTRICITY_SQUARED * (System.Math.Sin(latRad) *
                 System.Math.Sin(latRad))));
-            double num1 = EQUATOR_RADIUS / squareRoot;
-            xyzpos.X = (num1 + height) * System.Math.Cos(latRad) * System.Math.Cos(longRad);
-            xyzpos.Y = (num1 + height) * System.Math.Cos(latRad) * System.Math.Sin(longRad);
-            double num3 = (num1 * (1 - ECCENTRICITY_SQUARED) + height) * System.Math.Sin(latRad); // In WGS-documentation this formula is used
-            xyzpos.Z = num3;
+            double primeVerticalRadius = EQUATOR_RADIUS / squareRoot;
+            xyzpos.X = (primeVerticalRadius + height) * System.Math.Cos(latRad) * System.Math.Cos(longRad);
+            xyzpos.Y = (primeVerticalRadius + height) * System.Math.Cos(latRad) * System.Math.Sin(longRad);
+            xyzpos.Z = (primeVerticalRadius * (1 - ECCENTRICITY_SQUARED) + height) * System.Math.Sin(latRad); // In WGS-documentation this formula is used
             return xyzpos;
         }
 
@@ -69,7 +68,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         {
             // The haversine formula determines the great-circle distance between two points on a sphere given their longitudes and latitudes. 
             // Both angles are in rad.
-            double R = EQUATOR_RADIUS;
+            double R = MEAN_EARTH_RADIUS;
             double dLat = p2.LatRad - p1.LatRad;
             double dLon = p2.LongRad - p1.LongRad;
 
@@ -81,15 +80,13 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol
         /// <returns>Degrees</returns>
         public static double GetLongitudialDegreesForMeters(double meters, WGS84LatLongClass position)
         {
-            double longitudialDegreesForMeters = meters / (System.Math.Cos(position.LatDeg * 2.0 * System.Math.PI / DEGREES_FOR_CIRCLE) * EQUATOR_RADIUS) * DEGREES_FOR_CIRCLE / (2.0 * System.Math.PI);
-            return longitudialDegreesForMeters;
+            return meters / (System.Math.Cos(position.LatDeg * 2.0 * System.Math.PI / DEGREES_FOR_CIRCLE) * MEAN_EARTH_RADIUS) * DEGREES_FOR_CIRCLE / (2.0 * System.Math.PI);
         }
 
         /// <returns>Degrees</returns>
         public static double GetLatitudialDegreesForMeters(double meters, WGS84LatLongClass position)
         {
-            double latitudialDegreesForMeters = meters / EQUATOR_RADIUS * (180.0 / System.Math.PI);
-            return latitudialDegreesForMeters;
+            return meters / MEAN_EARTH_RADIUS * (180.0 / System.Math.PI);
         }        
     }
 }

@@ -99,8 +99,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
         {
             if (m_boolOpen)
             {
-                byte[] xx = System.Text.Encoding.UTF8.GetBytes(entry.ToString() + "\r\n");
-                m_currentFileSize += xx.GetLength(0);
+                byte[] entryBytes = System.Text.Encoding.UTF8.GetBytes(entry.ToString() + "\r\n");
+                m_currentFileSize += entryBytes.GetLength(0);
                 if (m_currentFileSize > MAX_FILE_SIZE)
                 {
                     // Log rolling time...
@@ -108,12 +108,12 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.InteractiveLogger
                     // Increase file size after roll as size will increase...
                     if (m_boolOpen)
                     {
-                        m_currentFileSize += xx.GetLength(0);
+                        m_currentFileSize += entryBytes.GetLength(0);
                     }
                 }
                 if (m_boolOpen)
                 {
-                    m_file.Write(xx, 0, xx.GetLength(0));
+                    m_file.Write(entryBytes, 0, entryBytes.GetLength(0));
                     m_file.Flush();
                 }
             }

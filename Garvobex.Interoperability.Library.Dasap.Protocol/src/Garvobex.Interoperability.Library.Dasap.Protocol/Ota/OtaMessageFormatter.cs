@@ -162,11 +162,11 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         /// 文字配列からOta電文を解析する
         /// </summary>
         /// <param name="bytes">文字配列</param>
-        /// <param name="otaMessages">返答用オブジェクト</param>
+        /// <param name="otaMessage">返答用オブジェクト</param>
         /// <returns>読み込んだ配列の位置</returns>
-        public static int Deserialize(byte[] bytes, out OtaMessageBase otaMessages)
+        public static int Deserialize(byte[] bytes, out OtaMessageBase otaMessage)
         {
-            return Deserialize(bytes, 0, out otaMessages);
+            return Deserialize(bytes, 0, out otaMessage);
         }
         /// <summary>
         /// 文字配列からOta電文を解析する

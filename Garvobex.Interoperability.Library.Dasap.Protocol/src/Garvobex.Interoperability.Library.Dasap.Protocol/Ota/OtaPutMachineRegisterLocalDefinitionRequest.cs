@@ -31,7 +31,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             }
 
             // 可変個所のバイト配列長
-            var variableLength = OtaMessageFormatter.GetStringSize(EventName, LanguageCode, RegisterLocaleDescription, RegisterLocaleUnit);
+            var variableLength = OtaMessageFormatter.GetStringSize(MachineRegisterName, LanguageCode, RegisterLocaleDescription, RegisterLocaleUnit);
 
             this.messageLen = (UInt16)(staticLength + variableLength);
         }
@@ -39,9 +39,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
         #region [Public プロパティ]
         /// <summary>
-        /// EventName
+        /// MachineRegisterName
         /// </summary>
-        public string EventName { get; private set; }
+        public string MachineRegisterName { get; private set; }
         /// <summary>
         /// LanguageCode
         /// </summary>
@@ -60,16 +60,16 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         /// <summary>
         /// コンストラクタ
         /// </summary>
-        /// <param name="eventName">EventName</param>
+        /// <param name="machineRegisterName">MachineRegisterName</param>
         /// <param name="languageCode">LanguageCode</param>
-        /// <param name="machineEventLocaleDescription">RegisterLocaleDescription</param>
+        /// <param name="registerLocaleDescription">RegisterLocaleDescription</param>
         /// <param name="registerLocaleUnit">RegisterLocaleUnit</param>
-        public OtaPutMachineRegisterLocalDefinitionRequest(string eventName, string languageCode, string machineEventLocaleDescription, string registerLocaleUnit)
+        public OtaPutMachineRegisterLocalDefinitionRequest(string machineRegisterName, string languageCode, string registerLocaleDescription, string registerLocaleUnit)
             : base(0x02, OtaMessageType.PutMachineRegisterLocalDefinitionRequest)
         {
-            this.EventName = eventName;
+            this.MachineRegisterName = machineRegisterName;
             this.LanguageCode = languageCode;
-            this.RegisterLocaleDescription = machineEventLocaleDescription;
+            this.RegisterLocaleDescription = registerLocaleDescription;
             this.RegisterLocaleUnit = registerLocaleUnit;
 
             this.SetLength();
@@ -85,7 +85,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             : base(otaBytes, ref index)
         {
 
-            this.EventName = ProtocolUtils.StreamToUtf8String(otaBytes, ref index);
+            this.MachineRegisterName = ProtocolUtils.StreamToUtf8String(otaBytes, ref index);
             this.LanguageCode = ProtocolUtils.StreamToUtf8String(otaBytes, ref index);
             this.RegisterLocaleDescription = ProtocolUtils.StreamToUtf8String(otaBytes, ref index);
             this.RegisterLocaleUnit = ProtocolUtils.StreamToUtf8String(otaBytes, ref index);
@@ -100,7 +100,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
         public override void Serialize(List<byte> byteList)
         {
             base.Serialize(byteList);
-            ProtocolUtils.AddToStream(byteList, this.EventName);
+            ProtocolUtils.AddToStream(byteList, this.MachineRegisterName);
             ProtocolUtils.AddToStream(byteList, this.LanguageCode);
             ProtocolUtils.AddToStream(byteList, this.RegisterLocaleDescription);
             ProtocolUtils.AddToStream(byteList, this.RegisterLocaleUnit);

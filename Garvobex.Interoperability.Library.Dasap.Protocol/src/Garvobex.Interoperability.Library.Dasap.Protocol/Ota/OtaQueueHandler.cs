@@ -36,8 +36,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
         public static string GetKey(ulong fromOtaCmId, ulong toOtaCmId, DateTime creationTime)
         {
-            var creationTime10Ms = (ulong)creationTime.ToFileTimeUtc() / 10000000ul;
-            return GetKey(fromOtaCmId, toOtaCmId, creationTime10Ms);
+            var creationTimeSeconds = (ulong)creationTime.ToFileTimeUtc() / TimeSpan.TicksPerSecond;
+            return GetKey(fromOtaCmId, toOtaCmId, creationTimeSeconds);
         }
 
         public static string GetKey(ulong fromOtaCmId, ulong toOtaCmId, ulong creationTime)
@@ -55,8 +55,8 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
             var values = key.Split(":".ToCharArray());
             fromCmId = Convert.ToUInt64(values[0]);
             toCmId = Convert.ToUInt64(values[1]);
-            var creationTime10Ms = Convert.ToUInt64(values[2]);
-            var creationTime100Ns = creationTime10Ms * 10ul * 1000000ul;
+            var creationTimeSeconds = Convert.ToUInt64(values[2]);
+            var creationTime100Ns = creationTimeSeconds * TimeSpan.TicksPerSecond;
             creationTime = DateTime.FromFileTimeUtc((long)creationTime100Ns);
         }
 
@@ -466,7 +466,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
                     if (!restrictByCmID || fromOtaCmIdLocal == cmIdFilter || toOtaCmIdLocal == cmIdFilter)
                     {
-                        PipeInfo queue = new PipeInfo
+                        PipeInfo pipe = new PipeInfo
                         {
                             FromCMID = fromOtaCmIdLocal,
                             ToCMID = toOtaCmIdLocal,
@@ -478,7 +478,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                             MachineName = item.Value.GetExtendedProperty("MACHINE_NAME"),
                             MachineSerial = item.Value.GetExtendedProperty("MACHINE_SERIAL")
                         };
-                        pipes.Enqueue(queue);
+                        pipes.Enqueue(pipe);
                     }
                 }
                 return pipes.ToArray();
@@ -878,7 +878,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                     OtaRxQueue value = enumerator.Current.Value;
                     KeyToValues(key, out var fromOtaCmId, out var toOtaCmId, out _);
 
-                    PipeInfo queue = new PipeInfo
+                    PipeInfo pipe = new PipeInfo
                     {
                         FromCMID = fromOtaCmId,
                         ToCMID = toOtaCmId,
@@ -888,7 +888,7 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
                         LastChanged = value.LastChanged,
                         MessageCount = value.QueueItemsCountShort
                     };
-                    pipes[index++] = queue;
+                    pipes[index++] = pipe;
                 }
                 return pipes;
             }

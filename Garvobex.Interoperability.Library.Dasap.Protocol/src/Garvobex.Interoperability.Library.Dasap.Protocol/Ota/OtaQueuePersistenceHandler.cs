@@ -571,9 +571,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 
 		public void AfterEnqueue(OtaTxQueue sender, string queueKeyName, OtaQueueItem enqueuedQueueItem)
 		{
-			OtaQueueHandler.KeyToValues(queueKeyName, out ulong protocolId, out ulong cmId, out DateTime creationUTCTime);
+			OtaQueueHandler.KeyToValues(queueKeyName, out ulong fromCmId, out ulong toCmId, out DateTime creationUTCTime);
 
-			if (protocolId == queueHandler.CmId && protocolId != 0)
+			if (fromCmId == queueHandler.CmId && fromCmId != 0)
 			{
 				if (persistencyOfSNEnabled)
 				{
@@ -588,9 +588,9 @@ namespace Garvobex.Interoperability.Library.Dasap.Protocol.Ota
 		{
 			if (persistencyOfSNEnabled)
 			{
-				OtaQueueHandler.KeyToValues(queueKeyName, out ulong protocolId);
+				OtaQueueHandler.KeyToValues(queueKeyName, out ulong fromCmId);
 
-				if (protocolId == queueHandler.CmId && protocolId != 0)
+				if (fromCmId == queueHandler.CmId && fromCmId != 0)
 				{
 					Sn oldSn = sequenseNumberHandler.GetSequenseNumberSink(queueKeyName);
 					uint diffSn = Sn.Diff(new Sn(sender.SnSink), oldSn);
