@@ -32,10 +32,10 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
         {
             _Context = context;
             _StartServiceIntent = new Intent(_Context, typeof(MPUPServiceRunner));
-            _StartServiceIntent.SetAction("StartMPUPService");
+            _StartServiceIntent.SetAction(Constants.ActionStartMpupService);
 
             _StopServiceIntent = new Intent(_Context, typeof(MPUPServiceRunner));
-            _StopServiceIntent.SetAction("StopMPUPService");
+            _StopServiceIntent.SetAction(Constants.ActionStopMpupService);
         }
 
         public async Task<bool> Start()
@@ -150,19 +150,19 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
                         var notification = CreateNotification();
 
                         NotificationManager nManager = (NotificationManager)GetSystemService(NotificationService);
-                        nManager.Notify(1, notification);
+                        nManager.Notify(Constants.MPUPServiceId, notification);
 
                         if (_MpupService.ServiceState == MPUPServiceState.EnterMachineCodeWait)
                         {
                             var confirmNotification = CreateMachineConfirmationNotification();
-                            nManager.Notify(23432135, confirmNotification);
+                            nManager.Notify(Constants.MachineConfirmationNotificationId, confirmNotification);
                         }
                         else
                         {
-                            nManager.Cancel(23432135);
+                            nManager.Cancel(Constants.MachineConfirmationNotificationId);
                         }
 
-                        _Handler.PostDelayed(_Runnable, 10000);
+                        _Handler.PostDelayed(_Runnable, Constants.DelayBetweenNotificationUpdate);
                     };
                 }
                 catch (System.Exception e)
@@ -176,7 +176,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
             [return: GeneratedEnum]
             public override StartCommandResult OnStartCommand(Intent intent, [GeneratedEnum] StartCommandFlags flags, int startId)
             {
-                if (intent?.Action == "StartMPUPService")
+                if (intent?.Action == Constants.ActionStartMpupService)
                 {
                     if (_IsStarted)
                     {
@@ -189,11 +189,11 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
                         _Logger.Info("Starting service");
                         RegisterForegroundService();
                         _MpupService.RunService(_CancellationTokenSource.Token).Start();
-                        _Handler.PostDelayed(_Runnable, 10000);
+                        _Handler.PostDelayed(_Runnable, Constants.DelayBetweenNotificationUpdate);
                         _IsStarted = true;
                     }
                 }
-                else if (intent?.Action == "StopMPUPService")
+                else if (intent?.Action == Constants.ActionStopMpupService)
                 {
                     if (!_IsStarted)
                     {
@@ -209,7 +209,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
             private void RegisterForegroundService()
             {
                 var notification = CreateNotification();
-                StartForeground(1, notification);
+                StartForeground(Constants.MPUPServiceId, notification);
             }
 
             private PendingIntent BuildIntentToNavigateToMainActivity()
@@ -223,7 +223,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
             private NotificationCompat.Action BuildStopAction()
             {
                 Intent intent = new Intent(this, this.GetType());
-                intent.SetAction("StopMPUPService");
+                intent.SetAction(Constants.ActionStopMpupService);
                 PendingIntent stopPendingIntent =
                     PendingIntent.GetService(this, 0, intent, PendingIntentFlags.Mutable);
 
@@ -246,7 +246,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
 
             private string CreateNotificationChannel()
             {
-                var notificationChannel = new NotificationChannel("MPUPServiceChannel", "MPUP Service channel",  NotificationImportance.Low);
+                var notificationChannel = new NotificationChannel(Constants.NotificationChannelId, Constants.NotificationChannelName,  NotificationImportance.Low);
                 NotificationManager nManager = (NotificationManager)GetSystemService(NotificationService);
 
                 nManager.CreateNotificationChannel(notificationChannel);
@@ -260,7 +260,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
                 _CancellationTokenSource?.Cancel();
 
                 StopForeground(StopForegroundFlags.Remove);
-                ((NotificationManager)GetSystemService(NotificationService)).Cancel(23432135);
+                ((NotificationManager)GetSystemService(NotificationService)).Cancel(Constants.MachineConfirmationNotificationId);
                 StopSelf();
 
                 _Handler.RemoveCallbacksAndMessages(null);
@@ -296,7 +296,7 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
                 var channelId = "";
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
-                    channelId = "MPUPServiceChannel";
+                    channelId = Constants.NotificationChannelId;
                 }
 
                 return new NotificationCompat.Builder(this, channelId)

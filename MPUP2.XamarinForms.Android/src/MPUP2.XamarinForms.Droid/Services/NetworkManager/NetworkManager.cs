@@ -71,7 +71,7 @@ namespace MPUP2.XamarinForms.Droid.Services.NetworkManager
             _Context.RegisterReceiver(_NetworkStatusUpdateReceiver, new IntentFilter("android.net.wifi.STATE_CHANGE"));
             _NetworkStatusUpdateReceiver.NetworkStatusChanged += NetworkStatusUpdateReceiver_NetworkStatusChanged;
 
-            _MulticastLock = _WifiManager.CreateMulticastLock("MpupMulticastLock");
+            _MulticastLock = _WifiManager.CreateMulticastLock(Constants.MulticastLock);
             _MulticastLock.Acquire();
 
             _ConnectionStateTimer = new System.Threading.Timer(CheckConnectionState, null, _PeriodicWifiStateCheckInterval, _PeriodicWifiStateCheckInterval);
