@@ -27,12 +27,12 @@ namespace AndroidX.Core.App
             private Action(int icon, string title, PendingIntent intent)
             {
                 Title = title;
-                Intent = intent;
+                ActionIntent = intent;
             }
 
             internal string Title { get; }
 
-            internal PendingIntent Intent { get; }
+            internal PendingIntent ActionIntent { get; }
 
             public class Builder : Java.Lang.Object
             {
@@ -97,7 +97,7 @@ namespace AndroidX.Core.App
 
             public Builder AddAction(Action action)
             {
-                _Actions.Add(new Notification.Action(action.Title, action.Intent));
+                _Actions.Add(new Notification.Action(action.Title, action.ActionIntent));
                 return this;
             }
 

@@ -135,18 +135,18 @@ namespace MPUP2.XamarinForms.Droid.Providers
             return _OpenDialogs.Where(x => x.Value.Dialog.IsShowing).Select(y=> y.Key);
         }
 
-        private void DialogClosed(string content)
+        private void DialogClosed(string dialogId)
         {
-            if (_OpenDialogs.ContainsKey(content))
-                _OpenDialogs.Remove(content);
+            if (_OpenDialogs.ContainsKey(dialogId))
+                _OpenDialogs.Remove(dialogId);
         }
 
-        private OpenDialog ShowExisting(string message)
+        private OpenDialog ShowExisting(string dialogId)
         {
-            if (_OpenDialogs.ContainsKey(message))
+            if (_OpenDialogs.ContainsKey(dialogId))
             {
-                _OpenDialogs[message].Dialog.Show();
-                return _OpenDialogs[message];
+                _OpenDialogs[dialogId].Dialog.Show();
+                return _OpenDialogs[dialogId];
             }
 
             return null;

@@ -22,9 +22,7 @@ namespace MPUP2.XamarinForms.Droid.Providers
         private PackageInfo GetPackageInfo()
         {
             var context = Android.App.Application.Context;
-            var packageInfo = context.PackageManager.GetPackageInfo(context.PackageName, 0);
-
-            return packageInfo;
+            return context.PackageManager.GetPackageInfo(context.PackageName, 0);
         }
     }
 }

@@ -58,9 +58,9 @@ namespace MPUP2.XamarinForms.Droid.Services.MPUPService
             if (NotificationManagerCompat.From(Application.Context).AreNotificationsEnabled())
                 return true;
 
-            var activityPermissionValue = ContextCompat.CheckSelfPermission(Application.Context, "android.permission-group.NOTIFICATIONS");
+            var notificationPermission = ContextCompat.CheckSelfPermission(Application.Context, "android.permission-group.NOTIFICATIONS");
 
-            if (activityPermissionValue == Permission.Granted)
+            if (notificationPermission == Permission.Granted)
                 return true;
 
             if (!ActivityCompat.ShouldShowRequestPermissionRationale(MainActivity.Instance, Manifest.Permission.PostNotifications))
